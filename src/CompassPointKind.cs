@@ -4,7 +4,7 @@ namespace ForgeUI
     public enum CompassPointKind : byte
     {
         /// <summary>
-        /// The values run without gaps from 0 to 16.
+        /// The values run without gaps from 0 to 18.
         /// </summary>
         Here = 0,
         Enemy = 1,
@@ -26,5 +26,7 @@ namespace ForgeUI
         Locator = 14,
         TerminalPing = 15,
         Teammate = 16,
+        Waypoint = 17,
+        Objective = 18,
     }
 }

@@ -29,6 +29,9 @@ namespace ForgeUI
         Free = 4,
     }
 
+    /// <summary>
+    /// Bright has no case of its own in MenuText.Hex and falls to the white default.
+    /// </summary>
     public enum MenuTone : byte
     {
         Bright = 0,
@@ -59,6 +62,14 @@ namespace ForgeUI
         Good = 1,
         Warn = 2,
         Alert = 3,
+    }
+
+    /// <summary>
+    /// The game's sub-objective step, cast across by number, so members follow the game's order.
+    /// </summary>
+    public enum ObjectiveStatus : int
+    {
+        FindLocationInfo = 0,
     }
 
     public enum ObjectiveTier : byte
@@ -144,6 +155,7 @@ namespace ForgeUI
         LowHealth = 2,
         Blur = 3,
         Chromatic = 4,
+        Shade = 5,
     }
 
     public enum ScreenCorner : byte

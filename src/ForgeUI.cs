@@ -64,9 +64,9 @@ namespace ForgeUI
             for (var i = 0; i < _numbers.Length; i++)
             {
                 ref var n = ref _numbers[i];
-                // Only a Normal number hit in this exact frame becomes Critical, so a stronger
+                // Only a plain Hit number in this exact frame becomes Critical, so a stronger
                 // kind is never downgraded and an earlier hit on the same key is left as it was.
-                if (n.Used && n.Key == key && n.Frame == frame && n.Kind == HitKind.Normal) n.Kind = HitKind.Critical;
+                if (n.Used && n.Key == key && n.Frame == frame && n.Kind == HitKind.Hit) n.Kind = HitKind.Critical;
             }
         }
 

@@ -109,7 +109,7 @@ namespace ForgeUI
             // Only status 0 is added; any other status leaves the beacon off the compass.
             if (state.status != (eNavMarkerStatus)0) return;
             var position = state.worldPos;
-            _reading.Add(position.x, position.y, position.z, kind);
+            _reading.Add(position.x, position.y, position.z, kind, -1, false, 1f, 1f, 1f);
         }
 
         private void Lookup()

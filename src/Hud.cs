@@ -25,8 +25,8 @@ namespace ForgeUI
         private static bool _healthDrawn;
         private static Matrix4x4 _matrix;
         private static float _nextScan;
-        private static Box? _weaponList;
-        private static Box? _vitals;
+        private static HudBox? _weaponList;
+        private static HudBox? _vitals;
         private static float _barCentre;
         private static float _barWidth;
         private static float _lastTick;

@@ -159,7 +159,7 @@ public sealed class HudArcGauge : HudWidget
                 // Just past the 0 end, outboard along the arc's own direction with a small nudge
                 float angle = (GaugeMath.ArcAngle(_side, Sweep, 0f) - Sign() * 6f) * F;
                 float lr = radius + 12f * u;
-                _canvas.Text(_readoutText, MathF.Cos(angle) * lr, MathF.Sin(angle) * lr, 18f, fill, align, shadow: true);
+                _canvas.Text(_readoutText, MathF.Cos(angle) * lr, MathF.Sin(angle) * lr, 18f, fill, align, bold: true);
             }
         }
         if (EndIcon != null)
@@ -173,7 +173,7 @@ public sealed class HudArcGauge : HudWidget
         {
             // Caution word beside the ring
             string word = Show(CriticalLabel);
-            if (word.Length > 0) _canvas.Text(word, Sign() * (radius + 16f * u), 0f, 14f, fill, align, shadow: true);
+            if (word.Length > 0) _canvas.Text(word, Sign() * (radius + 16f * u), 0f, 14f, fill, align, bold: true);
         }
         _canvas.End();
     }

@@ -544,7 +544,7 @@ public sealed partial class HudCanvas
         {
             Frame(x, y, width, 34f, 8f, Faded(UIKitColors.Line, 0.25f));
             Text(text, x, y, 16f, UIKitColors.Dim, HudAlign.Centre, true);
-            HudPointer.Click(_hud, x, y, width, 34f, claim: false);
+            HudPointer.Click(_hud, x, y, width, 34f, enabled: false);
             return false;
         }
         var over = HudPointer.Hover(_hud, x, y, width, 34f);

@@ -236,7 +236,7 @@ public sealed class HudCommandList : HudWidget
                         ? CommandGeometry.Codes(Math.Min(items[held].Code.Count, _maxSteps))
                         : 0f;
         string? notice = _noticeText;
-        _motion.Step(mode != CommandListMode.Hidden, count, held, codeIn, notice is not null, dt);
+        _motion.Step(mode != CommandListMode.Idle, count, held, codeIn, notice is not null, dt);
 
         // The stack grows into the screen from its right X, so the question each
         // frame is where that right edge should sit.
@@ -397,7 +397,7 @@ public sealed class HudCommandList : HudWidget
                          Faded(UIKitColors.Cockpit, 0.72f * table), HudAlign.Right, bold: true) / u
                 : 0f;
             // The legend rule fades with the table weight.
-            float tableRule = Faded(UIKitColors.Cockpit, 0.22f * table);
+            Color tableRule = Faded(UIKitColors.Cockpit, 0.22f * table);
             // The rule fills the space left of the title, less a gap of HintPx; it is skipped when
             // the title leaves no room.
             float ruleW = width - titleW - HintPx;

@@ -139,7 +139,7 @@ internal static class KeyCap
     internal static float Width(HudCanvas canvas, string key) => Math.Max(Height * canvas.Unit, canvas.TextWidth(key, Px, false) + 2f * Pad * canvas.Unit);
 
     /// <summary>Draws a cap at <paramref name="cx"/>, <paramref name="cy"/>: hairline box, centred <paramref name="key"/>, and — when <paramref name="fill"/> is above zero — a meter of <paramref name="fillColour"/> rising behind it.</summary>
-    internal static void Draw(HudCanvas canvas, float cx, float cy, float width, float height, string key, Color line, Color text, float fill, Color fillColour)
+    internal static void Draw(HudCanvas canvas, float cx, float cy, float width, float height, string key, Color line, Color text, float fill = 0f, Color fillColour = default)
     {
         float u = canvas.Unit;
         float left = cx - 0.5f * width;

@@ -81,7 +81,7 @@ public sealed class HudLoadout : HudWidget {
     private float _lastPrepare = -1f;
 
     internal override void Build(HudElement hud) {
-        _canvas = new HudCanvas(hud, surface: HudSurface.Screen);
+        _canvas = new HudCanvas(hud, -100, -50, -5, -20, 0, false);
     }
 
     internal override void Prepare(HudElement hud, float now) {
@@ -272,7 +272,7 @@ public sealed class HudLoadout : HudWidget {
         // fewer turns red.
         bool low = !r.Infinite && r.Clip >= 0 && r.ClipSize > 0 && fraction <= LowAt;
         // The critical pulse, timed from when the clip last ran dry.
-        float pulse = GaugeMath.CriticalAlpha(MeterPulse.Flash,
+        float pulse = GaugeMath.CriticalAlpha(MeterPulse.FlashThenSteady,
             _emptySince[i] < 0f ? -1f : now - _emptySince[i], now);
         var ammoColour = low
             ? UIKitColors.Faded(UIKitColors.Red, .95f * a * pulse)

@@ -50,7 +50,7 @@ internal sealed class NoticesView : HudWidget {
 
     private bool _drawn;
     internal override void Build(HudElement hud) {
-        _canvas = new HudCanvas(hud, surface: HudSurface.Screen);
+        _canvas = new HudCanvas(hud, -100, -50, -5, -20, 0, false);
         _drawn = false;
     }
     internal override void Prepare(HudElement hud, float now) {

@@ -52,13 +52,13 @@ public static class HudPointer
     internal static bool Draws(HudElement element) => _view is not null && ReferenceEquals(_view.Element, element);
 
     /// <summary>True on the frame the player pressed the primary mouse button while the pointer is shown.</summary>
-    public static bool Pressed => _shown && Input.GetMouseButtonDown(0);
+    public static bool Pressed => _shown && UnityEngine.Input.GetMouseButtonDown(0);
 
     /// <summary>True while the primary mouse button is down while the pointer is shown.</summary>
-    public static bool Held => _shown && Input.GetMouseButton(0);
+    public static bool Held => _shown && UnityEngine.Input.GetMouseButton(0);
 
     /// <summary>True on the frame the player released the primary mouse button while the pointer is shown.</summary>
-    public static bool Released => _shown && Input.GetMouseButtonUp(0);
+    public static bool Released => _shown && UnityEngine.Input.GetMouseButtonUp(0);
 
     /// <summary>
     /// Where the pointer is right now, in a widget's local HUD space (its own root's
@@ -273,9 +273,9 @@ public static class HudPointer
         var wants = false;
         if (Toggles.Count > 0)
         {
-            var down = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
-            var press = Input.GetKeyDown(KeyCode.LeftControl) || Input.GetKeyDown(KeyCode.RightControl);
-            var release = Input.GetKeyUp(KeyCode.LeftControl) || Input.GetKeyUp(KeyCode.RightControl);
+            var down = UnityEngine.Input.GetKey(KeyCode.LeftControl) || UnityEngine.Input.GetKey(KeyCode.RightControl);
+            var press = UnityEngine.Input.GetKeyDown(KeyCode.LeftControl) || UnityEngine.Input.GetKeyDown(KeyCode.RightControl);
+            var release = UnityEngine.Input.GetKeyUp(KeyCode.LeftControl) || UnityEngine.Input.GetKeyUp(KeyCode.RightControl);
             foreach (var toggle in Toggles)
             {
                 // Toggles run before the holds are read, so a Control press takes effect in the
@@ -337,11 +337,11 @@ public static class HudPointer
         _shown = wants;
         // A press latches where it started while the pointer is shown, and clears once
         // the button is up.
-        if (!wants || !Input.GetMouseButton(0) && !Input.GetMouseButtonUp(0))
+        if (!wants || !UnityEngine.Input.GetMouseButton(0) && !UnityEngine.Input.GetMouseButtonUp(0))
         {
             _pressing = false;
         }
-        else if (Input.GetMouseButtonDown(0))
+        else if (UnityEngine.Input.GetMouseButtonDown(0))
         {
             _pressing = true;
             // Taken after Move, so the start point is where the pointer sits on this frame.
@@ -390,12 +390,12 @@ public static class HudPointer
             // Relative motion scaled by this screen's own x extent, so the same amount
             // of movement covers the same fraction of the screen however wide it is.
             var scale = Speed * (right - left) / Math.Max(1, Screen.width);
-            _x = Math.Clamp(_x + Input.GetAxisRaw("Mouse X") * scale, left, right);
-            _y = Math.Clamp(_y + Input.GetAxisRaw("Mouse Y") * scale, bottom, top);
+            _x = Math.Clamp(_x + UnityEngine.Input.GetAxisRaw("Mouse X") * scale, left, right);
+            _y = Math.Clamp(_y + UnityEngine.Input.GetAxisRaw("Mouse Y") * scale, bottom, top);
             return;
         }
 
-        var mouse = Input.mousePosition;
+        var mouse = UnityEngine.Input.mousePosition;
         // An unmoved mouse leaves the pointer where it is, so Place is not overwritten by a stale
         // mouse position.
         if (mouse == _mouse)

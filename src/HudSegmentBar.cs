@@ -118,7 +118,7 @@ public sealed class HudSegmentBar : HudWidget
 
     internal override void Build(HudElement hud)
     {
-        _canvas = new HudCanvas(hud, shadowOffset: -100, shadowAlpha: -50, linePx: -5, glyphPx: -20, sides: 0, violet: false);
+        _canvas = new HudCanvas(hud, -100, -50, -5, -20, 0, false);
         _trailSet = false;
         _lit = -1;
     }
@@ -139,7 +139,7 @@ public sealed class HudSegmentBar : HudWidget
         // Warn and the critical pulse never starts.
         MeterTone readTone = CriticalAt < 0f
             ? (target <= WarnAt ? MeterTone.Warn : MeterTone.Normal)
-            : MeterMath.Tone(target, WarnAt, CriticalAt);
+            : MeterMath.Tone(target, WarnAt, CriticalAt, false);
         // The fill motion is told to flash on loss only while the bar is critical and the pulse
         // mode asks for it.
         _motion.Update(target, dt, now, EaseRate, n, readTone == MeterTone.Critical && CriticalPulse == MeterPulse.FlashOnLoss, FailAt, ReadoutMax);
@@ -258,7 +258,7 @@ public sealed class HudSegmentBar : HudWidget
                 {
                     var oc = Color.Lerp(UIKitColors.Faded(ohov <= 0f ? UIKitColors.Red : OverlayColour, 0.95f), Color.white, hitFlash);
                     float orightEdge = cx - 22f * u;
-                    float oUsed = _canvas.Text(overlayText, orightEdge, mainY - curve, OverlayReadoutPx, oc, HudAlign.Right, shadow: true);
+                    float oUsed = _canvas.Text(overlayText, orightEdge, mainY - curve, OverlayReadoutPx, oc, HudAlign.Right, bold: true);
                     if (OverlayIcon != null)
                         _canvas.Icon(OverlayIcon, orightEdge - oUsed - 4f * u - iconPx / 2f, mainY - curve, iconPx, iconPx, oc);
                 }
@@ -347,7 +347,7 @@ public sealed class HudSegmentBar : HudWidget
         // Readout right of the bar.
         if (text.Length > 0)
             _canvas.Text(text, cy + 22f * u, mainY - curve, ReadoutPx,
-                UIKitColors.Faded(toneCol, 1f / Math.Max(0.01f, toneCol.a) * 0.95f), HudAlign.Left, shadow: true);
+                UIKitColors.Faded(toneCol, 1f / Math.Max(0.01f, toneCol.a) * 0.95f), HudAlign.Left, bold: true);
         _canvas.End();
     }
 
@@ -455,7 +455,7 @@ public sealed class HudSegmentBar : HudWidget
             if (ReferenceEquals(_text, text) && _px == px * u) return _width;
             _text = text; _px = px * u;
             // The stored key is px × u, while the width is measured at px.
-            return _width = canvas.TextWidth(text, px, shadow: true);
+            return _width = canvas.TextWidth(text, px, bold: true);
         }
     }
 }

@@ -99,7 +99,7 @@ public sealed class HudTeammates : HudWidget
             if (trouble) { if (_troubleSince[row] < 0.0f) _troubleSince[row] = now; }
             else _troubleSince[row] = -1.0f;
             // -1 elapsed stands for "not in trouble".
-            float flash = GaugeMath.CriticalAlpha(MeterPulse.DrivenByGrabPool, trouble ? now - _troubleSince[row] : -1.0f, now);
+            float flash = GaugeMath.CriticalAlpha(MeterPulse.FlashThenSteady, trouble ? now - _troubleSince[row] : -1.0f, now);
             Color colour = trouble ? UIKitColors.Faded(UIKitColors.Red, 0.95f * flash) : UIKitColors.Faded(UIKitColors.Cockpit, 0.92f);
             if (RowBacking.a > 0.0f) _canvas.Plate(left + width / 2.0f, top2, width, rowH, low, RowBacking);
             if (trouble) _canvas.Frame(left + width / 2.0f, top2, width, rowH, low, UIKitColors.Faded(UIKitColors.Red, 0.8f * flash));
@@ -151,7 +151,7 @@ public sealed class HudTeammates : HudWidget
             {
                 TeammateTagSource source = tags[i];
                 // Only status-line tags count. The same flags decide the extra bars drawn below.
-                _tagShown[i] = source.Place == TeammateTagPlace.StatusLine && source.Read(state.Player, out _tags[i]);
+                _tagShown[i] = source.Place == TeammateTagPlace.Row && source.Read(state.Player, out _tags[i]);
                 if (!_tagShown[i]) continue;
                 TeammateTag value = _tags[i];
                 Color tagColour = trouble ? colour : value.Colour ?? source.Colour;

@@ -4,7 +4,6 @@ using BepInEx.Configuration;
 using ForgeCore;
 using UnityEngine;
 using UnityEngine.UI;
-using Input = UnityEngine.Input;
 using Object = UnityEngine.Object;
 using Time = UnityEngine.Time;
 using UiImage = UnityEngine.UI.Image;
@@ -154,7 +153,7 @@ public sealed class HudWheel : HudWidget
         // The lease is kept until the frame after closing and until both mouse buttons are up, so
         // the click or release that closed the wheel does not reach the game as a shot or an
         // interaction.
-        if (_lease != null && !_control.IsOpen && Time.frameCount > _closedFrame && !Input.GetMouseButton(0) && !Input.GetMouseButton(1))
+        if (_lease != null && !_control.IsOpen && Time.frameCount > _closedFrame && !UnityEngine.Input.GetMouseButton(0) && !UnityEngine.Input.GetMouseButton(1))
         {
             _lease.Dispose();
             _lease = null;
@@ -171,18 +170,18 @@ public sealed class HudWheel : HudWidget
         var input = new WheelInput { Open = Key.Pressed, End = hold ? Key.Released : Key.Pressed, Lost = !Playing() };
         if (_control.IsOpen)
         {
-            input.Click = Input.GetMouseButtonDown(0);
-            input.Cancel = Input.GetMouseButtonDown(1) || Input.GetKeyDown(KeyCode.Escape);
+            input.Click = UnityEngine.Input.GetMouseButtonDown(0);
+            input.Cancel = UnityEngine.Input.GetMouseButtonDown(1) || UnityEngine.Input.GetKeyDown(KeyCode.Escape);
             for (var i = 0; i < Numbers.Length; i++)
-                if (Input.GetKeyDown(Numbers[i]) || Input.GetKeyDown(Keypad[i])) { input.Number = i + 1; break; }
-            var scroll = Input.mouseScrollDelta.y;
+                if (UnityEngine.Input.GetKeyDown(Numbers[i]) || UnityEngine.Input.GetKeyDown(Keypad[i])) { input.Number = i + 1; break; }
+            var scroll = UnityEngine.Input.mouseScrollDelta.y;
             // Scrolling down gives +1 and scrolling up gives -1, whatever the size of the delta.
             input.Scroll = scroll < 0 ? 1 : scroll > 0 ? -1 : 0;
             MovePointer(hud);
             input.X = _x;
             input.Y = _y;
             // A middle click acts at once on the hovered slot and leaves the wheel open.
-            if (Input.GetMouseButtonDown(2)) SecondaryOnHovered();
+            if (UnityEngine.Input.GetMouseButtonDown(2)) SecondaryOnHovered();
         }
 
         switch (_control.Step(in input))
@@ -259,7 +258,7 @@ public sealed class HudWheel : HudWidget
         // width in screen pixels, then divided by the radius in pixels.
         var heading = HudPointer.Speed * (right - left) / Math.Max(1, Screen.width) / radius;
         // Reach (1.15) lets the pointer travel a little past the rim but no further.
-        var next = WheelMath.Clamp(_x + Input.GetAxisRaw("Mouse X") * heading, _y + Input.GetAxisRaw("Mouse Y") * heading, Reach);
+        var next = WheelMath.Clamp(_x + UnityEngine.Input.GetAxisRaw("Mouse X") * heading, _y + UnityEngine.Input.GetAxisRaw("Mouse Y") * heading, Reach);
         (_x, _y) = next;
     }
 

@@ -23,7 +23,7 @@ static class Input
     /// The slot where the sweep picks up.
     private static int _sweep;
 
-    internal static nint Route(CellMenu.CM_Item item, Action onClick, Action<bool> onHover)
+    internal static nint Route(CellMenu.CM_Item item, Action onClick, Action<bool>? onHover = null)
     {
         PatchGroups.Ensure(PatchGroup.Clicks);
 

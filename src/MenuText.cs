@@ -1,9 +1,4 @@
 namespace ForgeUI;
-/// <summary>
-/// Normal has no case of its own in Hex and falls to the white default.
-/// </summary>
-public enum MenuTone { Normal, Dim, Alert, Warn, Mark }
-
 /// <summary>Tint a snippet with a pack colour.</summary>
 public static class MenuText
 {

@@ -11,7 +11,7 @@ internal static class PatchGroups
     /// Each group's hooks are found by the PatchGroup attribute on the patch classes; a type
     /// without one yields null and falls in no group.
     /// </summary>
-    private static readonly LazyGroups<PatchGroup> Groups = Patches.Groups<PatchGroup>(
+    private static readonly LazyGroups<PatchGroup> Groups = ForgeCore.Patches.Groups<PatchGroup>(
         "EvtaNix.ForgeUI",
         typeof(Plugin).Assembly,
         type => type.GetCustomAttributes(typeof(PatchGroupAttribute), false)

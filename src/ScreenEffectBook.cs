@@ -6,7 +6,7 @@ namespace ForgeUI;
 internal sealed class ScreenEffectBook
 {
     public const int Capacity = 64;
-    public const int Channels = 5;
+    public const int Channels = 6;
 
     public const float MaxBlur1080 = 6f;
     public const float MaxSplit1080 = 8f;

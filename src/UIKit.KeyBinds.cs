@@ -359,7 +359,7 @@ internal static class KeyBinds
             }
 
             // The key's own modifier is left out when comparing the held modifiers with the chord's.
-            bool on = Input.GetKey((KeyCode)action.Code) && ((int)held & ~action.OwnMod) == (int)Book[action.Index].Effective.Mods;
+            bool on = UnityEngine.Input.GetKey((KeyCode)action.Code) && ((int)held & ~action.OwnMod) == (int)Book[action.Index].Effective.Mods;
             action.Pulse.Step(on, mode, now, hold, action.TapWait);
         }
     }
@@ -376,17 +376,17 @@ internal static class KeyBinds
     private static KeyMods HeldMods()
     {
         KeyMods mods = KeyMods.None;
-        if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))
+        if (UnityEngine.Input.GetKey(KeyCode.LeftControl) || UnityEngine.Input.GetKey(KeyCode.RightControl))
         {
             mods |= KeyMods.Ctrl;
         }
 
-        if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))
+        if (UnityEngine.Input.GetKey(KeyCode.LeftShift) || UnityEngine.Input.GetKey(KeyCode.RightShift))
         {
             mods |= KeyMods.Shift;
         }
 
-        if (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) || Input.GetKey(KeyCode.AltGr))
+        if (UnityEngine.Input.GetKey(KeyCode.LeftAlt) || UnityEngine.Input.GetKey(KeyCode.RightAlt) || UnityEngine.Input.GetKey(KeyCode.AltGr))
         {
             mods |= KeyMods.Alt;
         }
@@ -478,12 +478,12 @@ internal static class KeyBinds
         string main = null;
         string pressed = null;
         string released = null;
-        if (Input.anyKeyDown)
+        if (UnityEngine.Input.anyKeyDown)
         {
             // The first candidate in enum order wins when several keys go down in one frame.
             foreach (KeyCode code in _candidates)
             {
-                if (Input.GetKeyDown(code))
+                if (UnityEngine.Input.GetKeyDown(code))
                 {
                     main = code.ToString();
                     break;
@@ -493,18 +493,18 @@ internal static class KeyBinds
 
         foreach (KeyCode modifier in Modifiers)
         {
-            if (pressed == null && Input.GetKeyDown(modifier))
+            if (pressed == null && UnityEngine.Input.GetKeyDown(modifier))
             {
                 pressed = modifier.ToString();
             }
 
-            if (released == null && Input.GetKeyUp(modifier))
+            if (released == null && UnityEngine.Input.GetKeyUp(modifier))
             {
                 released = modifier.ToString();
             }
         }
 
-        return Capture.Step(Input.anyKey, main, pressed, released, HeldMods());
+        return Capture.Step(UnityEngine.Input.anyKey, main, pressed, released, HeldMods());
     }
 
     private static KeyCode[] Candidates()

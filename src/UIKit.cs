@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using CellMenu;
-using Player = SNetwork.SNet_Player;
+using SNet_Player = SNetwork.SNet_Player;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

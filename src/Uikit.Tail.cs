@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Player = SNetwork.SNet_Player;
+using SNet_Player = SNetwork.SNet_Player;
 using UnityEngine;
 
 namespace ForgeUI;
@@ -218,7 +218,7 @@ public sealed partial class UIKitMod
     public void TakeGameInput(string context) => KeyBinds.Book.TakeGameInput(context);
 
     // \ lobby strips /
-    public LobbyStrip? AddLobbyStrip(string name, Func<Player, IReadOnlyList<LobbyStripItem>> items, int maxItems = 6)
+    public LobbyStrip? AddLobbyStrip(string name, Func<SNet_Player, IReadOnlyList<LobbyStripItem>> items, int maxItems = 6)
     {
         ArgumentNullException.ThrowIfNull(items);
         string? full = Full(name, "lobby strip");
@@ -349,7 +349,7 @@ public sealed partial class UIKitMod
     }
 
     // \ teammates /
-    public TeammateTagSource? AddTeammateTag(string name, Func<Player, TeammateTag> read,
+    public TeammateTagSource? AddTeammateTag(string name, Func<SNet_Player, TeammateTag> read,
         TeammateTagPlace place = TeammateTagPlace.Row)
     {
         ArgumentNullException.ThrowIfNull(read);

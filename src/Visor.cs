@@ -8,6 +8,11 @@ namespace ForgeUI;
 public sealed class Visor
 {
     private const float CrackSide = 0.75f;
+    /// <summary>
+    /// Stage render queues: above the screen stack's pass (3902), so the shade lies under the
+    /// cracks and the frame lines, and below the screen panels (4000).
+    /// </summary>
+    private const int CrackQueue = 3903, LineQueue = 3904;
     private static readonly Color DefaultTint = new(0.05f, 0.08f, 0.11f), Red = new(0.95f, 0.22f, 0.12f), Line = new(0.85f, 0.95f, 0.98f);
     private readonly ScreenLayer.User _user = new();
     private GameObject? _group, _frame;
@@ -141,7 +146,7 @@ public sealed class Visor
         {
             interference = new Color(.8f, .94f, 1f, _interferenceStrength * .3f * (1f - interferenceAge));
             // Jitter of up to ±6 pixels, in screen-height units.
-            interferenceOffset = (Random.value - .5f) * 12f / ScreenLayer.Height;
+            interferenceOffset = (UnityEngine.Random.value - .5f) * 12f / ScreenLayer.Height;
         }
         float sweepAge = (now - _sweepAt) / _sweepSeconds;
         Color sweep = default;
@@ -182,7 +187,7 @@ public sealed class Visor
             _group = ScreenLayer.Group(Id);
             var cracks = CracksPicture is null
                 ? null
-                : ScreenOverlays.LoadPicture(CracksPicture, TextureWrapMode.Mirror);
+                : ScreenOverlays.LoadPicture(CracksPicture);
             _hasCracks = cracks is not null;
             for (int layer = 0; layer < 3 && cracks is not null; layer++)
             {
@@ -190,7 +195,7 @@ public sealed class Visor
                 Texture2D texture = ScreenOverlays.MaskedPicture($"{Id}.Cracks{layer}", cracks,
                     (u, v) => ScreenPatterns.CrackLayer(u, v, captured));
                 _textures.Add(texture);
-                _crackMaterials[layer] = ScreenOverlays.Material(texture, UIKit.InSceneBlend.ModulateWhiteBg);
+                _crackMaterials[layer] = ScreenOverlays.Material(texture, CrackQueue);
                 _crackShown[layer] = new Color(1f, 1f, 1f, 0f);
                 _crackPieces[layer] = ScreenLayer.Piece("Cracks" + layer, ScreenLayer.Quad,
                     _crackMaterials[layer]!, _group!);
@@ -211,7 +216,7 @@ public sealed class Visor
             var geometry = new[] { VisorMath.Struts(aspect), VisorMath.Brackets(aspect) };
             for (int set = 0; set < 2; set++)
             {
-                for (int pass = 0; pass < 3; pass++) _lineMaterials[set, pass] = ScreenOverlays.Material(fill, UIKit.InSceneBlend.Alpha);
+                for (int pass = 0; pass < 3; pass++) _lineMaterials[set, pass] = ScreenOverlays.Material(fill, LineQueue);
                 var root = new GameObject($"{Id}.{(set == 0 ? "Struts" : "Brackets")}") { layer = _group!.layer };
                 _lineSets[set] = root;
                 root.transform.SetParent(_frame.transform, false);

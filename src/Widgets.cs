@@ -231,7 +231,7 @@ public sealed class HudTimeline : HudWidget
             }
         }
 
-        float scroll = Input.mouseScrollDelta.y;
+        float scroll = UnityEngine.Input.mouseScrollDelta.y;
         if (Busy && HudPointer.Shown && scroll != 0f && !_dragging)
             Send((uint)Math.Clamp(PositionMs + (long)Math.Round(scroll) * 1000L, 0L, DurationMs), now, true);
 

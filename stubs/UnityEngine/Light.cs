@@ -1,0 +1,33 @@
+// Stand-in for the Unity engine: Light keeps its settings; nothing is lit.
+namespace UnityEngine;
+
+public enum LightType
+{
+    Spot = 0,
+    Directional = 1,
+    Point = 2,
+    Area = 3,
+}
+
+public enum LightShadows
+{
+    None = 0,
+    Hard = 1,
+    Soft = 2,
+}
+
+public sealed class Light : Behaviour
+{
+    public Light()
+    {
+    }
+
+    public Light(IntPtr pointer) : base(pointer)
+    {
+    }
+
+    public LightType type { get; set; } = LightType.Point;
+    public LightShadows shadows { get; set; }
+    public int cullingMask { get; set; } = -1;
+    public float intensity { get; set; } = 1f;
+}
