@@ -56,6 +56,83 @@ internal static class ChatDock {
         private static float _last;
         private static float _lastLine;
 
+        // The look a move without one of its own is drawn with.
+        private static readonly ChatLook DefaultLook = new();
+
+        /// <summary>
+        /// Runs every frame from GameHud with the winning chat move, or null when none holds the
+        /// chat: the chat then goes back where the game had it.
+        /// </summary>
+        internal static void Update(GameChatMove winner) {
+                if (winner == null) {
+                        PutBack();
+                        _owner = null;
+                        Plate = Idle = null;
+                        _alpha = 0f;
+                        if (_plate != null && _plate.Visible) _plate.Visible = false;
+                        return;
+                }
+                Subscribe();
+                float now = ForgeCore.Frame.UnscaledTime;
+                if (!ReferenceEquals(winner, _owner)) {
+                        // A new holder starts from the game's own chat, and its taking over counts
+                        // as fresh activity, so the lines already there stay up for the idle time.
+                        PutBack();
+                        _owner = winner;
+                        _lastLine = now;
+                        _nextSkin = 0f;
+                }
+                if (now >= _nextCheck || _log == null || _log.WasCollected) {
+                        _nextCheck = now + Recheck;
+                        PUI_GameEventLog log = GuiManager.PlayerLayer?.m_gameEventLog;
+                        if (log != null && log.WasCollected) log = null;
+                        bool same = log == null
+                                ? _log == null
+                                : _log != null && !_log.WasCollected && _log.Pointer == log.Pointer;
+                        if (!same) Attach(log);
+                }
+                if (_log == null || _rect == null) return;
+                if (UnityEngine.Screen.width != _measuredWidth
+                        || UnityEngine.Screen.height != _measuredHeight) Measure();
+                Size(winner);
+                HudElement hud = winner.Space.HudElement;
+                bool docked = hud.State == LayoutState.Placed;
+                HudBox slot = hud.Box;
+                ChatLook look = winner.Look ?? DefaultLook;
+                // The idle window holds once the typing plate has faded out, so lines do not drop
+                // away while it is still drawn.
+                _idle = !_typing && _alpha <= 0f;
+                HudBox? plate = null;
+                if (docked) {
+                        Place(slot);
+                        _top = Lines(_idle
+                                ? ChatDockMath.IdleCeiling(slot, _row, _line, look.IdleLines)
+                                : ChatDockMath.Ceiling(slot));
+                        plate = ChatDockMath.Plate(slot, _top, _row);
+                } else {
+                        PutBack();
+                }
+                Accent = winner.Accent;
+                Il2CppSystem.Collections.Generic.List<PUI_GameEventLog_Item> items = _log.m_logItems;
+                _count = items == null ? 0 : items.Count;
+                if (docked && (now >= _nextSkin || _count != _skinCount)) {
+                        _nextSkin = now + SkinRecheck;
+                        _skinCount = _count;
+                        // The kit's text units become HUD units by the kit text's scale, and HUD
+                        // units become the log's own by one game line over its HUD height.
+                        float local = _gameLine / _line;
+                        ChatSkin.Apply(_log, look, Hud.TextScale * local, _gameLine, _row * local,
+                                slot.Right - ChatDockMath.Pad);
+                }
+                // Typing shows every line in full; idle lines fade after the look's idle time.
+                float factor = _typing ? 1f : ChatDockMath.IdleAlpha(now - _lastLine,
+                        look.IdleSeconds, look.IdleOpacity);
+                float shown = ChatSkin.Fade(factor);
+                IdleAlpha = shown;
+                Idle = _idle && shown > 0f ? plate : null;
+                Focus(plate, docked);
+        }
+
         internal static void Reset() {
                 PutBack();
                 _owner = null;
@@ -217,8 +294,10 @@ internal static class ChatDock {
                                 if (rend != null) {
                                         var p = (nint)rend.Pointer;
                                         if (out_) {
-                                                if (rend.enabled) rend.enabled = false;
-                                                Overflow[p] = rend;
+                                                if (rend.enabled) {
+                                                        rend.enabled = false;
+                                                        Overflow[p] = rend;
+                                                }
                                         } else if (Overflow.Remove(p)) rend.enabled = true;
                                 }
                                 if (!out_ && lineBottom > bottom) bottom = lineBottom;

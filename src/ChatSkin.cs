@@ -145,6 +145,47 @@ namespace ForgeUI;
 			});
 		}
 
+		/// <summary>
+		/// Puts <paramref name="look"/> on the log's lines and input row. It is called again as
+		/// lines come, so each new line is skinned and tracked for the idle fade; a new log or a
+		/// new look first gives everything back to the game's own. <paramref name="scale"/> turns
+		/// the kit's text units into the chat text's own; <paramref name="line"/> and
+		/// <paramref name="row"/> are a log line and the input row in those units, and
+		/// <paramref name="right"/> is the HUD edge the texts are fitted to.
+		/// </summary>
+		internal static void Apply(PUI_GameEventLog log, ChatLook look, float scale, float line,
+			float row, float right) {
+			if (log == null || log.WasCollected || look == null) return;
+			if ((_log != null && _log.Pointer != log.Pointer)
+					|| (_look != null && !ReferenceEquals(_look, look)))
+				Restore();
+			_log = log;
+			_look = look;
+			// The game's suffix is kept once, so the caret is always coloured from the original.
+			if (_caretWas == null && log.m_blinkSuffix != null) {
+				_caretWas = log.m_blinkSuffix;
+				log.m_blinkSuffix = UIKitColors.Tint(_caretWas, look.Caret);
+			}
+			float size = Size(look.TextPx, scale, line);
+			Il2CppSystem.Collections.Generic.List<PUI_GameEventLog_Item> items = log.m_logItems;
+			if (items != null) {
+				for (int i = 0; i < items.Count; i++) {
+					PUI_GameEventLog_Item item = items[i];
+					if (item == null || item.WasCollected) continue;
+					Recolour(item, look);
+					TextMeshPro text = item.m_text;
+					if (text == null || text.WasCollected) continue;
+					// Recolour has set the line's colour, alert or not, so Skin leaves it.
+					Skin(text, size, null, false, right);
+					Track(text);
+				}
+			}
+			Skin(log.m_inputText, Size(look.InputPx, scale, row), look.Input, true, right);
+			// The kit draws its own plate, so the game's backing behind the text goes.
+			foreach (Renderer renderer in log.GetComponentsInChildren<Renderer>(true))
+				if (renderer.GetComponent<TextMeshPro>() == null) TurnOff(renderer);
+		}
+
 		internal static float Fade(float factor) {
 			float strongest = 0f;
 			for (int i = Alphas.Count - 1; i >= 0; i--) {

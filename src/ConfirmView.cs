@@ -189,6 +189,15 @@ internal static class ConfirmWindow
         ConfirmDialogs.Queue.Answer(ConfirmAnswer.Cancel);
     }
 
+    /// <summary>A press outside the popups of <paramref name="bar"/> hid them: the window on that bar goes with them, and
+    /// its page's closing cancels the question as the cross does.</summary>
+    internal static void BarHidPopups(CellMenu.CM_MenuBar bar)
+    {
+        // Matched on the pointer, since the event may carry a new wrapping of the same bar.
+        if (_page == null || _bar == null || bar == null || bar.Pointer != _bar.Pointer) return;
+        _page.Close();
+    }
+
     /// <summary>Closes the window and leaves the question waiting.</summary>
     internal static void Close()
     {

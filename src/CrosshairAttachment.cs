@@ -71,7 +71,7 @@ internal static class CrosshairAttachments
     private static readonly Dictionary<CrosshairAttachment, Pieces> Built = new();
 
     /// <summary>
-    /// Never assigned in the code shown here.
+    /// The game crosshair image the pieces were built from; another one means every attachment is built again.
     /// </summary>
     private static nint _builtFor;
     private static Sprite _ring;
@@ -95,6 +95,45 @@ internal static class CrosshairAttachments
         if (!Registered.Remove(attachment.Id, attachment)) return;
         if (Built.Remove(attachment, out var pieces) && pieces.Root != null && !pieces.Root.WasCollected)
             UnityEngine.Object.Destroy(pieces.Root);
+    }
+
+    /// <summary>Each frame: finds the game's crosshair image, builds the attachments not yet built beside it
+    /// (all of them again when the crosshair is another one) and places every one.</summary>
+    internal static void LateUpdate()
+    {
+        try
+        {
+            var attachments = Registered.Ordered;
+            if (attachments.Count == 0) return;
+            var layer = GuiManager.CrosshairLayer;
+            var template = layer == null || layer.WasCollected ? null : layer.m_circleCrosshair?.m_image;
+            if (ForgeCore.NativeObjects.Gone(template)) return;
+
+            if (_builtFor != template.Pointer)
+            {
+                foreach (var old in Built.Values)
+                    if (old.Root != null && !old.Root.WasCollected) UnityEngine.Object.Destroy(old.Root);
+                Built.Clear();
+                _builtFor = template.Pointer;
+            }
+
+            // The pieces sit beside the crosshair, under its parent, with their root where the crosshair is.
+            var crosshair = template.transform;
+            var canvas = layer!.Root.TryCast<RectTransform>();
+            var size = canvas == null ? new Vector2(Screen.width, Screen.height) : canvas.rect.size;
+            // Pixels at normal interface zoom are those of a 1080-high canvas.
+            var unit = size.y / 1080f;
+            foreach (var attachment in attachments)
+            {
+                if (!Built.TryGetValue(attachment, out var pieces))
+                    Built[attachment] = pieces = Build(attachment, template, crosshair.parent);
+                Place(attachment, pieces, crosshair.localPosition, size, unit, Time.unscaledDeltaTime);
+            }
+        }
+        catch (Exception error)
+        {
+            Plugin.Error("ui-crosshair-attachments-failed-update", "Crosshair attachments failed to update: " + error);
+        }
     }
 
     /// <summary>Builds the pieces of one attachment under the crosshair, each a copy of the game's crosshair

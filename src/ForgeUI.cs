@@ -21,6 +21,9 @@ namespace ForgeUI
 
         public int Capacity => _numbers.Length;
 
+        /// <summary>Every slot, used or not, for the view to draw the used ones.</summary>
+        public ReadOnlySpan<Number> Items => _numbers;
+
         /// <summary>Add hits to the number feedback has queued for <paramref name="key"/>, or start one; returns its slot.</summary>
         public int Add(long key, float now, float amount, HitKind kind, float x, float y, float z, bool world, int frame)
         {

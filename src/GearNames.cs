@@ -26,6 +26,7 @@ namespace ForgeUI
 			if (texts == null) throw new ArgumentNullException(nameof(texts));
 			PatchGroups.Ensure(PatchGroup.GearNames);
 			string failure = Book.Add(texts, find, texts, key, byPacket);
+			ForgetSlots();
 			if (failure != null) Plugin.Error("ui-gear-name-not-added", "Gear name not added: " + failure + ".");
 		}
 
@@ -39,6 +40,7 @@ namespace ForgeUI
 			// The owner is the assembly that defines the delegate's method, so a name registered
 			// by code belongs to the mod that wrote that method.
 			string failure = Book.Add(name.Method.Module.Assembly, packetName, name, byPacket: true);
+			ForgetSlots();
 			if (failure != null) Plugin.Error("ui-gear-name-not-added", "Gear name not added: " + failure + ".");
 		}
 

@@ -21,4 +21,12 @@ public readonly record struct HeldMagazine(bool Limited, int Clip, int Size)
             ? new HeldMagazine(true, slot.Clip, slot.ClipSize)
             : Unlimited;
     }
+
+    /// <summary>The selected slot's magazine, or <see cref="Unlimited"/> when no slot is in hand.</summary>
+    public static HeldMagazine Pick(ReadOnlySpan<SlotFacts> slots)
+    {
+        foreach (ref readonly var slot in slots)
+            if (slot.Selected) return Of(in slot);
+        return Unlimited;
+    }
 }

@@ -17,6 +17,59 @@ internal sealed class HitFeedbackView : HudWidget
 		_canvas = new HudCanvas(hud, -100, -50, -5, -20);
 	}
 
+	internal override void Tick(HudElement hud, float now, float dt)
+	{
+		if (_canvas == null) return;
+		var style = HitFeedbacks.Live;
+		var book = HitFeedbacks.Book;
+		book.Tick(now);
+		// Without a style nothing is drawn; one empty Begin/End clears what the last frame left, and
+		// _drawn keeps that to one frame.
+		if (style == null || hud.HalfWidth <= 0f)
+		{
+			if (_drawn && _canvas.Begin()) { _canvas.End(); _drawn = false; }
+			return;
+		}
+		if (!_canvas.Begin()) return;
+		_drawn = true;
+		// Without a world view, world numbers and kill marks have no place and are skipped.
+		var world = WorldView.Read(out var clip, out _);
+		float hw = hud.HalfWidth, hh = hud.HalfHeight;
+
+		if (style.Numbers)
+		{
+			var numbers = book.Numbers;
+			foreach (ref readonly var n in numbers.Items)
+			{
+				if (!n.Used) continue;
+				float x = n.X, y = n.Y;
+				if (n.World && !(world && Project(in clip, n.X, n.Y, n.Z, hw, hh, out x, out y))) continue;
+				numbers.Motion(in n, now, out var rise, out var fade);
+				var colour = n.Kind == HitKind.Kill ? style.KillColour : n.Kind == HitKind.Critical ? style.CriticalColour : style.NumberColour;
+				// A critical or a kill reads bold; every number rises by Rise and fades out over its seconds.
+				_canvas.Text(NumberText.Damage(n.Amount), x, y + rise * style.Rise, style.NumberPx,
+					UIKitColors.Faded(colour, 1 - fade), HudAlign.Centre, n.Kind != HitKind.Hit);
+			}
+		}
+
+		if (style.KillMark && world)
+			foreach (var mark in book.Marks)
+			{
+				if (!mark.Used || !Project(in clip, mark.X, mark.Y, mark.Z, hw, hh, out var x, out var y)) continue;
+				DrawKill(_canvas, x, y, Ease.Clamp01((now - mark.Born) / HitFeedbackBook.KillMarkSeconds), style.KillColour);
+			}
+
+		var sinceKill = now - book.LastKill;
+		if (style.KillConfirm && sinceKill < HitFeedbackBook.ConfirmSeconds)
+			DrawConfirm(_canvas, sinceKill / HitFeedbackBook.ConfirmSeconds, style.KillColour);
+
+		// The progress runs past 1 once the pulse is over, and is infinite before the first one.
+		var pulse = book.PulseProgress(now);
+		if (style.HitMarker && pulse >= 0f && pulse < 1f) DrawMarker(_canvas, book.PulseKind, pulse, style);
+
+		_canvas.End();
+	}
+
 	// A world point to HUD pixels; false when it is off screen.
 	private static bool Project(in ClipTransform clip, float wx, float wy, float wz, float hw, float hh, out float x, out float y)
 	{

@@ -15,6 +15,9 @@ namespace ForgeUI
         private const float RendererRescan = 2f;
         internal static PUI_Inventory List => _list;
         internal static float FontSize => _text != null ? _text.fontSize : 0;
+        // HUD units per font unit of the kit's text copies (their scale under the list); the chat
+        // skin sizes the game's chat text by it.
+        internal static float TextScale => _textScale.y;
         private static PUI_Inventory _list;
         private static TextMeshPro _text;
         private static Material _material;
@@ -118,8 +121,8 @@ namespace ForgeUI
         private static bool HealthDrawn(PUI_LocalPlayerStatus status)
             => Drawn(status.m_health1) || Drawn(status.m_health2);
 
-        private static bool Drawn(SpriteRenderer sprite)
-            => sprite != null && !sprite.WasCollected && sprite.enabled && sprite.gameObject.activeInHierarchy;
+        private static bool Drawn(Renderer renderer)
+            => renderer != null && !renderer.WasCollected && renderer.enabled && renderer.gameObject.activeInHierarchy;
 
         internal static void Extend(Bounds bounds, Matrix4x4 m, ref float left, ref float bottom, ref float right, ref float top)
         {
@@ -142,6 +145,180 @@ namespace ForgeUI
                 top = Math.Max(top, py);
             }
         }
+
+        // The HUD's frame: finds the game's weapon list, builds each element not built for it yet,
+        // measures the screen and the game's own list and vitals on the list's plane, places every
+        // element where the layout puts it, and lets each widget prepare, draw and measure itself.
+        internal static void Update()
+        {
+            var elements = Registered.Ordered;
+            var layer = GuiManager.PlayerLayer;
+            var list = layer != null ? layer.Inventory : null;
+            // Without the game's weapon list, or while a game screen has the input, nothing is shown.
+            if (list == null || HudFocus.Away)
+            {
+                HideAll(elements);
+                return;
+            }
+
+            var now = Time.time;
+            // A new list is captured once; a capture refused now is tried again on the next frame.
+            if ((_list == null || _list.Pointer != list.Pointer) && !Capture(list, now))
+            {
+                HideAll(elements);
+                return;
+            }
+            _matrix = list.transform.worldToLocalMatrix;
+            foreach (var element in elements)
+                if (element.IsRegistered && !element.BuiltFor(list)) Build(element, list);
+
+            // Until the screen has settled on the list's plane there is nowhere to place anything.
+            if (!HudScreen.Measure(list))
+            {
+                HideAll(elements);
+                return;
+            }
+            MeasureBoxes(list, layer!.m_playerStatus, now);
+
+            // The offsets move the whole screen the layout places in, so every region moves with
+            // them; the two regions beside the game's own boxes take them from OffsetX/OffsetY.
+            var offsetX = Plugin.HudOffsetX;
+            var offsetY = Plugin.HudOffsetY;
+            _scene = new HudScene
+            {
+                Screen = new HudBox(HudScreen.CentreX - HudScreen.HalfWidth + offsetX, HudScreen.CentreY - HudScreen.HalfHeight + offsetY,
+                    HudScreen.CentreX + HudScreen.HalfWidth + offsetX, HudScreen.CentreY + HudScreen.HalfHeight + offsetY),
+                Margin = Plugin.HudSafeMargin,
+                OffsetX = offsetX,
+                OffsetY = offsetY,
+                WeaponList = _weaponList,
+                Vitals = _vitals,
+                BarCentre = _barCentre,
+                // A part of the game's HUD that a mod hid is no longer kept clear of.
+                WeaponListFree = (GameHud.Hidden & GameHudPart.WeaponList) != 0,
+                VitalsFree = (GameHud.Hidden & GameHudPart.Vitals) != 0,
+            };
+
+            // A stall (or a HUD hidden for a while) counts as a tenth of a second, so easing does not
+            // jump to its end in one step.
+            var dt = Math.Clamp(now - _lastTick, 0f, 0.1f);
+            _lastTick = now;
+
+            // Widgets prepare before the layout runs, so what one shows, hides or resizes there is
+            // placed in the same frame.
+            foreach (var element in elements)
+            {
+                var built = element.IsRegistered && element.RootObject != null;
+                element.HalfWidth = HudScreen.HalfWidth;
+                element.HalfHeight = HudScreen.HalfHeight;
+                element.BarWidth = _barWidth;
+                if (built) element.Prepare(now);
+                element.Entry.Visible = built && element.Visible;
+            }
+            Layout.Run(in _scene);
+
+            foreach (var element in elements)
+            {
+                var visual = element.RootObject;
+                // An element removed during this frame has nothing left to place.
+                if (visual == null || !element.IsRegistered) continue;
+                try
+                {
+                    var entry = element.Entry;
+                    var shown = entry.Visible && entry.State is LayoutState.Placed or LayoutState.Free;
+                    if (shown) visual.transform.localPosition = new Vector3(entry.RootX, entry.RootY, visual.transform.localPosition.z);
+                    if (visual.activeSelf != shown) visual.SetActive(shown);
+                    element.Tick(now, dt);
+                    element.MeasureDrawn(now);
+                }
+                catch (Exception e)
+                {
+                    Plugin.Error("ui-hud-element-failed-stays-off-on-this-hud", $"HUD element '{element.Id}' failed and stays off on this HUD: {e}");
+                    element.Fail(list);
+                }
+            }
+        }
+
+        // The game's weapon list and vitals as boxes on the list's plane. The list's renderers are
+        // gathered every Rescan seconds and watched every frame between, so the box follows the
+        // list as its items come and go; the vitals' renderers are gathered every RendererRescan
+        // seconds (at once for a new status panel) and measured with each full scan, or at once
+        // when the health bar appears or goes. A part that draws nothing keeps its last box, so a
+        // part a mod hid is still there to place beside.
+        private static void MeasureBoxes(PUI_Inventory list, PUI_LocalPlayerStatus status, float now)
+        {
+            var full = now >= _nextScan;
+            if (full)
+            {
+                _nextScan = now + Rescan;
+                Anchors.Clear();
+                var listTransform = list.transform;
+                for (var i = 0; i < listTransform.childCount; i++)
+                {
+                    var child = listTransform.GetChild(i);
+                    // The kit's own roots hang under the list too, and are not part of it.
+                    if (child.name.StartsWith("ForgeUI.", StringComparison.Ordinal)) continue;
+                    foreach (var renderer in child.GetComponentsInChildren<Renderer>(true)) Anchors.Add(new Anchor { Renderer = renderer });
+                }
+            }
+
+            var moved = full;
+            foreach (var anchor in Anchors)
+            {
+                var visible = Drawn(anchor.Renderer);
+                var bounds = visible ? anchor.Renderer.bounds : anchor.Bounds;
+                if (visible == anchor.Visible && bounds.Equals(anchor.Bounds)) continue;
+                anchor.Visible = visible;
+                anchor.Bounds = bounds;
+                moved = true;
+            }
+            float left, bottom, right, top;
+            if (moved)
+            {
+                left = bottom = float.MaxValue;
+                right = top = float.MinValue;
+                var any = false;
+                foreach (var anchor in Anchors)
+                    if (anchor.Visible) any |= HudScreen.Project(anchor.Bounds, ref left, ref bottom, ref right, ref top);
+                if (any) _weaponList = HudBoxes.Settle(_weaponList, new HudBox(left, bottom, right, top));
+            }
+
+            if (status == null)
+            {
+                _vitals = null;
+                return;
+            }
+            if (status.Pointer != _vitalsFor || now >= _nextVitalScan)
+            {
+                _vitalsFor = status.Pointer;
+                _nextVitalScan = now + RendererRescan;
+                VitalRenderers.Clear();
+                foreach (var renderer in status.GetComponentsInChildren<Renderer>(true)) VitalRenderers.Add(renderer);
+                full = true;
+            }
+            var healthDrawn = HealthDrawn(status);
+            if (!full && healthDrawn == _healthDrawn) return;
+            _healthDrawn = healthDrawn;
+
+            left = bottom = float.MaxValue;
+            right = top = float.MinValue;
+            var drawn = false;
+            foreach (var renderer in VitalRenderers) drawn |= Project(renderer, ref left, ref bottom, ref right, ref top);
+            if (drawn) _vitals = HudBoxes.Settle(_vitals, new HudBox(left, bottom, right, top));
+
+            if (!healthDrawn) return;
+            // The vitals region centres on the health bar, both sides of it together.
+            left = bottom = float.MaxValue;
+            right = top = float.MinValue;
+            var bar = Project(status.m_health1, ref left, ref bottom, ref right, ref top);
+            bar |= Project(status.m_health2, ref left, ref bottom, ref right, ref top);
+            if (!bar) return;
+            _barCentre = (left + right) / 2f;
+            _barWidth = right - left;
+        }
+
+        private static bool Project(Renderer renderer, ref float left, ref float bottom, ref float right, ref float top)
+            => Drawn(renderer) && HudScreen.Project(renderer.bounds, ref left, ref bottom, ref right, ref top);
 
         private static void HideAll(IReadOnlyList<HudElement> elements)
         {

@@ -16,8 +16,7 @@ internal static partial class LocalHits
     /// </summary>
     private static bool Wanted => EnemyHealthBars.WantsLocalHits || HitFeedbacks.WantsLocalHits;
 
-    /// The enemy and the accumulated damage found before the hit lands, read on the
-    /// way out.
+    /// The enemy and its health found before the hit lands, read on the way out.
     private static nint _hitBase;
     /// <summary>
     /// The prefix sets these and the postfix reads them, so the two must run in pairs on one thread

@@ -110,17 +110,23 @@ internal static class MenuBar
 
         _version++;
 
-        // The first button switches the patches on. Bars built before that point never reached the
-        // Setup postfix, so they are found and tracked here.
-        if (!PatchGroups.Has(PatchGroup.MenuBar))
-        {
-            PatchGroups.Ensure(PatchGroup.MenuBar);
-            foreach (var found in UnityEngine.Object.FindObjectsOfType<CM_MenuBar>()) Track(found);
-        }
+        Watch();
 
         if (button.BuildScreen != null) PatchGroups.Ensure(PatchGroup.MenuScreen);
 
         return button;
+    }
+
+    /// <summary>
+    ///     Switches the bar patches on, for the first button or the first question's window. Bars built
+    ///     before that point never reached the Setup postfix, so they are found and tracked here.
+    /// </summary>
+    internal static void Watch()
+    {
+        if (PatchGroups.Has(PatchGroup.MenuBar)) return;
+
+        PatchGroups.Ensure(PatchGroup.MenuBar);
+        foreach (var found in UnityEngine.Object.FindObjectsOfType<CM_MenuBar>()) Track(found);
     }
 
     internal static void Remove(MenuBarButton button)

@@ -267,6 +267,23 @@ namespace ForgeUI
             return label;
         }
 
+        /// <summary>Opens the page: the window shows again, and the page counts as open until it closes.</summary>
+        internal void Show()
+        {
+            // Opening is idempotent, like Close: a page already open is left as it is.
+            if (IsOpen)
+            {
+                return;
+            }
+
+            IsOpen = true;
+
+            if (Window != null && !Window.WasCollected)
+            {
+                Window.SetVisible(true);
+            }
+        }
+
         /// <summary>Closes the page.</summary>
         public void Close()
         {

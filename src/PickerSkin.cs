@@ -338,6 +338,44 @@ internal sealed class PickerTabsSkin
         return canvas;
     }
 
+    /// <summary>Draws <paramref name="tabs"/> over the window's headers, one plate and label each, the
+    /// <paramref name="selected"/> one lit.</summary>
+    internal void Draw(CellMenu.CM_ScrollWindow window, string[] tabs, int selected)
+    {
+        var headers = window.m_headers;
+        var count = headers == null ? 0 : Math.Min(headers.Length, tabs.Length);
+        for (var i = 0; i < count; i++)
+        {
+            var header = headers[i];
+            if (header == null || header.WasCollected) continue;
+            // The window makes new headers when the tabs change, so a canvas on a header that is gone
+            // is dropped and the new header gets its own.
+            if (i < _tabs.Count && (_tabs[i].header == null || _tabs[i].header.WasCollected || _tabs[i].header.Pointer != header.Pointer))
+            {
+                _tabs[i].canvas?.Destroy();
+                _tabs[i] = (header, Make(header));
+            }
+            else if (i == _tabs.Count) _tabs.Add((header, Make(header)));
+
+            // A header with nothing to draw with keeps the game's own look.
+            var canvas = _tabs[i].canvas;
+            if (canvas == null) continue;
+            var lit = i == selected;
+            var box = MenuCanvas.BoxIn(header.transform, header.GetComponentInChildren<BoxCollider2D>(true), new Rect(-120f, -25f, 240f, 50f));
+            // A gap between neighbouring tabs, so the plates read as separate.
+            var plate = MenuCanvas.Inset(box, 2f);
+            var cut = Math.Min(10f, plate.height * 0.25f);
+            canvas.Begin();
+            canvas.Plate(plate, cut, lit ? MenuLook.Raised : MenuLook.Panel);
+            canvas.Frame(plate, cut, lit ? MenuLook.Line : MenuLook.LineDim);
+            // The chosen tab's amber underline.
+            if (lit) canvas.Rect(Rect.MinMaxRect(plate.xMin + cut, plate.yMin + 2f, plate.xMax - cut, plate.yMin + 5f), MenuLook.Amber, 0f);
+            canvas.Text(tabs[i], plate.center.x, plate.center.y, plate.height * 0.42f, lit ? MenuLook.Line : MenuLook.Dim,
+                HudAlign.Centre, plate.width - 2f * cut);
+            canvas.End();
+        }
+    }
+
     internal void Destroy()
     {
         // A tab entry's canvas may be null, hence the null check.

@@ -136,6 +136,38 @@ internal sealed class ScreenEffectBook
     public float A(ScreenChannel channel) => _ma[(int)channel];
     public float Rate(ScreenChannel channel) => _mRate[(int)channel];
 
+    /// <summary>Folds every used slot's level now into its channel: the channel shows its
+    /// strongest level, in the colour and at the rate of its highest-priority effect that shows (on
+    /// equal priority, the stronger). Channels with nothing at or above Off are cleared, and slots
+    /// that have ended and faded to nothing are freed. True when any channel is on.</summary>
+    public bool Evaluate(float now)
+    {
+        Span<float> topLevel = stackalloc float[Channels];
+        for (var c = 0; c < Channels; c++)
+        {
+            _mergedStrength[c] = _mr[c] = _mg[c] = _mb[c] = _ma[c] = _mRate[c] = 0f;
+            _topPriority[c] = int.MinValue;
+        }
+        for (var i = 0; i < Capacity; i++)
+        {
+            if (!_used[i]) continue;
+            var level = Level(i, now);
+            // Level settles the slot first, so a hold that ran out counts as ended here.
+            if (_ended[i] && level <= 0f) { Free(i); continue; }
+            if (level < Off) continue;
+            var c = (int)_channel[i];
+            _mergedStrength[c] = Math.Max(_mergedStrength[c], level);
+            if (_priority[i] < _topPriority[c] || (_priority[i] == _topPriority[c] && level <= topLevel[c])) continue;
+            _topPriority[c] = _priority[i];
+            topLevel[c] = level;
+            _mr[c] = _r[i]; _mg[c] = _g[i]; _mb[c] = _b[i]; _ma[c] = _a[i];
+            _mRate[c] = _rate[i];
+        }
+        var any = false;
+        for (var c = 0; c < Channels; c++) any |= _mergedStrength[c] >= Off;
+        return any;
+    }
+
     /// <summary>The shared pulse level: rate 0 is steady (1), anything else sits in the 0.6..1.0
     /// band.</summary>
     public static float Pulse(float rate, float now) => rate <= 0f ? 1f : 0.6f + 0.4f * Ease.Pulse(now, rate);
@@ -163,7 +195,8 @@ internal sealed class ScreenEffectBook
     }
     private void End(int slot, float at, float level) { _ended[slot] = true; _endAt[slot] = at; _endLevel[slot] = level; }
     /// <summary>
-    /// Ended slots stay used, and Count falls only here, until Drop or Clear frees them.
+    /// Ended slots stay used, and Count falls only here, until Evaluate sees them faded out or
+    /// Drop or Clear frees them.
     /// </summary>
     private void Free(int slot) { _used[slot] = false; _generation[slot]++; Count--; }
 }

@@ -51,6 +51,7 @@ internal static class ScreenStack
     static readonly int BandSizeId = Shader.PropertyToID("_BandSize");
     static readonly int BandTexId = Shader.PropertyToID("_BandTex");
     static readonly int InterferenceTexId = Shader.PropertyToID("_InterferenceTex");
+    static readonly int ShadeId = Shader.PropertyToID("_Shade");
 
     static Shader _shader;
     static Material _material;
@@ -225,6 +226,8 @@ internal static class ScreenStack
             Vector4 shown = i < bands ? Band(BandAzimuth[i], BandAlpha[i], aspect, height) : default;
             Vector(uniform, id, shown);
         }
+        // The visor's tint shade is a pushed channel of its own, sent after the bands.
+        Colour(8 + Bands, ShadeId, Merged(ScreenChannel.Shade, 1));
 
         ScreenOverlays.Active(_piece, true);
         User.Use(true);

@@ -102,6 +102,9 @@ namespace ForgeUI
             GearNames.Register(packetName, name);
         }
 
+        // Hands in a mod's maker of the models the game draws gear icons from.
+        public static void GearIcon(GearIconModel model) => GearIcons.Add(model);
+
         // The Warden's intel. Resolved on every access, like the others.
         public static GameWardenIntel Intel
         {

@@ -374,6 +374,8 @@ internal static class ConfirmDialogs
     private static void Prepare()
     {
         RegisterKeys();
+        // Outside a level the question is a window on the menu bar, which only tracked bars give.
+        MenuBar.Watch();
 
         // The view is added once under the library's own id, not the asking mod's.
         _view ??= Hud.Add(ModIds.Join("EvtaNix.ForgeUI", "Confirm"), new ConfirmView(),

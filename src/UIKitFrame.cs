@@ -51,6 +51,7 @@ internal static class UIKitFrame
         LobbyStrips.Update();
         if (PatchGroups.Has(PatchGroup.Objectives)) UIKit.ObjectivesReading.Tick();
         Picker.Tick();
+        //MUT NavMarkerHandle.Tick();
     }
 
     internal static void LateUpdate()

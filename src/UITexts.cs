@@ -210,7 +210,7 @@ public sealed class UITexts
         catch (Exception ex) { _error($"{_owner}: language files could not be read: {ex}"); return; }
         foreach (var (file, contents) in files)
         {
-            // Lower-cased the same way as Language, so "FR.json" and "fr" match; a second file
+            // Lower-cased the same way as Language, so "FR.forge" and "fr" match; a second file
             // with the same code replaces the first.
             var code = Normalize(Path.GetFileNameWithoutExtension(file));
             if (code.Length == 0) continue;
@@ -262,11 +262,11 @@ public sealed class UITexts
     private void Check()
     {
         var tables = _tables!;
-        // With no files at all, one "no en.json" message would only repeat the read error.
+        // With no files at all, one "no en.forge" message would only repeat the read error.
         if (tables.Count == 0) return; // nothing to check against
         if (!tables.TryGetValue(Reference, out var reference))
         {
-            _error($"{_owner}: no {Reference}.json, the language every other falls back to; a missing text shows its key.");
+            _error($"{_owner}: no {Reference}.forge, the language every other falls back to; a missing text shows its key.");
             return;
         }
         foreach (var (code, table) in tables)
@@ -285,10 +285,10 @@ public sealed class UITexts
                     // Compared as sets of indices: "{0} {0}" and "{0}" match, and the order they
                     // appear in does not matter.
                     if (mine != mineOf)
-                        _error($"{_owner} {code}.json: '{key}' has placeholders {Describe(mine)} but {Reference}.json has {Describe(mineOf)}.");
+                        _error($"{_owner} {code}.forge: '{key}' has placeholders {Describe(mine)} but {Reference}.forge has {Describe(mineOf)}.");
                 }
-            if (missing.Count > 0) _error($"{_owner} {code}.json: missing {missing.Count} text(s) that {Reference}.json has: {string.Join(", ", missing)}.");
-            if (extra.Count > 0) _error($"{_owner} {code}.json: {extra.Count} text(s) that {Reference}.json does not have: {string.Join(", ", extra)}.");
+            if (missing.Count > 0) _error($"{_owner} {code}.forge: missing {missing.Count} text(s) that {Reference}.forge has: {string.Join(", ", missing)}.");
+            if (extra.Count > 0) _error($"{_owner} {code}.forge: {extra.Count} text(s) that {Reference}.forge does not have: {string.Join(", ", extra)}.");
         }
     }
 

@@ -117,10 +117,12 @@ public sealed class Visor
             _cornerShown = state.CrackCorner;
             bool right = state.CrackCorner is ScreenCorner.TopRight or ScreenCorner.BottomRight;
             bool top = state.CrackCorner is ScreenCorner.TopLeft or ScreenCorner.TopRight;
-            float sx = right ? 1f : -1f, sy = top ? 1f : -1f;
+            // The crack picture spreads from its bottom-right corner (ScreenPatterns.CrackLayer), so
+            // left corners mirror it across and top corners mirror it upside down.
+            float sx = right ? 1f : -1f, sy = top ? -1f : 1f;
             // Offsets from the screen corner inward by half of CrackSide so the piece sits inside
-            // the corner.
-            Vector3 center = ScreenLayer.At(right ? 1f : 0f, top ? 0f : 1f) + new Vector3(-sx * CrackSide / 2f, sy * CrackSide / 2f, 0f);
+            // the corner; At counts up from the bottom.
+            Vector3 center = ScreenLayer.At(right ? 1f : 0f, top ? 1f : 0f) + new Vector3(-sx * CrackSide / 2f, sy * CrackSide / 2f, 0f);
             foreach (GameObject piece in _crackPieces)
                 if (piece != null)
                 {

@@ -1,5 +1,5 @@
 // Replaces the maker's core plug-in (ForgeCore), written from Forge UI's calls alone: a log per
-// plug-in, whose ErrorOnce says each error code only the first time.
+// plug-in, whose ErrorOnce says each error (its code with its text) only the first time.
 using BepInEx.Logging;
 
 namespace ForgeCore;
@@ -40,12 +40,16 @@ public sealed class ModLog
 
     public void Error(string text) => Source.LogError(text);
 
-    /// <summary>Logs the error the first time its code comes; later errors with the same code are dropped.</summary>
+    /// <summary>
+    /// Logs the error the first time it comes; the same code with the same text later is dropped. A
+    /// code with another text is said too: Forge UI reports each bad line of a file, each bad icon
+    /// and each missing text under one code per kind of problem.
+    /// </summary>
     public void ErrorOnce(string code, string detail)
     {
         lock (_reported)
         {
-            if (!_reported.Add(code)) return;
+            if (!_reported.Add(code + "\n" + detail)) return;
         }
         Source.LogError($"[{code}] {detail}");
     }

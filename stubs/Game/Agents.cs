@@ -140,7 +140,7 @@ public partial class Dam_EnemyDamageLimb : MonoBehaviour
     public float m_armorDamageMulti = 0.5f;
 
 
-    /// <summary>The game's hit on this limb: multiplied by its kind, shown to the shooter, passed to the body.</summary>
+    /// <summary>The game's hit on this limb: multiplied by its kind, passed to the body, then shown to the shooter.</summary>
     public void BulletDamage(float dam, Agent sourceAgent, Vector3 position, Vector3 direction, Vector3 normal)
     {
         var multi = m_type switch
@@ -150,17 +150,20 @@ public partial class Dam_EnemyDamageLimb : MonoBehaviour
             _ => 1f,
         };
         var total = dam * multi;
-        if (sourceAgent is Player.PlayerAgent player && player.IsLocallyOwned)
-            ShowHitIndicator(m_type == eLimbDamageType.Weakspot, m_base.Health - total <= 0f, position, m_type == eLimbDamageType.Armor);
+        var willDie = m_base.Health - total <= 0f;
         m_base.BulletDamage(total, sourceAgent, position, direction, normal, false, m_limbID);
+        // The indicator follows the body's hit: the weak-spot reading restyles the number that hit made.
+        if (sourceAgent is Player.PlayerAgent player && player.IsLocallyOwned)
+            ShowHitIndicator(m_type == eLimbDamageType.Weakspot, willDie, position, m_type == eLimbDamageType.Armor);
     }
 
     public void MeleeDamage(float dam, Agent sourceAgent, Vector3 position, Vector3 direction)
     {
         var total = m_type == eLimbDamageType.Weakspot ? dam * m_weakspotDamageMulti : dam;
-        if (sourceAgent is Player.PlayerAgent player && player.IsLocallyOwned)
-            ShowHitIndicator(m_type == eLimbDamageType.Weakspot, m_base.Health - total <= 0f, position, false);
+        var willDie = m_base.Health - total <= 0f;
         m_base.MeleeDamage(total, sourceAgent, position, direction, m_limbID);
+        if (sourceAgent is Player.PlayerAgent player && player.IsLocallyOwned)
+            ShowHitIndicator(m_type == eLimbDamageType.Weakspot, willDie, position, false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -179,13 +179,13 @@ namespace TenCC.Utils
     /// <summary>A reusable character buffer the game writes messages into without making strings.</summary>
     public partial class CharBuffer : Il2CppSystem.Object
     {
-        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<char> m_chars = new(128);
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<char> m_chars = new(new char[128]);
         public int m_length;
 
         public void Set(string text)
         {
             text ??= "";
-            if (text.Length > m_chars.Length) m_chars = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<char>(text.Length);
+            if (text.Length > m_chars.Length) m_chars = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<char>(new char[text.Length]);
             for (var i = 0; i < text.Length; i++) m_chars[i] = text[i];
             m_length = text.Length;
         }

@@ -442,16 +442,19 @@ public static partial class GameWorld
 
         var logGo = GameGui.RectNode("GameEventLog", go.transform, new Vector2(600f, 200f), -w + 340f, -h + 300f);
         var log = logGo.AddComponent<PUI_GameEventLog>();
-        log.m_itemAlign = GameGui.Node("ItemAlign", logGo.transform, 0f, -90f).transform;
+        // The input row is the log box's bottom 28 units; the lines stack up from just above it.
+        log.m_itemAlign = GameGui.Node("ItemAlign", logGo.transform, 0f, -72f).transform;
         log.m_logItemPrefab = GamePrefabs.LogItem;
-        log.m_inputText = GameGui.Label("InputText", logGo.transform, "", 18f, new Vector2(600f, 22f), TextAlignmentOptions.Left, y: -112f);
+        log.m_inputText = GameGui.Label("InputText", logGo.transform, "", 18f, new Vector2(600f, 22f), TextAlignmentOptions.Left, y: -86f);
         log.m_inputText.gameObject.SetActive(false);
         layer.m_gameEventLog = log;
 
         var subtitlesGo = GameGui.Node("Subtitles", go.transform, 0f, -h + 260f);
         var subtitles = subtitlesGo.AddComponent<PUI_Subtitles>();
-        subtitles.m_header = GameGui.Label("Header", subtitlesGo.transform, "", 22f, new Vector2(1200f, 60f));
+        subtitles.m_header = GameGui.Label("Header", subtitlesGo.transform, "", 18f, new Vector2(1200f, 26f), y: 30f);
         subtitles.m_header.gameObject.SetActive(false);
+        subtitles.m_text = GameGui.Label("Text", subtitlesGo.transform, "", 22f, new Vector2(1200f, 60f));
+        subtitles.m_text.gameObject.SetActive(false);
         layer.m_subtitles = subtitles;
 
         var compassGo = GameGui.Node("Compass", go.transform, 0f, h - 30f);
@@ -504,6 +507,8 @@ public static partial class GameWorld
         layer.m_interactPrompt = Prompt("InteractPrompt", go.transform, -120f);
         layer.m_message = Prompt("Message", go.transform, -200f);
         layer.m_timer = layer.m_message.m_timer;
+        layer.m_pickupText = GameGui.Label("PickupText", go.transform, "", 18f, new Vector2(600f, 26f), y: -260f);
+        layer.m_pickupText.gameObject.SetActive(false);
         return layer;
     }
 

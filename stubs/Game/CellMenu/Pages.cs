@@ -52,12 +52,27 @@ namespace CellMenu
 
         /// <summary>
         /// The menu cursor's press: every popup listening for presses anywhere hears it first (with the
-        /// item under the cursor), then the item itself is pressed.
+        /// items under the cursor), then the item itself is pressed.
         /// </summary>
         public void OnCursorPress(CM_Item? item)
         {
             var hover = new Il2CppSystem.Collections.Generic.List<iCellMenuCursorItem>();
-            if (item != null) hover.Add(new iCellMenuCursorItem(item.Pointer));
+            if (item != null)
+            {
+                // The cursor sits on the item's centre; every shown item whose collider is under that
+                // point is hovered too (a button on a window hovers the window as well), the pressed
+                // item first.
+                hover.Add(new iCellMenuCursorItem(item.Pointer));
+                var at = item.m_collider != null ? item.m_collider.bounds.center : item.transform.position;
+                foreach (var other in UnityEngine.Object.FindObjectsOfType<CM_Item>())
+                {
+                    var box = other.m_collider;
+                    if (other == item || box == null || !box.enabled) continue;
+                    var bounds = box.bounds;
+                    if (at.x >= bounds.min.x && at.x <= bounds.max.x && at.y >= bounds.min.y && at.y <= bounds.max.y)
+                        hover.Add(new iCellMenuCursorItem(other.Pointer));
+                }
+            }
             foreach (var listener in m_clickAnywhereListeners.ToArray())
                 if (listener != null && !listener.WasCollected) listener.OnBtnPressAnywhere(hover);
             if (item != null && item.gameObject.activeInHierarchy) item.OnBtnPress();

@@ -201,7 +201,19 @@ public partial class InteractionGuiLayer : GuiLayer
         set => m_interactPrompt?.SetVisible(value);
     }
 
+    /// <summary>The line that tells the local player what they just picked up.</summary>
+    public TextMeshPro? m_pickupText;
+
     public void SetMessage(string text) => m_message?.SetMessage(text);
+
+    /// <summary>The game tells the local player what they picked up (a pack, ammo, a refill): the line shows it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShowPickupNotice(string text)
+    {
+        if (m_pickupText == null) return;
+        m_pickupText.text = text ?? "";
+        m_pickupText.gameObject.SetActive(true);
+    }
 
     public void SetMessageTimer(float fill) => m_message?.SetTimerFill(fill);
 

@@ -638,7 +638,11 @@ public partial class PlayerChatManager : MonoBehaviour
 
 public partial class PUI_Subtitles : MonoBehaviour
 {
+    /// <summary>The speaker's line over the subtitle (the host writes who speaks).</summary>
     public TextMeshPro? m_header;
+
+    /// <summary>The subtitle's own line.</summary>
+    public TextMeshPro? m_text;
     public float m_hideAt;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -655,22 +659,24 @@ public partial class PUI_Subtitles : MonoBehaviour
 
     private void Show(string text, float duration)
     {
-        if (m_header != null)
+        if (m_text != null)
         {
-            m_header.text = text ?? "";
-            m_header.gameObject.SetActive(true);
+            m_text.text = text ?? "";
+            m_text.gameObject.SetActive(true);
         }
+        if (m_header != null) m_header.gameObject.SetActive(true);
         m_hideAt = Time.time + Math.Max(0.5f, duration);
     }
 
     public void Hide()
     {
         if (m_header != null) m_header.gameObject.SetActive(false);
+        if (m_text != null) m_text.gameObject.SetActive(false);
     }
 
     public void Tick()
     {
-        if (m_header != null && m_header.gameObject.activeSelf && Time.time >= m_hideAt) Hide();
+        if (m_text != null && m_text.gameObject.activeSelf && Time.time >= m_hideAt) Hide();
     }
 }
 

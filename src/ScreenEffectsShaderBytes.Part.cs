@@ -1,0 +1,20 @@
+// The other half of ScreenEffectsShaderBytes: the bytes of the bundle that holds the screen effect
+// shader, embedded in ForgeUI.dll from shaders/.
+namespace ForgeUI;
+
+internal static partial class ScreenEffectsShaderBytes
+{
+    /// <summary>Resource name of the embedded bundle (the root namespace, then its path under src/).</summary>
+    private const string Resource = "ForgeUI.shaders.ForgeUIScreenEffects.bundle";
+
+    /// <summary>The bundle holding <see cref="AssetName"/>, read afresh on each call; UIKit.LoadShader
+    /// asks once and caches the shader.</summary>
+    internal static byte[] Read()
+    {
+        using Stream stream = typeof(ScreenEffectsShaderBytes).Assembly.GetManifestResourceStream(Resource)
+            ?? throw new InvalidOperationException("ForgeUI.dll carries no " + Resource);
+        using MemoryStream bytes = new();
+        stream.CopyTo(bytes);
+        return bytes.ToArray();
+    }
+}

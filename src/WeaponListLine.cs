@@ -1,0 +1,17 @@
+// A row of the game's weapon list that a mod has claimed, named by the text it shows.
+namespace ForgeUI;
+
+public sealed class WeaponListLine
+{
+    internal WeaponListLine(string text, UITexts? texts)
+    {
+        Text = text;
+        Texts = texts;
+    }
+
+    /// <summary>The text of the row claimed.</summary>
+    public string Text { get; }
+
+    // The claiming mod's texts; null when claimed through UIKit with no mod behind it.
+    internal UITexts? Texts { get; }
+}
