@@ -32,7 +32,7 @@ internal static partial class TeammateOverheads
                     Join.Append("  ");
                 }
 
-                Join.Append(tag.Text);
+                Join.Append(UIKitColors.Tint(tag.Text, tag.Colour ?? source.Colour));
             }
         }
 

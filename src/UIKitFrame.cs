@@ -51,7 +51,7 @@ internal static class UIKitFrame
         LobbyStrips.Update();
         if (PatchGroups.Has(PatchGroup.Objectives)) UIKit.ObjectivesReading.Tick();
         Picker.Tick();
-        //MUT NavMarkerHandle.Tick();
+        NavMarkerHandle.Tick();
     }
 
     internal static void LateUpdate()
