@@ -417,7 +417,10 @@ namespace ForgeUI
         /// <returns>null when the thing a region is built on doesn't exist this frame.</returns>
         public static RegionFrame? Frame(HudRegion region, in HudScene scene)
         {
-            var screen = scene.Screen;
+            // The player's offsets move every region but World, which stands where its trackables
+            // are; the two regions beside the game's own boxes add them to those boxes below.
+            var screen = region == HudRegion.World ? scene.Screen : new HudBox(scene.Screen.Left + scene.OffsetX,
+                scene.Screen.Bottom + scene.OffsetY, scene.Screen.Right + scene.OffsetX, scene.Screen.Top + scene.OffsetY);
             var margin = scene.Margin;
             var centreX = (screen.Left + screen.Right) / 2f;
             var centreY = (screen.Bottom + screen.Top) / 2f;

@@ -180,17 +180,14 @@ namespace ForgeUI
             }
             MeasureBoxes(list, layer!.m_playerStatus, now);
 
-            // The offsets move the whole screen the layout places in, so every region moves with
-            // them; the two regions beside the game's own boxes take them from OffsetX/OffsetY.
-            var offsetX = Plugin.HudOffsetX;
-            var offsetY = Plugin.HudOffsetY;
             _scene = new HudScene
             {
-                Screen = new HudBox(HudScreen.CentreX - HudScreen.HalfWidth + offsetX, HudScreen.CentreY - HudScreen.HalfHeight + offsetY,
-                    HudScreen.CentreX + HudScreen.HalfWidth + offsetX, HudScreen.CentreY + HudScreen.HalfHeight + offsetY),
+                Screen = new HudBox(HudScreen.CentreX - HudScreen.HalfWidth, HudScreen.CentreY - HudScreen.HalfHeight,
+                    HudScreen.CentreX + HudScreen.HalfWidth, HudScreen.CentreY + HudScreen.HalfHeight),
                 Margin = Plugin.HudSafeMargin,
-                OffsetX = offsetX,
-                OffsetY = offsetY,
+                // The player's Hud/OffsetX and OffsetY, which the layout moves the regions by.
+                OffsetX = Plugin.HudOffsetX,
+                OffsetY = Plugin.HudOffsetY,
                 WeaponList = _weaponList,
                 Vitals = _vitals,
                 BarCentre = _barCentre,
