@@ -1,3 +1,4 @@
+// The boosters reading: only the instance UIKit.Boosters hands out; it reads nothing yet.
 namespace ForgeUI;
 
 /// <summary>

@@ -71,6 +71,8 @@ public class Dictionary<TKey, TValue> : Object, IEnumerable<KeyValuePair<TKey, T
 
     public bool TryGetValue(TKey key, out TValue value) => Items.TryGetValue(key, out value!);
 
+    public bool Remove(TKey key) => Items.Remove(key);
+
     public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
     {
         foreach (var pair in Items) yield return new KeyValuePair<TKey, TValue>(pair.Key, pair.Value);
