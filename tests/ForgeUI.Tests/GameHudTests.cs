@@ -309,6 +309,8 @@ public class GameHudTests
     {
         Host.Level();
         PUI_ObjectiveTimer timer = Layer.m_objectiveTimer!;
+        // What an earlier level left in the timer is what the writer gives back.
+        var stock = (timer.m_titleText!.text, timer.m_timerText!.text);
         var writer = new ScreenTimer();
         Assert.Equal(ScreenTextRefusal.None, writer.Check(false));
         Assert.Equal(ScreenTextRefusal.None, writer.Show("EXTRACTION", "02:00", Yellow));
@@ -320,7 +322,7 @@ public class GameHudTests
         Assert.Equal("EXTRACTION", writer.ReadTitle());
         writer.Hide();
         Assert.False(timer.Visible);
-        Assert.Equal(("", ""), (timer.m_titleText.text, timer.m_timerText.text));
+        Assert.Equal(stock, (timer.m_titleText.text, timer.m_timerText.text));
 
         // Once the game runs its own timer the writer lets go and leaves it showing.
         writer.Show("HOLD", "00:30", null);
@@ -342,6 +344,8 @@ public class GameHudTests
     {
         Host.Level();
         InteractionGuiLayer layer = GuiManager.InteractionLayer!;
+        // No message of the game's is up at the start (an earlier test may have left one).
+        layer.MessageVisible = layer.MessageTimerVisible = false;
         var progress = new ScreenProgress();
         Assert.Equal(ScreenTextRefusal.None, progress.Check(false));
         Assert.Equal(ScreenTextRefusal.None, progress.Show("UPLOADING", 1.4f));
