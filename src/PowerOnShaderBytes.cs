@@ -9,12 +9,5 @@ internal static class PowerOnShaderBytes
     private const string Resource = "ForgeUI.shaders.ForgeUIPowerOn.bundle";
 
     /// <summary>The bundle, read afresh on each call; UIKit.LoadShader asks once and caches the shader.</summary>
-    internal static byte[] Read()
-    {
-        using Stream stream = typeof(PowerOnShaderBytes).Assembly.GetManifestResourceStream(Resource)
-            ?? throw new InvalidOperationException("ForgeUI.dll carries no " + Resource);
-        using MemoryStream bytes = new();
-        stream.CopyTo(bytes);
-        return bytes.ToArray();
-    }
+    internal static byte[] Read() => ScreenEffectsShaderBytes.Embedded(Resource);
 }

@@ -9,10 +9,13 @@ internal static partial class ScreenEffectsShaderBytes
 
     /// <summary>The bundle holding <see cref="AssetName"/>, read afresh on each call; UIKit.LoadShader
     /// asks once and caches the shader.</summary>
-    internal static byte[] Read()
+    internal static byte[] Read() => Embedded(Resource);
+
+    /// <summary>A resource embedded in ForgeUI.dll, whole; the power-on shader's bundle is read the same way.</summary>
+    internal static byte[] Embedded(string resource)
     {
-        using Stream stream = typeof(ScreenEffectsShaderBytes).Assembly.GetManifestResourceStream(Resource)
-            ?? throw new InvalidOperationException("ForgeUI.dll carries no " + Resource);
+        using Stream stream = typeof(ScreenEffectsShaderBytes).Assembly.GetManifestResourceStream(resource)
+            ?? throw new InvalidOperationException("ForgeUI.dll carries no " + resource);
         using MemoryStream bytes = new();
         stream.CopyTo(bytes);
         return bytes.ToArray();

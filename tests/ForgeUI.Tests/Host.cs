@@ -1,6 +1,8 @@
 // The tests' side of the host: loads Forge UI once per test process as the BepInEx loader would
 // (its folders, its config file, its log, its PluginInfo, then Load) and takes the stand-in game
 // through its scenes with frames in between, as examples/Host does.
+using System.IO.Compression;
+using System.Text;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using Player;
@@ -84,5 +86,39 @@ internal static class Host
     private static void LeaveLevel()
     {
         if (GameStateManager.CurrentStateName == eGameStateName.InLevel) GameWorld.EndLevel();
+    }
+
+    /// <summary>A white square PNG of size x size pixels, as a mod ships its pictures and icons.</summary>
+    internal static string Png(string folder, string file, int size)
+    {
+        var rows = new byte[size * (size * 4 + 1)];
+        for (int i = 0; i < rows.Length; i++) rows[i] = i % (size * 4 + 1) == 0 ? (byte)0 : (byte)255;
+        var packed = new MemoryStream();
+        using (var zlib = new ZLibStream(packed, CompressionLevel.Fastest, true)) zlib.Write(rows);
+        var png = new MemoryStream();
+        png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
+        byte[] header = [.. BigEndian(size), .. BigEndian(size), 8, 6, 0, 0, 0];
+        Chunk(png, "IHDR", header);
+        Chunk(png, "IDAT", packed.ToArray());
+        Chunk(png, "IEND", []);
+        string path = Path.Combine(folder, file);
+        File.WriteAllBytes(path, png.ToArray());
+        return path;
+    }
+
+    private static byte[] BigEndian(int value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
+
+    private static void Chunk(Stream png, string type, byte[] data)
+    {
+        byte[] typed = [.. Encoding.ASCII.GetBytes(type), .. data];
+        uint crc = 0xFFFFFFFF;
+        foreach (byte b in typed)
+        {
+            crc ^= b;
+            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+        }
+        png.Write(BigEndian(data.Length));
+        png.Write(typed);
+        png.Write(BigEndian((int)~crc));
     }
 }

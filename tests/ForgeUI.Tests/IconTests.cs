@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text;
 using Gear;
 using UnityEngine;
@@ -17,45 +16,11 @@ public class IconTests
         return folder;
     }
 
-    // A white square PNG of size x size pixels.
-    private static string Png(string folder, string file, int size)
-    {
-        var rows = new byte[size * (size * 4 + 1)];
-        for (int i = 0; i < rows.Length; i++) rows[i] = i % (size * 4 + 1) == 0 ? (byte)0 : (byte)255;
-        var packed = new MemoryStream();
-        using (var zlib = new ZLibStream(packed, CompressionLevel.Fastest, true)) zlib.Write(rows);
-        var png = new MemoryStream();
-        png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
-        byte[] header = [.. BigEndian(size), .. BigEndian(size), 8, 6, 0, 0, 0];
-        Chunk(png, "IHDR", header);
-        Chunk(png, "IDAT", packed.ToArray());
-        Chunk(png, "IEND", []);
-        string path = Path.Combine(folder, file);
-        File.WriteAllBytes(path, png.ToArray());
-        return path;
-    }
-
-    private static byte[] BigEndian(int value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
-
-    private static void Chunk(Stream png, string type, byte[] data)
-    {
-        byte[] typed = [.. Encoding.ASCII.GetBytes(type), .. data];
-        uint crc = 0xFFFFFFFF;
-        foreach (byte b in typed)
-        {
-            crc ^= b;
-            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
-        }
-        png.Write(BigEndian(data.Length));
-        png.Write(typed);
-        png.Write(BigEndian((int)~crc));
-    }
-
     [Fact]
     public void LoadIconMakesASpriteAndAMissingFileGivesNullOnce()
     {
         Host.Load();
-        string path = Png(Folder("icons-load"), "dot.png", 8);
+        string path = Host.Png(Folder("icons-load"), "dot.png", 8);
         Sprite dot = UIKit.LoadIcon(path);
         Assert.Equal(8, dot.texture.width);
         Assert.Same(dot, UIKit.LoadIcon(path));
@@ -72,7 +37,7 @@ public class IconTests
         Host.Load();
         string folder = Folder("icons-pack");
         IconPack pack = UIKit.Mod("Test.Icons.Packs").Icons("testmedic")!;
-        Assert.True(pack.Register("heart", Png(folder, "heart.png", 8)));
+        Assert.True(pack.Register("heart", Host.Png(folder, "heart.png", 8)));
         Assert.Equal(8, pack.Icon("heart").texture.width);
         Assert.Same(pack.Icon("heart"), UIKit.Icon("testmedic/heart"));
 
@@ -86,9 +51,9 @@ public class IconTests
 
         // A folder on a tall screen takes the double-size files where there are any.
         string icons = Folder("icons-folder");
-        Png(icons, "bolt.png", 8);
-        Png(icons, "bolt@2x.png", 16);
-        Png(icons, "drop.png", 8);
+        Host.Png(icons, "bolt.png", 8);
+        Host.Png(icons, "bolt@2x.png", 16);
+        Host.Png(icons, "drop.png", 8);
         EngineHost.SetScreen(3840, 2160);
         pack.RegisterFolder(icons);
         EngineHost.SetScreen(1920, 1080);

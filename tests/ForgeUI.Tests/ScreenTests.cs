@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using System.Text;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
@@ -39,39 +37,6 @@ public class ScreenTests
             .Single(t => t.GetComponent<MeshFilter>()?.sharedMesh?.name == powerOn.Id + ".Panel" + index).gameObject;
 
     private static ConfigEntry<T> Setting<T>(string key, T fallback) => ForgeCore.Settings.Bind(Plugin.Id, "Screen", key, fallback, "");
-
-    // A white PNG of size x size pixels, as a mod ships its crack picture.
-    private static string Png(string file, int size)
-    {
-        var rows = new byte[size * (size * 4 + 1)];
-        for (int i = 0; i < rows.Length; i++) rows[i] = i % (size * 4 + 1) == 0 ? (byte)0 : (byte)255;
-        var packed = new MemoryStream();
-        using (var zlib = new ZLibStream(packed, CompressionLevel.Fastest, true)) zlib.Write(rows);
-        var png = new MemoryStream();
-        png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
-        Chunk(png, "IHDR", [.. BigEndian(size), .. BigEndian(size), 8, 6, 0, 0, 0]);
-        Chunk(png, "IDAT", packed.ToArray());
-        Chunk(png, "IEND", []);
-        string path = Path.Combine(Host.Root, file);
-        File.WriteAllBytes(path, png.ToArray());
-        return path;
-    }
-
-    private static byte[] BigEndian(int value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
-
-    private static void Chunk(Stream png, string type, byte[] data)
-    {
-        byte[] typed = [.. Encoding.ASCII.GetBytes(type), .. data];
-        uint crc = 0xFFFFFFFF;
-        foreach (byte b in typed)
-        {
-            crc ^= b;
-            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
-        }
-        png.Write(BigEndian(data.Length));
-        png.Write(typed);
-        png.Write(BigEndian((int)~crc));
-    }
 
     // ---- PushScreenEffect ----
 
@@ -164,7 +129,7 @@ public class ScreenTests
     {
         Host.Level();
         Visor visor = UIKit.Mod("Test.Screen.Visor").AddVisor("helmet")!;
-        visor.CracksPicture = Png("cracks.png", 16);
+        visor.CracksPicture = Host.Png(Host.Root, "cracks.png", 16);
         var state = new VisorState { Strength = 0.6f, Cracks = 1f, CrackCorner = ScreenCorner.TopRight, Heat = 1f };
         visor.Show(state);
         Host.Frames();
