@@ -155,7 +155,6 @@ namespace ForgeUI;
 		/// </summary>
 		internal static void Apply(PUI_GameEventLog log, ChatLook look, float scale, float line,
 			float row, float right) {
-			if (log == null || log.WasCollected || look == null) return;
 			if ((_log != null && _log.Pointer != log.Pointer)
 					|| (_look != null && !ReferenceEquals(_look, look)))
 				Restore();

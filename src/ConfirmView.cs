@@ -194,7 +194,7 @@ internal static class ConfirmWindow
     internal static void BarHidPopups(CellMenu.CM_MenuBar bar)
     {
         // Matched on the pointer, since the event may carry a new wrapping of the same bar.
-        if (_page == null || _bar == null || bar == null || bar.Pointer != _bar.Pointer) return;
+        if (_page == null || bar.Pointer != _bar.Pointer) return;
         _page.Close();
     }
 

@@ -23,7 +23,6 @@ internal static partial class EnemyHealthBars
     /// <summary>An enemy died, despawned or was destroyed: its bar goes at once.</summary>
     private static void Gone(EnemyAgent enemy)
     {
-        if (enemy == null) return;
         for (var slot = 0; slot < EnemyBarBook.Capacity; slot++)
         {
             var damage = Damage[slot];

@@ -75,8 +75,8 @@ internal static class GearIcons
         return null;
     }
 
-    /// The game's model load of an icon job: taken over while mods have models, unless the job was
-    /// handed back.
+    /// <summary>The game's model load of an icon job: taken over while mods have models, unless the job was
+    /// handed back.</summary>
     [PatchGroup(PatchGroup.GearIcons)]
     [HarmonyPatch(typeof(GearIconRendering), nameof(GearIconRendering.StartLoading))]
     private static class JobLoad

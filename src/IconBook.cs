@@ -28,19 +28,17 @@ internal sealed class IconBook<TSprite> where TSprite : class
     /// </summary>
     internal IconBook(Func<string, TSprite?> loadFile, Func<string, TSprite?> gameSprite, Action<string> report)
     {
-        _loadFile = loadFile ?? throw new ArgumentNullException(nameof(loadFile));
-        _gameSprite = gameSprite ?? throw new ArgumentNullException(nameof(gameSprite));
-        _report = report ?? throw new ArgumentNullException(nameof(report));
+        _loadFile = loadFile;
+        _gameSprite = gameSprite;
+        _report = report;
     }
 
     /// <summary>
     /// Gives the pack to the mod. True when the pack was free or is already this mod's; false, with
-    /// a report, when another mod claimed it first or the name cannot be a pack's.
+    /// a report, when another mod claimed it first. UIKitMod.Icons has checked the name already.
     /// </summary>
     internal bool ClaimPack(string pack, string modId)
     {
-        var problem = IconNames.CheckPack(pack);
-        if (problem is not null) { _report("Icon pack not claimed by " + modId + ": " + problem + "."); return false; }
         if (_owners.TryGetValue(pack, out var owner))
         {
             if (string.Equals(owner, modId, StringComparison.Ordinal)) return true;
@@ -59,7 +57,7 @@ internal sealed class IconBook<TSprite> where TSprite : class
     /// </summary>
     internal bool Register(string modId, string pack, string name, string pngPath)
     {
-        if (!_owners.TryGetValue(pack ?? "", out var owner) || !string.Equals(owner, modId, StringComparison.Ordinal))
+        if (!_owners.TryGetValue(pack, out var owner) || !string.Equals(owner, modId, StringComparison.Ordinal))
         {
             _report("Icon '" + name + "' not registered: the icon pack '" + pack + "' is not " + modId + "'s.");
             return false;
@@ -68,13 +66,14 @@ internal sealed class IconBook<TSprite> where TSprite : class
         var problem = IconNames.CheckIcon(name);
         if (problem is not null) { _report("Icon not registered in pack '" + pack + "': " + problem + "."); return false; }
 
-        if (string.IsNullOrEmpty(pngPath) || !File.Exists(pngPath))
+        // IconPack.Register has refused an empty path already.
+        if (!File.Exists(pngPath))
         {
-            _report("Icon '" + IconNames.Join(pack!, name) + "' not registered: the file " + pngPath + " does not exist.");
+            _report("Icon '" + IconNames.Join(pack, name) + "' not registered: the file " + pngPath + " does not exist.");
             return false;
         }
 
-        var full = IconNames.Join(pack!, name);
+        var full = IconNames.Join(pack, name);
         _files[full] = pngPath;
         // A name registered after it was missed may be missed again later and deserves a new report.
         _reported.Remove(full);
@@ -96,16 +95,6 @@ internal sealed class IconBook<TSprite> where TSprite : class
             return null;
         }
 
-        try
-        {
-            return _gameSprite(name);
-        }
-        catch (Exception failure)
-        {
-            // A search that fails (for instance before the game has loaded its assets) draws
-            // nothing; it is tried again on the next ask but said only once.
-            if (_reported.Add(name)) _report("The game's sprite '" + name + "' could not be looked up: " + failure.Message);
-            return null;
-        }
+        return _gameSprite(name);
     }
 }

@@ -1,3 +1,5 @@
+// The arithmetic the interaction and scan readings share: the game's bar widths, prompt styles and
+// scan requirements turned into the plug-in's values.
 namespace ForgeUI;
 
 /// <summary>

@@ -13,7 +13,6 @@ namespace ForgeUI;
 public readonly struct KeyChord : IEquatable<KeyChord>
 {
     private const string NoneText = "None";
-    private const KeyMods AllMods = KeyMods.Ctrl | KeyMods.Shift | KeyMods.Alt;
 
     // Null for the default value, so default(KeyChord) is None as well; Key hides the difference.
     private readonly string? _key;
@@ -36,9 +35,7 @@ public readonly struct KeyChord : IEquatable<KeyChord>
         }
 
         _key = key;
-        // Bits outside the three modifiers are dropped, so they cannot make two equal chords
-        // differ or reach the file.
-        Mods = mods & AllMods & ~KeyChords.ModOf(key);
+        Mods = mods & ~KeyChords.ModOf(key);
     }
 
     /// <summary>The engine's name of the key, such as "G", "Mouse3" or "LeftControl"; empty for <see cref="None"/>.</summary>
@@ -71,7 +68,7 @@ public readonly struct KeyChord : IEquatable<KeyChord>
     /// its own is no key. On failure <paramref name="problem"/> says why, in words that follow
     /// "the key is wrong: ".
     /// </summary>
-    public static bool TryParse(string? text, Func<string, string?>? known, out KeyChord chord, out string problem)
+    public static bool TryParse(string? text, Func<string, string?> known, out KeyChord chord, out string problem)
     {
         chord = None;
         problem = "";
@@ -102,8 +99,7 @@ public readonly struct KeyChord : IEquatable<KeyChord>
             return true;
         }
 
-        // Without a way to check names the key is taken as written; KeyBinds always hands one in.
-        var canonical = known is null ? key : known(key);
+        var canonical = known(key);
         if (string.IsNullOrEmpty(canonical))
         {
             // A modifier name in the key's place most likely means the modifier key itself, which

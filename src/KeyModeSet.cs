@@ -33,10 +33,9 @@ internal static class KeyModeSet
 
     /// <summary>
     /// Whether the set has the mode: KeyMode is a bit position, so Tap (2) is the bit 1 &lt;&lt; 2,
-    /// KeyModes.Tap. A number outside KeyMode is never allowed.
+    /// KeyModes.Tap.
     /// </summary>
-    internal static bool Allows(KeyModes allowed, KeyMode mode) =>
-        mode >= KeyMode.Press && mode <= KeyMode.Double && ((int)allowed & (1 << (int)mode)) != 0;
+    internal static bool Allows(KeyModes allowed, KeyMode mode) => ((int)allowed & (1 << (int)mode)) != 0;
 
     /// <summary>
     /// The next allowed mode after the current one in the order Press, Release, Tap, Hold, Double,
@@ -46,8 +45,6 @@ internal static class KeyModeSet
     internal static KeyMode Next(KeyModes allowed, KeyMode current)
     {
         var start = Array.IndexOf(Modes, current);
-        // A current mode outside KeyMode starts the search from Press.
-        if (start < 0) start = Modes.Length - 1;
         for (var step = 1; step <= Modes.Length; step++)
         {
             var candidate = Modes[(start + step) % Modes.Length];

@@ -30,6 +30,6 @@ internal static partial class LocalHits
         // Only the hit that took the last health counts as the kill; a hit on a body already at zero does not.
         var killed = _hitBefore > 0f && after <= 0f;
         HitFeedbacks.LocalHit((nint)target.Pointer, _hitBefore - after, position, killed);
-        if (EnemyHealthBars.WantsLocalHits) EnemyHealthBars.Hit(target, _hitBefore, after);
+        EnemyHealthBars.Hit(target, _hitBefore, after);
     }
 }
