@@ -26,12 +26,6 @@ public static class LandingWork
         EngineHost.OnUpdate(Pump);
     }
 
-    /// <summary>Pieces not yet run.</summary>
-    public static int Pending
-    {
-        get { lock (Waiting) return Waiting.Count; }
-    }
-
     // Each frame while the game is in the lobby or a level, the oldest piece runs.
     private static void RunNext()
     {

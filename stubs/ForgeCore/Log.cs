@@ -34,12 +34,6 @@ public sealed class ModLog
     /// <summary>The loader's log source the lines go to.</summary>
     public ManualLogSource Source { get; }
 
-    public void Info(string text) => Source.LogInfo(text);
-
-    public void Warning(string text) => Source.LogWarning(text);
-
-    public void Error(string text) => Source.LogError(text);
-
     /// <summary>
     /// Logs the error the first time it comes; the same code with the same text later is dropped. A
     /// code with another text is said too: Forge UI reports each bad line of a file, each bad icon

@@ -157,15 +157,6 @@ public partial class Dam_EnemyDamageLimb : MonoBehaviour
             ShowHitIndicator(m_type == eLimbDamageType.Weakspot, willDie, position, m_type == eLimbDamageType.Armor);
     }
 
-    public void MeleeDamage(float dam, Agent sourceAgent, Vector3 position, Vector3 direction)
-    {
-        var total = m_type == eLimbDamageType.Weakspot ? dam * m_weakspotDamageMulti : dam;
-        var willDie = m_base.Health - total <= 0f;
-        m_base.MeleeDamage(total, sourceAgent, position, direction, m_limbID);
-        if (sourceAgent is Player.PlayerAgent player && player.IsLocallyOwned)
-            ShowHitIndicator(m_type == eLimbDamageType.Weakspot, willDie, position, false);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowHitIndicator(bool hitWeakspot, bool willDie, Vector3 position, bool hitArmor)
     {

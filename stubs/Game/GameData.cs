@@ -1,7 +1,5 @@
 // Stand-in for the game: its data blocks and the objective data the HUD reads. Plain data the host
 // fills in; the texts are the ones a data block would carry.
-using LevelGeneration;
-
 namespace GameData
 {
     public partial class ItemDataBlock : Il2CppSystem.Object
@@ -29,9 +27,6 @@ namespace GameData
     /// <summary>One layer's objective: its main text and the text of each step.</summary>
     public partial class WardenObjectiveDataBlock : Il2CppSystem.Object
     {
-        public uint persistentID;
-        public string name = "";
-        public string MainObjective = "";
         public string FindLocationInfo = "";
         public string FindLocationInfoHelp = "";
         public string GoToZone = "";
@@ -63,25 +58,12 @@ namespace GameData
     public enum eWardenObjectiveEventType
     {
         None,
-        OpenSecurityDoor,
-        UnlockSecurityDoor,
-        AllLightsOff,
-        AllLightsOn,
-        PlaySound,
-        SetFogSettings,
-        DimensionFlashTeam,
-        ActivateChainedPuzzle,
-        SpawnEnemyWave,
-        StopEnemyWaves,
-        UpdateCustomSubObjective,
     }
 
     public partial class WorldEventConditionPair : Il2CppSystem.Object
     {
         /// <summary>The condition an event waits for; -1 is none.</summary>
         public int ConditionIndex = -1;
-
-        public bool IsTrue;
     }
 
     /// <summary>One scripted event of a level; an intel line is shown when WardenIntel has text.</summary>
@@ -90,9 +72,7 @@ namespace GameData
         public eWardenObjectiveEventType Type;
         public WorldEventConditionPair Condition = new();
         public LocalizedText? WardenIntel;
-        public float Delay;
         public float Duration;
-        public LG_LayerType Layer;
     }
 }
 
@@ -105,7 +85,6 @@ namespace Gear
         public string ArchetypeName = "";
         public string Description = "";
         public string PlayfabItemName = "";
-        public uint PlayfabItemInstanceId;
     }
 }
 

@@ -83,7 +83,6 @@ public enum InputMapperDevice
 {
     Keyboard,
     Mouse,
-    Gamepad,
 }
 
 /// <summary>One binding of the keyboard-and-mouse map (and the data a key-binding settings row edits).</summary>
@@ -202,29 +201,6 @@ public partial class InputMapper : Il2CppSystem.Object
 
     public static bool GetButton(InputAction action) => Forcing(action) is { } forced ? forced : RawHeld(action);
 
-    public static bool GetButtonDown(InputAction action)
-    {
-        if (Forcing(action) is { } forced) return forced && !ForcedBefore(action);
-        return RawEdge(action, down: true);
-    }
-
-    public static bool GetButtonUp(InputAction action)
-    {
-        if (Forcing(action) is { } forced) return !forced && ForcedBefore(action);
-        return RawEdge(action, down: false);
-    }
-
-    /// <summary>A two-button axis: +1, -1 or 0; a forced action reads 0 while held up.</summary>
-    public static float GetAxis(InputAction action)
-    {
-        if (Forcing(action) == false) return 0f;
-        var data = Binding(action);
-        if (data == null || data.type != InputType.TwoAxis) return GetButton(action) ? 1f : 0f;
-        var positive = data.axisPosIsMouseButton ? UnityEngine.Input.GetMouseButton(data.axisPosMouseButtonIndex) : UnityEngine.Input.GetKey(data.axisPosKeycode);
-        var negative = data.axisNegIsMouseButton ? UnityEngine.Input.GetMouseButton(data.axisNegMouseButtonIndex) : UnityEngine.Input.GetKey(data.axisNegKeycode);
-        return (positive ? 1f : 0f) - (negative ? 1f : 0f);
-    }
-
     private static bool? Forcing(InputAction action)
     {
         var forced = GameInput.Override?.Invoke(action);
@@ -237,8 +213,6 @@ public partial class InputMapper : Il2CppSystem.Object
         return forced;
     }
 
-    private static bool ForcedBefore(InputAction action) => Forced.TryGetValue(action, out var seen) && seen.Before;
-
     private static bool RawHeld(InputAction action)
     {
         var data = Binding(action);
@@ -246,22 +220,6 @@ public partial class InputMapper : Il2CppSystem.Object
         return data.device == InputMapperDevice.Mouse
             ? data.mouseButtonIndex >= 0 && UnityEngine.Input.GetMouseButton(data.mouseButtonIndex)
             : data.keycode != KeyCode.None && UnityEngine.Input.GetKey(data.keycode);
-    }
-
-    private static bool RawEdge(InputAction action, bool down)
-    {
-        var data = Binding(action);
-        if (data == null) return false;
-        if (data.device == InputMapperDevice.Mouse)
-            return data.mouseButtonIndex >= 0 && (down ? UnityEngine.Input.GetMouseButtonDown(data.mouseButtonIndex) : UnityEngine.Input.GetMouseButtonUp(data.mouseButtonIndex));
-        return data.keycode != KeyCode.None && (down ? UnityEngine.Input.GetKeyDown(data.keycode) : UnityEngine.Input.GetKeyUp(data.keycode));
-    }
-
-    internal static void ResetState()
-    {
-        Current = null;
-        Forced.Clear();
-        GameInput.Override = null;
     }
 }
 

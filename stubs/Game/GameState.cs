@@ -33,11 +33,6 @@ public static partial class GameStateManager
         PreviousStateName = CurrentStateName;
         CurrentStateName = state;
     }
-
-    internal static void ResetState()
-    {
-        CurrentStateName = PreviousStateName = eGameStateName.Startup;
-    }
 }
 
 /// <summary>What has the player's input: the first-person view, a menu, a popup window, the map ...</summary>
@@ -71,11 +66,6 @@ public static partial class FocusStateManager
         PreviousState = CurrentState;
         CurrentState = state;
     }
-
-    internal static void ResetState()
-    {
-        CurrentState = PreviousState = eFocusState.Nothing;
-    }
 }
 
 public static partial class CheckpointManager
@@ -95,7 +85,6 @@ public static partial class CheckpointManager
 public static partial class LayerManager
 {
     public const int LAYER_DEFAULT = 0;
-    public const int LAYER_UI = 5;
     public const int LAYER_ENEMY = 13;
     public const int LAYER_PLAYER = 11;
 

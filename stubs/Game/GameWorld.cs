@@ -653,33 +653,4 @@ public static partial class GameWorld
         gui.m_navMarkerLayer?.UpdateMarkers();
         foreach (var place in UnityEngine.Object.FindObjectsOfType<PlaceNavMarkerOnGO>()) place.UpdateExtraInfo();
     }
-
-    // ---- tests ----
-
-    /// <summary>Clears the game's statics (the engine's objects are the engine's to reset).</summary>
-    public static void Reset()
-    {
-        EngineHost.RemoveUpdate(TickAction);
-        GameStateManager.ResetState();
-        FocusStateManager.ResetState();
-        CheckpointManager.ReloadCount = 0;
-        SNet.ResetState();
-        PlayerManager.ResetState();
-        PlayerBackpackManager.ResetState();
-        PlayerChatManager.ResetState();
-        InputMapper.ResetState();
-        GuiManager.ResetState();
-        MainMenuGuiLayer.Current = null;
-        CM_PageLoadout.Current = null;
-        CM_MenuBar.ExpeditionName = "";
-        CM_MenuBar.QuitRequested = false;
-        PlayerGuiLayer.s_teammate = null;
-        WorldEventManager.Current = null;
-        Text.TextLocalizationService = null;
-        CellSettingsManager.ResetState();
-        GearManager.ResetState();
-        UI_Apply.ResetState();
-        GameGui.ResetState();
-        _enemies = 0;
-    }
 }

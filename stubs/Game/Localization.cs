@@ -49,8 +49,6 @@ namespace Localization
     /// </summary>
     public partial class TMP_Localizer : MonoBehaviour
     {
-        public uint m_textId;
-
         /// <summary>The text the id stands for (the game reads it from its text tables).</summary>
         public string m_text = "";
 
@@ -71,8 +69,6 @@ public partial class LocalizedText : Il2CppSystem.Object
     public LocalizedText()
     {
     }
-
-    public LocalizedText(string text) => UntranslatedText = text ?? "";
 
     public override string ToString() => UntranslatedText;
 }

@@ -143,12 +143,6 @@ namespace Player
                 if (agent != null && agent.IsLocallyOwned) return agent;
             return null;
         }
-
-        internal static void ResetState()
-        {
-            Current = null;
-            PlayerAgentsInLevel.Clear();
-        }
     }
 
     /// <summary>One kind of ammunition in a backpack.</summary>
@@ -240,8 +234,6 @@ namespace Player
                 Backpacks[player.Lookup] = pack = new PlayerBackpack { Owner = player };
             return pack;
         }
-
-        internal static void ResetState() => Backpacks.Clear();
     }
 }
 
@@ -298,8 +290,6 @@ namespace UI
     /// <summary>The cracks drawn over the visor when the player is hurt.</summary>
     public partial class HUDGlassShatter : MonoBehaviour
     {
-        /// <summary>0 (clear) to 1 (fully cracked).</summary>
-        public float m_amount;
     }
 }
 
@@ -317,15 +307,11 @@ namespace LevelGeneration
     {
         /// <summary>The zone number the game shows (ZONE 49).</summary>
         public int Number;
-
-        public string Suffix = "";
     }
 
     public partial class LG_Zone : Il2CppSystem.Object
     {
         public LG_NavInfo NavInfo = new();
-
-        public LG_LayerType Layer;
     }
 
     /// <summary>A node of the level's course graph; the agent keeps the one it stands in.</summary>

@@ -19,8 +19,6 @@ namespace SNetwork
         /// <summary>Whether this is the player at this machine.</summary>
         public bool IsLocal => SNet.LocalPlayer is { } local && local.Pointer == Pointer;
 
-        public bool IsInLobby => SNet.LobbyPlayers.Contains(this);
-
         public override string ToString() => NickName;
     }
 
@@ -32,20 +30,11 @@ namespace SNetwork
 
         /// <summary>The players in the lobby, the local one included.</summary>
         public static readonly Il2CppSystem.Collections.Generic.List<SNet_Player> LobbyPlayers = new();
-
-        internal static void ResetState()
-        {
-            LocalPlayer = null;
-            IsInLobby = false;
-            LobbyPlayers.Clear();
-        }
     }
 
     /// <summary>Keeps a state the session shares; here the state is simply set by the owner.</summary>
     public partial class SNet_StateReplicator<TState, TInteraction> : Il2CppSystem.Object where TState : struct
     {
         public TState State { get; set; }
-
-        public void SetStateUnsynced(TState state) => State = state;
     }
 }

@@ -1,10 +1,5 @@
-// Stand-in for the Il2Cpp interop: class injection. Managed classes need no registration here, so
-// registering does nothing.
+// Stand-in for the Il2Cpp interop: class injection. Managed classes need no registration here, and
+// Forge UI files only import the namespace; this type only makes it exist.
 namespace Il2CppInterop.Runtime.Injection;
 
-public static class ClassInjector
-{
-    public static void RegisterTypeInIl2Cpp<T>() where T : class
-    {
-    }
-}
+internal static class NamespaceAnchor { }

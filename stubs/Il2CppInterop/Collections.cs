@@ -11,8 +11,6 @@ public class List<T> : Object, IEnumerable<T>
 
     public List() { }
 
-    public List(IntPtr pointer) : base(pointer) { }
-
     private System.Collections.Generic.List<T> Items => Resolved is List<T> list ? list._items : _items;
 
     public int Count => Items.Count;
@@ -55,8 +53,6 @@ public class Dictionary<TKey, TValue> : Object, IEnumerable<KeyValuePair<TKey, T
     private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
 
     public Dictionary() { }
-
-    public Dictionary(IntPtr pointer) : base(pointer) { }
 
     private System.Collections.Generic.Dictionary<TKey, TValue> Items
         => Resolved is Dictionary<TKey, TValue> dictionary ? dictionary._items : _items;

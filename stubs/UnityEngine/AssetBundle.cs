@@ -42,10 +42,6 @@ public sealed class AssetBundle : Object
     {
     }
 
-    public AssetBundle(IntPtr pointer) : base(pointer)
-    {
-    }
-
     private AssetBundle Me => Self as AssetBundle ?? this;
 
     private sealed class Entry(string type, string path, string objectName)
@@ -151,12 +147,6 @@ public sealed class AssetBundle : Object
         var made = Make(entry);
         return type.ManagedType.IsInstanceOfType(made) ? made : null;
     }
-
-    internal static void ForgetLoaded()
-    {
-        lock (Loaded) Loaded.Clear();
-    }
-
 }
 
 /// <summary>Resources: finding live objects. There is no Resources folder in the stand-in.</summary>

@@ -6,8 +6,4 @@ public sealed class Canvas : Behaviour
     public Canvas()
     {
     }
-
-    public Canvas(IntPtr pointer) : base(pointer)
-    {
-    }
 }

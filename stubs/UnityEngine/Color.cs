@@ -33,12 +33,9 @@ public struct Color : IEquatable<Color>
     }
 
     public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-    public static Color operator *(Color a, float d) => new(a.r * d, a.g * d, a.b * d, a.a * d);
-    public static Color operator *(float d, Color a) => new(a.r * d, a.g * d, a.b * d, a.a * d);
     public static bool operator ==(Color a, Color b) => (Vector4)a == (Vector4)b;
     public static bool operator !=(Color a, Color b) => !(a == b);
     public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
 
     public readonly bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
     public override readonly bool Equals(object? other) => other is Color c && Equals(c);
@@ -62,8 +59,6 @@ public struct Color32 : IEquatable<Color32>
     }
 
     public static implicit operator Color32(Color c) => new(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-
-    public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
     private static byte ToByte(float value) => (byte)MathF.Round(Mathf.Clamp01(value) * 255f);
 

@@ -14,10 +14,6 @@ public class Component : Object
     {
     }
 
-    public Component(IntPtr pointer) : base(pointer)
-    {
-    }
-
     private Component Me => Self as Component ?? this;
 
     internal void SetGameObject(GameObject go) => _gameObject = go;
@@ -63,10 +59,6 @@ public class Behaviour : Component
     {
     }
 
-    public Behaviour(IntPtr pointer) : base(pointer)
-    {
-    }
-
     private Behaviour Me => Self as Behaviour ?? this;
 
     public bool enabled
@@ -83,9 +75,4 @@ public class MonoBehaviour : Behaviour
     public MonoBehaviour()
     {
     }
-
-    public MonoBehaviour(IntPtr pointer) : base(pointer)
-    {
-    }
-
 }

@@ -39,11 +39,6 @@ public static class EngineHost
         lock (Gate) return Updates.Remove(callback);
     }
 
-    public static bool RemoveLateUpdate(Action callback)
-    {
-        lock (Gate) return LateUpdates.Remove(callback);
-    }
-
     /// <summary>Advances one frame: time, then this frame's key and button edges, then every Update
     /// callback, then every LateUpdate callback. Scroll and axis deltas set for this frame are cleared
     /// at its end.</summary>
@@ -61,12 +56,6 @@ public static class EngineHost
         foreach (var late in lates) late();
         MouseScroll = Vector2.zero;
         lock (Gate) Axes.Clear();
-    }
-
-    /// <summary>Runs Step count times.</summary>
-    public static void Run(int frames, float deltaSeconds = 1f / 60f)
-    {
-        for (var i = 0; i < frames; i++) Step(deltaSeconds);
     }
 
     // ---- screen and input ----
@@ -190,40 +179,5 @@ public static class EngineHost
     {
         lock (Gate) Live.Remove(value.Pointer);
         Il2CppObjectBase.MarkCollected(value.Pointer);
-    }
-
-    // ---- tests ----
-
-    /// <summary>For tests: destroys every live object and clears callbacks, input, time and screen.</summary>
-    public static void Reset()
-    {
-        foreach (var go in LiveObjects().OfType<GameObject>())
-            if (Object.Alive(go)) DestroyObject(go);
-        foreach (var value in LiveObjects())
-            if (Object.Alive(value)) DestroyObject(value);
-        lock (Gate)
-        {
-            Live.Clear();
-            Updates.Clear();
-            LateUpdates.Clear();
-            KeysHeld.Clear();
-            KeysPending.Clear();
-            KeysPressedSince.Clear();
-            KeysReleasedSince.Clear();
-            KeysDown.Clear();
-            KeysUp.Clear();
-            Axes.Clear();
-        }
-        MousePosition = Vector3.zero;
-        MouseScroll = Vector2.zero;
-        Time.ResetClock();
-        Screen.SetSize(1920, 1080);
-        Cursor.lockState = CursorLockMode.None;
-        Cursor.visible = true;
-        Shader.ResetGlobals();
-        LayerMask.ResetNames();
-        RenderTexture.ResetTemporaries();
-        AssetBundle.ForgetLoaded();
-        lock (Debug.Messages) Debug.Messages.Clear();
     }
 }

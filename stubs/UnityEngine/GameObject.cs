@@ -22,10 +22,6 @@ public sealed class GameObject : Object
         Attach(new Transform());
     }
 
-    public GameObject(IntPtr pointer) : base(pointer)
-    {
-    }
-
     private GameObject Me => Self as GameObject ?? this;
 
     internal List<Component> Components => Me._components;

@@ -58,16 +58,6 @@ public struct Rect : IEquatable<Rect>
         }
     }
 
-    public Vector2 max
-    {
-        readonly get => new(xMax, yMax);
-        set
-        {
-            xMax = value.x;
-            yMax = value.y;
-        }
-    }
-
     public float xMin
     {
         readonly get => MathF.Min(_x, _x + _width);
@@ -187,9 +177,6 @@ public struct Bounds : IEquatable<Bounds>
         return true;
     }
 
-    public static bool operator ==(Bounds a, Bounds b) => a._center == b._center && a._extents == b._extents;
-    public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-
     public readonly bool Equals(Bounds other) => _center.Equals(other._center) && _extents.Equals(other._extents);
     public override readonly bool Equals(object? other) => other is Bounds b && Equals(b);
     public override readonly int GetHashCode() => HashCode.Combine(_center, _extents);
@@ -246,12 +233,8 @@ public struct Plane
 
 public struct LayerMask
 {
-    // Layer names the host or the game gave; an unnamed layer has the empty name.
+    // The engine's built-in layer names; an unnamed layer has the empty name.
     private static readonly string[] Names = CreateNames();
-
-    private int _mask;
-
-    public int value { readonly get => _mask; set => _mask = value; }
 
     private static string[] CreateNames()
     {
@@ -265,18 +248,5 @@ public struct LayerMask
         return names;
     }
 
-    public static implicit operator int(LayerMask mask) => mask._mask;
-
-    public static implicit operator LayerMask(int mask) => new() { _mask = mask };
-
     public static string LayerToName(int layer) => layer is >= 0 and < 32 ? Names[layer] : "";
-
-    /// <summary>Stand-in only: names a layer (the host's or the game's project settings).</summary>
-    public static void SetLayerName(int layer, string name) => Names[layer] = name ?? "";
-
-    internal static void ResetNames()
-    {
-        var fresh = CreateNames();
-        Array.Copy(fresh, Names, Names.Length);
-    }
 }

@@ -6,23 +6,16 @@ public enum LightType
     Spot = 0,
     Directional = 1,
     Point = 2,
-    Area = 3,
 }
 
 public enum LightShadows
 {
     None = 0,
-    Hard = 1,
-    Soft = 2,
 }
 
 public sealed class Light : Behaviour
 {
     public Light()
-    {
-    }
-
-    public Light(IntPtr pointer) : base(pointer)
     {
     }
 

@@ -56,17 +56,6 @@ public sealed class Shader : Object
     {
         lock (GlobalFloats) GlobalFloats[PropertyToID(name)] = value;
     }
-
-    public static float GetGlobalFloat(string name)
-    {
-        lock (GlobalFloats) return GlobalFloats.GetValueOrDefault(PropertyToID(name));
-    }
-
-    internal static void ResetGlobals()
-    {
-        lock (GlobalFloats) GlobalFloats.Clear();
-        lock (ByName) ByName.Clear();
-    }
 }
 
 public sealed class Material : Object
@@ -84,8 +73,6 @@ public sealed class Material : Object
         _values = new Dictionary<int, object>(source.Me._values);
         _renderQueue = source.Me._renderQueue;
     }
-
-    public Material(IntPtr pointer) : base(pointer) => shader = null!;
 
     private Material Me => Self as Material ?? this;
 

@@ -15,7 +15,6 @@ public static class Mathf
     public static float Abs(float f) => MathF.Abs(f);
     public static float Min(float a, float b) => a < b ? a : b;
     public static float Ceil(float f) => MathF.Ceiling(f);
-    public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 }
@@ -24,16 +23,6 @@ public static class Random
 {
     private static System.Random _random = new();
 
-    /// <summary>Stand-in only: a fixed seed makes the draws repeat (tests).</summary>
-    public static void InitState(int seed) => _random = new System.Random(seed);
-
     /// <summary>0..1.</summary>
     public static float value => (float)_random.NextDouble();
-
-    /// <summary>Float range: min..max.</summary>
-    public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-
-    /// <summary>Int range: max exclusive.</summary>
-    public static int Range(int minInclusive, int maxExclusive)
-        => maxExclusive <= minInclusive ? minInclusive : _random.Next(minInclusive, maxExclusive);
 }

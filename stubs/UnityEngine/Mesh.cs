@@ -13,10 +13,6 @@ public sealed class Mesh : Object
     {
     }
 
-    public Mesh(IntPtr pointer) : base(pointer)
-    {
-    }
-
     private Mesh Me => Self as Mesh ?? this;
 
     public Bounds bounds { get; private set; }

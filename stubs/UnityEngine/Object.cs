@@ -10,13 +10,6 @@ namespace UnityEngine;
 public enum HideFlags
 {
     None = 0,
-    HideInHierarchy = 1,
-    HideInInspector = 2,
-    DontSaveInEditor = 4,
-    NotEditable = 8,
-    DontSaveInBuild = 16,
-    DontUnloadUnusedAsset = 32,
-    DontSave = 52,
     HideAndDontSave = 61,
 }
 
@@ -31,7 +24,6 @@ public class Object : Il2CppSystem.Object
     private static int _nextInstanceId;
 
     [NotCopied] private readonly int _instanceId;
-    [NotCopied] private bool _keptAcrossLoads;
     private string _name = "";
 
     public Object()
@@ -56,10 +48,6 @@ public class Object : Il2CppSystem.Object
     }
 
     public HideFlags hideFlags { get; set; }
-
-    /// <summary>Stand-in only: DontDestroyOnLoad was called on the object's root (there are no scene
-    /// loads here, so nothing else follows from it).</summary>
-    public bool KeptAcrossLoads => Self._keptAcrossLoads;
 
     public int GetInstanceID() => _instanceId;
 
@@ -91,21 +79,12 @@ public class Object : Il2CppSystem.Object
 
     public static void DestroyImmediate(Object? obj) => EngineHost.DestroyObject(obj);
 
+    /// <summary>There are no scene loads here, so nothing follows from it.</summary>
     public static void DontDestroyOnLoad(Object? target)
     {
-        if (!Alive(target)) return;
-        var root = target switch
-        {
-            GameObject go => go.transform.root.gameObject,
-            Component component => component.gameObject.transform.root.gameObject,
-            _ => target!,
-        };
-        root.Self._keptAcrossLoads = true;
     }
 
     // ---- copies ----
-
-    public static T Instantiate<T>(T original) where T : Object => (T)ObjectCopier.Copy(original, null, false);
 
     public static T Instantiate<T>(T original, Transform? parent) where T : Object => (T)ObjectCopier.Copy(original, parent, false);
 
@@ -137,9 +116,4 @@ public class ScriptableObject : Object
     public ScriptableObject()
     {
     }
-
-    public ScriptableObject(IntPtr pointer) : base(pointer)
-    {
-    }
-
 }

@@ -16,10 +16,6 @@ public class Collider : Component
     {
     }
 
-    public Collider(IntPtr pointer) : base(pointer)
-    {
-    }
-
     public bool enabled { get; set; } = true;
 
     public bool isTrigger { get; set; }
@@ -34,10 +30,6 @@ public class Collider : Component
 public sealed class BoxCollider : Collider
 {
     public BoxCollider()
-    {
-    }
-
-    public BoxCollider(IntPtr pointer) : base(pointer)
     {
     }
 
@@ -82,10 +74,6 @@ public class Collider2D : Behaviour
     {
     }
 
-    public Collider2D(IntPtr pointer) : base(pointer)
-    {
-    }
-
     public Vector2 offset { get; set; }
 
     private protected virtual Vector2 LocalSize => Vector2.zero;
@@ -104,10 +92,6 @@ public class Collider2D : Behaviour
 public sealed class BoxCollider2D : Collider2D
 {
     public BoxCollider2D()
-    {
-    }
-
-    public BoxCollider2D(IntPtr pointer) : base(pointer)
     {
     }
 

@@ -19,14 +19,6 @@ public struct Quaternion : IEquatable<Quaternion>
 
     public static Quaternion identity => new(0f, 0f, 0f, 1f);
 
-    public readonly Quaternion normalized => Normalize(this);
-
-    public Vector3 eulerAngles
-    {
-        readonly get => ToEuler(this);
-        set => this = Euler(value);
-    }
-
     public static Quaternion Normalize(Quaternion q)
     {
         var m = MathF.Sqrt(Dot(q, q));
@@ -45,8 +37,6 @@ public struct Quaternion : IEquatable<Quaternion>
 
     public static Quaternion Euler(float x, float y, float z)
         => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-    public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
     public static Quaternion Inverse(Quaternion q)
     {
@@ -118,40 +108,6 @@ public struct Quaternion : IEquatable<Quaternion>
 
     public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
     public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
-    private static Vector3 ToEuler(Quaternion q)
-    {
-        q = Normalize(q);
-        // The rotation matrix entries the z-x-y order reads its angles from.
-        var m02 = 2f * (q.x * q.z + q.w * q.y);
-        var m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
-        var m12 = 2f * (q.y * q.z - q.w * q.x);
-        var m10 = 2f * (q.x * q.y + q.w * q.z);
-        var m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
-        var m00 = 1f - 2f * (q.y * q.y + q.z * q.z);
-        var m20 = 2f * (q.x * q.z - q.w * q.y);
-        var sx = Mathf.Clamp(-m12, -1f, 1f);
-        float x = MathF.Asin(sx), y, z;
-        if (MathF.Abs(sx) < 0.99999f)
-        {
-            y = MathF.Atan2(m02, m22);
-            z = MathF.Atan2(m10, m11);
-        }
-        else
-        {
-            // Gimbal lock: z is folded into y.
-            y = MathF.Atan2(-m20, m00);
-            z = 0f;
-        }
-        return new Vector3(Wrap(x * Mathf.Rad2Deg), Wrap(y * Mathf.Rad2Deg), Wrap(z * Mathf.Rad2Deg));
-    }
-
-    private static float Wrap(float degrees)
-    {
-        degrees %= 360f;
-        if (degrees < 0f) degrees += 360f;
-        return degrees >= 359.9999f ? 0f : degrees;
-    }
 
     public readonly bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
     public override readonly bool Equals(object? other) => other is Quaternion q && Equals(q);

@@ -15,10 +15,6 @@ public sealed class RectTransform : Transform
     {
     }
 
-    public RectTransform(IntPtr pointer) : base(pointer)
-    {
-    }
-
     private RectTransform Me => Self as RectTransform ?? this;
 
     public Vector2 anchorMin

@@ -13,10 +13,6 @@ public class Renderer : Component
     {
     }
 
-    public Renderer(IntPtr pointer) : base(pointer)
-    {
-    }
-
     private Renderer Me => Self as Renderer ?? this;
 
     public bool enabled { get; set; } = true;
@@ -57,7 +53,6 @@ public enum SpriteDrawMode
 {
     Simple = 0,
     Sliced = 1,
-    Tiled = 2,
 }
 
 public sealed class SpriteRenderer : Renderer
@@ -66,10 +61,6 @@ public sealed class SpriteRenderer : Renderer
     private Vector2 _size;
 
     public SpriteRenderer()
-    {
-    }
-
-    public SpriteRenderer(IntPtr pointer) : base(pointer)
     {
     }
 
@@ -116,10 +107,6 @@ public sealed class MeshRenderer : Renderer
     {
     }
 
-    public MeshRenderer(IntPtr pointer) : base(pointer)
-    {
-    }
-
     /// <summary>A text's renderer covers the text; any other covers its filter's mesh.</summary>
     private protected override Bounds OwnBounds()
     {
@@ -136,10 +123,6 @@ public sealed class SkinnedMeshRenderer : Renderer
     {
     }
 
-    public SkinnedMeshRenderer(IntPtr pointer) : base(pointer)
-    {
-    }
-
     public Mesh? sharedMesh { get; set; }
 
     private protected override Bounds OwnBounds() => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
@@ -150,10 +133,6 @@ public sealed class MeshFilter : Component
     private Mesh? _mesh;
 
     public MeshFilter()
-    {
-    }
-
-    public MeshFilter(IntPtr pointer) : base(pointer)
     {
     }
 

@@ -14,7 +14,6 @@ public sealed class Sprite : Object
     private Rect _rect;
     private Vector2 _pivot;
     private float _pixelsPerUnit = 100f;
-    private Vector4 _border;
 
     private Sprite()
     {
@@ -43,7 +42,6 @@ public sealed class Sprite : Object
             _rect = rect,
             _pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
             _pixelsPerUnit = pixelsPerUnit,
-            _border = border,
         };
     }
 
@@ -57,9 +55,6 @@ public sealed class Sprite : Object
     public Vector2 pivot => Me._pivot;
 
     public float pixelsPerUnit => Me._pixelsPerUnit;
-
-    /// <summary>Left, bottom, right, top, in pixels.</summary>
-    public Vector4 border => Me._border;
 
     /// <summary>In world units around the pivot.</summary>
     public Bounds bounds

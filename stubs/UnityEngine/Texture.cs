@@ -8,47 +8,24 @@ namespace UnityEngine;
 public enum TextureFormat
 {
     Alpha8 = 1,
-    ARGB4444 = 2,
-    RGB24 = 3,
     RGBA32 = 4,
-    ARGB32 = 5,
-    RGB565 = 7,
-    R16 = 9,
-    DXT1 = 10,
-    DXT5 = 12,
-    RGBA4444 = 13,
-    BGRA32 = 14,
-    RHalf = 15,
-    RGHalf = 16,
-    RGBAHalf = 17,
-    RFloat = 18,
-    RGFloat = 19,
-    RGBAFloat = 20,
-    R8 = 63,
 }
 
 public enum FilterMode
 {
     Point = 0,
     Bilinear = 1,
-    Trilinear = 2,
 }
 
 public enum TextureWrapMode
 {
     Repeat = 0,
     Clamp = 1,
-    Mirror = 2,
-    MirrorOnce = 3,
 }
 
 public abstract class Texture : Object
 {
     protected Texture()
-    {
-    }
-
-    protected Texture(IntPtr pointer) : base(pointer)
     {
     }
 
@@ -86,11 +63,6 @@ public sealed class Texture2D : Texture
 
     // For Instantiate's member-wise copies.
     private Texture2D()
-    {
-        _pixels = [];
-    }
-
-    public Texture2D(IntPtr pointer) : base(pointer)
     {
         _pixels = [];
     }
@@ -201,22 +173,7 @@ public static class ImageConversion
 public enum RenderTextureFormat
 {
     ARGB32 = 0,
-    Depth = 1,
-    ARGBHalf = 2,
-    Shadowmap = 3,
-    RGB565 = 4,
-    ARGB4444 = 5,
-    ARGB1555 = 6,
     Default = 7,
-    ARGB2101010 = 8,
-    DefaultHDR = 9,
-    ARGBFloat = 11,
-    RGFloat = 12,
-    RGHalf = 13,
-    RFloat = 14,
-    RHalf = 15,
-    R8 = 16,
-    BGRA32 = 20,
 }
 
 public enum RenderTextureReadWrite
@@ -243,11 +200,6 @@ public sealed class RenderTexture : Texture
 
     // For Instantiate's member-wise copies.
     private RenderTexture()
-    {
-        _pixels = [];
-    }
-
-    public RenderTexture(IntPtr pointer) : base(pointer)
     {
         _pixels = [];
     }
@@ -284,12 +236,6 @@ public sealed class RenderTexture : Texture
             if (!Temporary.Remove(temp)) return;
         if (active == temp) active = null;
         Destroy(temp);
-    }
-
-    internal static void ResetTemporaries()
-    {
-        lock (Temporary) Temporary.Clear();
-        active = null;
     }
 }
 

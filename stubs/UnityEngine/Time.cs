@@ -19,13 +19,6 @@ public static class Time
         time += deltaTime;
         frameCount++;
     }
-
-    internal static void ResetClock()
-    {
-        time = unscaledTime = deltaTime = unscaledDeltaTime = 0f;
-        frameCount = 0;
-        timeScale = 1f;
-    }
 }
 
 public static class Screen
@@ -56,10 +49,6 @@ public static class Cursor
 public enum LogType
 {
     Error = 0,
-    Assert = 1,
-    Warning = 2,
-    Log = 3,
-    Exception = 4,
 }
 
 /// <summary>The engine's log: messages are kept (Debug.Messages) for the host and tests to read.</summary>
@@ -67,10 +56,6 @@ public static class Debug
 {
     /// <summary>Stand-in only: every message logged, with its kind.</summary>
     public static readonly List<(LogType Type, string Message)> Messages = new();
-
-    public static void Log(object? message) => Add(LogType.Log, message);
-
-    public static void LogWarning(object? message) => Add(LogType.Warning, message);
 
     public static void LogError(object? message) => Add(LogType.Error, message);
 

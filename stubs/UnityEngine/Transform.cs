@@ -15,10 +15,6 @@ public class Transform : Component
     {
     }
 
-    public Transform(IntPtr pointer) : base(pointer)
-    {
-    }
-
     private Transform Me => Self as Transform ?? this;
 
     internal List<Transform> Children => Me._children;
@@ -48,8 +44,6 @@ public class Transform : Component
         if (index < 0 || index >= Children.Count) throw new UnityException("Transform child out of bounds");
         return Children[index];
     }
-
-    public void SetParent(Transform? parent) => SetParent(parent, true);
 
     /// <summary>Moves the transform under parent (last child). With worldPositionStays its world
     /// position, rotation and scale are kept; otherwise its local values are.</summary>

@@ -16,8 +16,6 @@ public sealed class ConfigFile
     private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new();
     private readonly BepInPlugin? _owner;
 
-    public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
     public ConfigFile(string configPath, bool saveOnInit, BepInPlugin? ownerMetadata)
     {
         ConfigFilePath = Path.GetFullPath(configPath);
@@ -34,16 +32,11 @@ public sealed class ConfigFile
     /// <summary>Lines of the file that no Bind has claimed yet, kept so saving does not drop them.</summary>
     public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new();
 
-    public IReadOnlyCollection<ConfigDefinition> Keys => _entries.Keys;
-
     public event EventHandler<SettingChangedEventArgs>? SettingChanged;
     public event EventHandler? ConfigReloaded;
 
     // Warnings about the file (a value that could not be read) go to the loader's own log.
     internal static ManualLogSource Log { get; } = new("BepInEx");
-
-    public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-        Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription? configDescription = null) =>
         Bind(new ConfigDefinition(section, key), defaultValue, configDescription);

@@ -15,7 +15,4 @@ public abstract class BasePlugin
 
     /// <summary>Called once by the loader, after Log and Config are set.</summary>
     public abstract void Load();
-
-    /// <summary>The loader asks a plug-in to unload; false when it cannot.</summary>
-    public virtual bool Unload() => false;
 }

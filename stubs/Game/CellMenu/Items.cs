@@ -15,10 +15,6 @@ public enum GuiAnchor
     TopRight,
     MidLeft,
     MidCenter,
-    MidRight,
-    BottomLeft,
-    BottomCenter,
-    BottomRight,
 }
 
 /// <summary>The main menu's pages.</summary>
@@ -62,8 +58,6 @@ public static partial class CellSettingsManager
         => Values.TryGetValue(id, out var value) ? value : Defaults.GetValueOrDefault(id, 0.5f);
 
     public static void SetFloat(eCellSettingID id, float value) => Values[id] = value;
-
-    internal static void ResetState() => Values.Clear();
 }
 
 namespace CellMenu
@@ -344,7 +338,6 @@ namespace CellMenu
     /// <summary>A button that acts once held down for a moment (the settings windows' reset).</summary>
     public partial class CM_TimedButton : CM_Item
     {
-        public float m_holdSeconds = 1f;
     }
 
     /// <summary>A row of a settings window: its title, where its input sits, and its plate.</summary>

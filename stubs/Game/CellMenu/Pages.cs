@@ -43,13 +43,6 @@ namespace CellMenu
             if (active && m_menuBar != null) m_menuBar.Setup();
         }
 
-        /// <summary>Pans the page's content, as the game does following the cursor.</summary>
-        public void SetHolderOffset(Vector2 offset)
-        {
-            m_localHolderOffset = offset;
-            if (m_movingContentHolder != null) m_movingContentHolder.localPosition = new Vector3(offset.x, offset.y, 0f);
-        }
-
         /// <summary>
         /// The menu cursor's press: every popup listening for presses anywhere hears it first (with the
         /// items under the cursor), then the item itself is pressed.
@@ -313,13 +306,6 @@ namespace CellMenu
 
         public static List<Gear.GearIDRange> GetAllGearForSlot(InventorySlot slot)
             => Gear.TryGetValue(slot, out var list) ? list : new List<Gear.GearIDRange>();
-
-        internal static void ResetState()
-        {
-            Gear.Clear();
-            Vanity.Clear();
-            BoosterImplants.Clear();
-        }
     }
 
     /// <summary>One seat of the lobby: the player's name, gear slots, APPAREL button and popup list.</summary>

@@ -136,11 +136,4 @@ internal static partial class GameGui
         var localizer = label.GetComponent<Localization.TMP_Localizer>();
         if (localizer != null) localizer.m_text = text;
     }
-
-    internal static void ResetState()
-    {
-        _white = null;
-        _prefabs = null;
-        _font = null;
-    }
 }

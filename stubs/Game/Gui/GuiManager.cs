@@ -80,12 +80,6 @@ public partial class GuiManager : MonoBehaviour
         ping.Marker.SetColor(PlayerManager.GetStaticPlayerColor(slot));
         ping.Marker.SetVisible(true);
     }
-
-    internal static void ResetState()
-    {
-        Current = null;
-        Pings.Clear();
-    }
 }
 
 // ---- the interaction layer ----
@@ -230,12 +224,8 @@ public partial class InteractionGuiLayer : GuiLayer
 /// <summary>An interaction that takes a while (holding E on a door, a box ...).</summary>
 public partial class Interact_Timed : MonoBehaviour
 {
-    public string m_interactionMessage = "";
-
     /// <summary>The extra line under the prompt (the host sets it).</summary>
     public string m_additionalInfo = "";
-
-    public float m_interactDuration = 1f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetAdditionalInteractionInfo()
@@ -261,7 +251,6 @@ public partial class CircleCrosshair : CrosshairBase
 public partial class ChargeUpCrosshair : MonoBehaviour
 {
     public Image? m_image;
-    public float m_charge;
 }
 
 public partial class MeleeCrosshair : CrosshairBase
@@ -305,13 +294,6 @@ public partial class CrosshairGuiLayer : GuiLayer
         var set = armor ? m_noDamageHitIndicators : weakspot ? m_weakspotHitIndicators : m_hitIndicators;
         if (set == null || set.Length == 0) return;
         set[0]?.Pop(m_hitIndicatorSeconds * (dead ? 2f : 1f));
-    }
-
-    /// <summary>Shows one crosshair (by index) and hides the others.</summary>
-    public void ShowCrosshair(int index)
-    {
-        for (var i = 0; i < m_crosshairs.Length; i++)
-            if (m_crosshairs[i] != null) m_crosshairs[i].gameObject.SetActive(i == index);
     }
 
     /// <summary>The game's per-frame update: hit markers hide when their moment is over.</summary>
@@ -378,7 +360,6 @@ public partial struct pNavMarkerState
 
 public partial struct pNavMarkerInteraction
 {
-    public byte type;
 }
 
 /// <summary>A shared marker (the locator beacon, a terminal ping) whose state the session keeps.</summary>
@@ -574,17 +555,5 @@ public partial class UI_Apply : MonoBehaviour
         Shader.SetGlobalFloat("_UI_MirrorOpacity", s_mirrorOpacity);
         Shader.SetGlobalFloat("_UI_BackgroundIntensity", s_backgroundIntensity);
         s_appliedCount++;
-    }
-
-    internal static void ResetState()
-    {
-        s_skewing = 0.12f;
-        s_reflectionAmount = 0.35f;
-        s_reflectionOpacity = 0.25f;
-        s_opacity = 0.9f;
-        s_pixelPatternOpacity = 0.15f;
-        s_mirrorOpacity = 0.1f;
-        s_backgroundIntensity = 0.5f;
-        s_appliedCount = 0;
     }
 }

@@ -626,12 +626,6 @@ public partial class PlayerChatManager : MonoBehaviour
         var type = fromPlayer.IsLocal ? eGameEventChatLogType.OutgoingChat : eGameEventChatLogType.IncomingChat;
         log.AddLogItem(fromPlayer.NickName + ": " + message, type);
     }
-
-    internal static void ResetState()
-    {
-        Current = null;
-        InChatMode = false;
-    }
 }
 
 // ---- subtitles, compass, teammates ----

@@ -7,8 +7,4 @@ public class UIBehaviour : MonoBehaviour
     public UIBehaviour()
     {
     }
-
-    public UIBehaviour(IntPtr pointer) : base(pointer)
-    {
-    }
 }

@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine: UnityEvent and UnityAction, a list of listeners called in order.
-using System.Diagnostics.CodeAnalysis;
-
 namespace UnityEngine.Events;
 
 /// <summary>The engine's callback delegate; a managed Action converts to it.</summary>
@@ -10,14 +8,7 @@ public sealed class UnityAction : Il2CppSystem.MulticastDelegate
     {
     }
 
-    public UnityAction(IntPtr pointer) : base(pointer)
-    {
-    }
-
     public void Invoke() => Target<System.Action>()();
-
-    [return: NotNullIfNotNull(nameof(managed))]
-    public static implicit operator UnityAction?(System.Action? managed) => managed == null ? null : new UnityAction(managed);
 }
 
 public class UnityEvent : Il2CppSystem.Object
@@ -25,10 +16,6 @@ public class UnityEvent : Il2CppSystem.Object
     private readonly List<UnityAction> _listeners = new();
 
     public UnityEvent()
-    {
-    }
-
-    public UnityEvent(IntPtr pointer) : base(pointer)
     {
     }
 

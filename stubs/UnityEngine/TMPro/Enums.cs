@@ -68,31 +68,17 @@ public enum FontStyles
 {
     Normal = 0,
     Bold = 1,
-    Italic = 2,
-    Underline = 4,
-    LowerCase = 8,
-    UpperCase = 16,
-    SmallCaps = 32,
-    Strikethrough = 64,
-    Superscript = 128,
-    Subscript = 256,
-    Highlight = 512,
 }
 
 public enum TextOverflowModes
 {
     Overflow = 0,
     Ellipsis = 1,
-    Masking = 2,
     Truncate = 3,
-    ScrollRect = 4,
-    Page = 5,
-    Linked = 6,
 }
 
 public enum AtlasPopulationMode
 {
     Static = 0,
     Dynamic = 1,
-    DynamicOS = 2,
 }

@@ -13,10 +13,6 @@ public class TMP_Asset : ScriptableObject
     {
     }
 
-    public TMP_Asset(IntPtr pointer) : base(pointer)
-    {
-    }
-
     public Material? material { get; set; }
 }
 
@@ -31,10 +27,6 @@ public sealed class TMP_FontAsset : TMP_Asset
     public TMP_FontAsset()
     {
         faceInfo = Face(90f);
-    }
-
-    public TMP_FontAsset(IntPtr pointer) : base(pointer)
-    {
     }
 
     private TMP_FontAsset Me => Self as TMP_FontAsset ?? this;

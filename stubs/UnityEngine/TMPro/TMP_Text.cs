@@ -22,10 +22,6 @@ public class TMP_Text : MaskableGraphic
     {
     }
 
-    public TMP_Text(IntPtr pointer) : base(pointer)
-    {
-    }
-
     private TMP_Text Me => Resolved as TMP_Text ?? this;
 
     // ---- text and settings ----

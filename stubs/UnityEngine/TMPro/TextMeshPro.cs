@@ -12,10 +12,6 @@ public sealed class TextMeshPro : TMP_Text
     {
     }
 
-    public TextMeshPro(IntPtr pointer) : base(pointer)
-    {
-    }
-
     public Renderer renderer => GetComponent<MeshRenderer>()!;
 
     public int sortingOrder

@@ -10,10 +10,6 @@ public class Graphic : UIBehaviour
     {
     }
 
-    public Graphic(IntPtr pointer) : base(pointer)
-    {
-    }
-
     public Color color { get; set; } = Color.white;
 
     public bool raycastTarget { get; set; } = true;
@@ -28,10 +24,6 @@ public class MaskableGraphic : Graphic
     public MaskableGraphic()
     {
     }
-
-    public MaskableGraphic(IntPtr pointer) : base(pointer)
-    {
-    }
 }
 
 public sealed class Image : MaskableGraphic
@@ -40,16 +32,9 @@ public sealed class Image : MaskableGraphic
     {
     }
 
-    public Image(IntPtr pointer) : base(pointer)
-    {
-    }
-
     public enum Type
     {
         Simple = 0,
-        Sliced = 1,
-        Tiled = 2,
-        Filled = 3,
     }
 
     public Sprite? sprite { get; set; }
