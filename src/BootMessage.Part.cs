@@ -1,5 +1,3 @@
-// The other half of BootMessage: handing out the next slot of its fixed Items buffer to the shape and
-// text writers (Rect, Cell, Plate, Line, Text), which fill only the fields their kind reads.
 namespace ForgeUI;
 
 public sealed partial class BootMessage

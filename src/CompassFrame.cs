@@ -38,7 +38,7 @@ public static class CompassPoints
     /// <summary>
     /// Matches the number of glyph entries.
     /// </summary>
-    public const int Kinds = 19;
+    public const int Kinds = 17;
 
     public static bool Shown(CompassPointKind kind, bool teammates)
     {
@@ -69,8 +69,6 @@ public static class CompassPoints
         new[] { 0f, 1f, 0f, 0.55f, 0f, -1f, 0f, -0.55f, 1f, 0f, 0.55f, 0f, -1f, 0f, -0.55f, 0f, 0f, 0.3f, 0.3f, 0f, 0.3f, 0f, 0f, -0.3f, 0f, -0.3f, -0.3f, 0f, -0.3f, 0f, 0f, 0.3f }, // MenuSlot3 — plus/cross
         new[] { 0f, 1f, 1f, 0f, 1f, 0f, 0f, -1f, 0f, -1f, -1f, 0f, -1f, 0f, 0f, 1f, 0f, 0.4f, 0.4f, 0f, 0.4f, 0f, 0f, -0.4f, 0f, -0.4f, -0.4f, 0f, -0.4f, 0f, 0f, 0.4f }, // MenuSlot4 — diamond outline
         new[] { -0.8f, -0.7f, 0f, 0.9f, 0f, 0.9f, 0.8f, -0.7f, 0.8f, -0.7f, 0f, -0.2f, 0f, -0.2f, -0.8f, -0.7f }, // MenuSlotP — inverted triangle
-        new[] { 0f, 1f, 1f, 0f, 1f, 0f, 0f, -1f, 0f, -1f, -1f, 0f, -1f, 0f, 0f, 1f, 0f, 0.4f, 0.4f, 0f, 0.4f, 0f, 0f, -0.4f, 0f, -0.4f, -0.4f, 0f, -0.4f, 0f, 0f, 0.4f }, // Waypoint — diamond in a diamond
-        new[] { -0.6f, -1f, -0.6f, 1f, -0.6f, 1f, 0.8f, 0.5f, 0.8f, 0.5f, -0.6f, 0f },                // Objective — flag
     };
 
     public static System.ReadOnlySpan<float> Glyph(CompassPointKind kind)

@@ -1,5 +1,3 @@
-// The other half of EnemyHealthBars: the local player's hits that put a bar on an enemy, and the enemy's
-// death, despawn or destruction that takes it off.
 using Enemies;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-// The boosters reading: only the instance UIKit.Boosters hands out; it reads nothing yet.
 namespace ForgeUI;
 
 /// <summary>

@@ -1,5 +1,3 @@
-// The other half of GameInteraction: finding the interaction layer's two pieces again when the
-// layer changes.
 namespace ForgeUI;
 
 public sealed partial class GameInteraction

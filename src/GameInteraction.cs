@@ -156,7 +156,7 @@ public sealed partial class GameInteraction
 
 		// The bar's current width against its full width, with whether the bar object itself
 		// shows.
-		return InteractionMath.Fill(Shown(shown), bar.size.x, full);
+		return InteractionReading.Fill(Shown(shown), bar.size.x, full);
 	}
 
 	/// <summary>The prompt's text and key, or the message's text when the piece is the message.</summary>
@@ -255,7 +255,7 @@ public sealed partial class GameInteraction
 			var interaction = UIKit.Interaction; interaction.Find();
 
 			// The style is mapped once, then stored on whichever piece the pointer matches.
-			var value = InteractionMath.Style((int)style); var pointer = __instance.Pointer;
+			var value = InteractionReading.Style((int)style); var pointer = __instance.Pointer;
 
 			if (pointer == interaction._promptPointer && interaction.Style != value) {interaction.Style = value; interaction.Bump();}
 			else if (pointer == interaction._messagePointer && interaction.MessageStyle != value) {interaction.MessageStyle = value; interaction.Bump();}

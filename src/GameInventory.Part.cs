@@ -1,4 +1,3 @@
-// The other half of GameInventory: walking the local player's slots into the rows.
 using ForgeCore;
 using Player;
 using UnityEngine;

@@ -1,5 +1,3 @@
-// The pickups reading: the lines the game shows when the local player picks something up, fed by a
-// hook on the interaction layer's pickup notice and aged out each frame.
 using System;
 using System.Collections.Generic;
 using ForgeCore;

@@ -82,7 +82,7 @@ public sealed class GameScan
 
 		var playersIn = __instance.m_playersInScan;
 		var playersMax = __instance.m_playersMax;
-		var requirement = InteractionMath.Requirement((int)__instance.m_playerRequirement);
+		var requirement = InteractionReading.Requirement((int)__instance.m_playerRequirement);
 		var localIn = __instance.m_localPlayerInScan;
 		var alarm = __instance.m_hasAlarm;
 

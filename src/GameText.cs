@@ -1,7 +1,9 @@
-// The game's localized-text value made from a plain text, for the game's own text surfaces that
-// take one (the Warden message box reads an event's WardenIntel).
 namespace ForgeUI;
 
+/// <summary>
+/// The game's localized-text value made from a plain text, for the game's own text surfaces that
+/// take one (the Warden message box reads an event's WardenIntel).
+/// </summary>
 internal static class GameText
 {
     /// <summary>

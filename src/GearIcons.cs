@@ -1,5 +1,3 @@
-// Gear icons drawn from a mod's model: the patch on the game's icon render job and the per-frame step
-// that hands the job the model.
 using System;
 using System.Collections.Generic;
 using HarmonyLib;

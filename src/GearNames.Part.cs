@@ -1,5 +1,3 @@
-// The other half of GearNames: which registered name, if any, belongs to the gear in one of the local
-// player's gear slots, cached per slot so the gear's name is read across only when the gear changes.
 using Player;
 
 namespace ForgeUI;

@@ -1,5 +1,3 @@
-// The other half of HudCanvas: the softened copies of the text materials that the glow copy of a
-// text draws with, one per face, shared by every canvas.
 using UnityEngine;
 
 namespace ForgeUI;

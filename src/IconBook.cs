@@ -1,13 +1,15 @@
-// The shared book of icon names: which mod owns each icon pack, which PNG stands for each pack icon,
-// and the sprite a name draws, a pack icon loaded from its file or, for a bare name, a sprite the
-// game has loaded.  Knows sprites only through the functions it is given, so its rules run without
-// the engine.
 using System;
 using System.Collections.Generic;
 using System.IO;
 
 namespace ForgeUI;
 
+/// <summary>
+/// The shared book of icon names: which mod owns each icon pack, which PNG stands for each pack icon,
+/// and the sprite a name draws, a pack icon loaded from its file or, for a bare name, a sprite the
+/// game has loaded. Knows sprites only through the functions it is given, so its rules run without
+/// the engine.
+/// </summary>
 internal sealed class IconBook<TSprite> where TSprite : class
 {
     private readonly Func<string, TSprite?> _loadFile;
@@ -52,17 +54,11 @@ internal sealed class IconBook<TSprite> where TSprite : class
 
     /// <summary>
     /// Records a PNG as the pack's icon under the name, replacing the file the name had before.
-    /// False, with a report, when the pack is not this mod's, the name cannot be an icon's, or the
-    /// file does not exist. The file itself is only read the first time the icon is drawn.
+    /// False, with a report, when the name cannot be an icon's or the file does not exist. The file
+    /// itself is only read the first time the icon is drawn.
     /// </summary>
     internal bool Register(string modId, string pack, string name, string pngPath)
     {
-        if (!_owners.TryGetValue(pack, out var owner) || !string.Equals(owner, modId, StringComparison.Ordinal))
-        {
-            _report("Icon '" + name + "' not registered: the icon pack '" + pack + "' is not " + modId + "'s.");
-            return false;
-        }
-
         var problem = IconNames.CheckIcon(name);
         if (problem is not null) { _report("Icon not registered in pack '" + pack + "': " + problem + "."); return false; }
 

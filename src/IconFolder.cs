@@ -1,11 +1,13 @@
-// The rules for registering a folder of icon PNGs at once: which icons the folder holds, which file
-// stands for each, and when the double-size file ("<icon>@2x.png") is the one to use.  Works on file
-// names only; the caller lists the folder.
 using System;
 using System.Collections.Generic;
 
 namespace ForgeUI;
 
+/// <summary>
+/// The rules for registering a folder of icon PNGs at once: which icons the folder holds, which file
+/// stands for each, and when the double-size file ("&lt;icon&gt;@2x.png") is the one to use. Works on
+/// file names only; the caller lists the folder.
+/// </summary>
 internal static class IconFolder
 {
     private const string Extension = ".png";

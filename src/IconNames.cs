@@ -1,7 +1,9 @@
-// How icon names are spelled in the shared icon book: a pack's icon is "<pack>/<icon>", so two mods'
-// packs can never collide, and a name without the '/' is a sprite the game itself has loaded.
 namespace ForgeUI;
 
+/// <summary>
+/// How icon names are spelled in the shared icon book: a pack's icon is "&lt;pack&gt;/&lt;icon&gt;", so two
+/// mods' packs can never collide, and a name without the '/' is a sprite the game itself has loaded.
+/// </summary>
 internal static class IconNames
 {
     /// <summary>

@@ -1,6 +1,8 @@
-// An interaction prompt a mod has added, kept under its full id.
 namespace ForgeUI;
 
+/// <summary>
+/// An interaction prompt a mod has added, kept under its full id.
+/// </summary>
 public sealed class InteractPrompt
 {
     internal InteractPrompt(string id)

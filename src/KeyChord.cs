@@ -1,6 +1,3 @@
-// A key action's key: one key and the modifiers held with it, written to and read back from the
-// key bindings file as text such as "Ctrl+Shift+G", "Mouse3" or "None".  Never touches UnityEngine:
-// the caller hands in the function that knows the engine's key names.
 using System;
 using System.Text;
 

@@ -1,9 +1,11 @@
-// What the key code needs to know about single key names: which modifier a key is itself.  Works on
-// the engine's key names as strings, so it stays free of UnityEngine.
 using System;
 
 namespace ForgeUI;
 
+/// <summary>
+/// What the key code needs to know about single key names: which modifier a key is itself. Works on
+/// the engine's key names as strings, so it stays free of UnityEngine.
+/// </summary>
 internal static class KeyChords
 {
     /// <summary>

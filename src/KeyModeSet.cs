@@ -1,10 +1,12 @@
-// The rules about a key action's trigger modes (Press, Release, Tap, Hold, Double): reading one from
-// the key bindings file, checking it against an action's allowed set, stepping to the next one, and
-// which modes wait on a hold time or can hand the key's press back to the game.
 using System;
 
 namespace ForgeUI;
 
+/// <summary>
+/// The rules about a key action's trigger modes (Press, Release, Tap, Hold, Double): reading one from
+/// the key bindings file, checking it against an action's allowed set, stepping to the next one, and
+/// which modes wait on a hold time or can hand the key's press back to the game.
+/// </summary>
 internal static class KeyModeSet
 {
     // In KeyMode order, which is also the order Next steps through.

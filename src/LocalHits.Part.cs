@@ -1,4 +1,3 @@
-// The other half of LocalHits: what the hit patch does before and after the game applies a hit.
 using Agents;
 using UnityEngine;
 

@@ -1,5 +1,3 @@
-// The handle a mod gets for a marker placed on the game's nav-marker layer, and the countdown a
-// countdown marker shows in its title.
 using UnityEngine;
 
 namespace ForgeUI;
@@ -70,15 +68,11 @@ internal sealed class MarkerCountdown
 
     internal MarkerCountdown(Vector3 position, UIText name, UITexts texts, float arriveAt, Color accent)
     {
-        Position = position;
         _name = name;
         _texts = texts;
         _arriveAt = arriveAt;
         _accentHex = ColorUtility.ToHtmlStringRGB(accent);
     }
-
-    /// <summary>Where the countdown's marker stands.</summary>
-    internal Vector3 Position { get; }
 
     internal string Label()
     {

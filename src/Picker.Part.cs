@@ -1,4 +1,3 @@
-// The other half of the picker gallery: the details box drawn over the window's info box.
 namespace ForgeUI;
 
 internal sealed partial class Picker

@@ -1,8 +1,10 @@
-// The bytes of the bundle that holds the power-on panel shader ("Assets/ForgeUIPowerOn.shader"),
-// embedded in ForgeUI.dll from shaders/; what ScreenPowerOn hands UIKit.LoadShader when its spec
-// names no shader.
 namespace ForgeUI;
 
+/// <summary>
+/// The bytes of the bundle that holds the power-on panel shader ("Assets/ForgeUIPowerOn.shader"),
+/// embedded in ForgeUI.dll from shaders/; what ScreenPowerOn hands UIKit.LoadShader when its spec
+/// names no shader.
+/// </summary>
 internal static class PowerOnShaderBytes
 {
     /// <summary>Resource name of the embedded bundle (the root namespace, then its path under src/).</summary>

@@ -1,7 +1,9 @@
-// The other half of ScreenEffectsShaderBytes: the bytes of the bundle that holds the screen effect
-// shader, embedded in ForgeUI.dll from shaders/.
 namespace ForgeUI;
 
+/// <summary>
+/// The bytes of the bundle that holds the screen effect shader, embedded in ForgeUI.dll from
+/// shaders/.
+/// </summary>
 internal static partial class ScreenEffectsShaderBytes
 {
     /// <summary>Resource name of the embedded bundle (the root namespace, then its path under src/).</summary>

@@ -1,4 +1,3 @@
-// The other half of TeammateOverheads: writing the line of overhead tags on one teammate's marker.
 using UnityEngine;
 
 namespace ForgeUI;

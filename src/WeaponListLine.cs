@@ -1,6 +1,8 @@
-// A row of the game's weapon list that a mod has claimed, named by the text it shows.
 namespace ForgeUI;
 
+/// <summary>
+/// A row of the game's weapon list that a mod has claimed, named by the text it shows.
+/// </summary>
 public sealed class WeaponListLine
 {
     internal WeaponListLine(string text, UITexts? texts)

@@ -1,5 +1,3 @@
-// The other half of WorldView: the refresh that finds the world camera and reads its clip transform
-// and position through the engine's own calls.
 using ForgeCore;
 using UnityEngine;
 

@@ -17,13 +17,10 @@ public sealed class InputLease : IDisposable
     private readonly int _generation;
     private bool _disposed;
 
-    private InputLease(string owner, int generation)
+    private InputLease(int generation)
     {
-        Owner = owner;
         _generation = generation;
     }
-
-    public string Owner { get; }
 
     /// <summary>True until Dispose, or until the game's input hook was taken from ForgeCore.</summary>
     public bool IsHeld
@@ -46,7 +43,7 @@ public sealed class InputLease : IDisposable
                 _hookGeneration++;
                 GameInput.Override = Reading;
             }
-            var lease = new InputLease(owner, _hookGeneration);
+            var lease = new InputLease(_hookGeneration);
             Held.Add(lease);
             return lease;
         }

@@ -25,14 +25,11 @@ public sealed class ModLog
 
     internal ModLog(string pluginId)
     {
-        PluginId = pluginId;
         Source = new ManualLogSource(pluginId);
     }
 
-    public string PluginId { get; }
-
     /// <summary>The loader's log source the lines go to.</summary>
-    public ManualLogSource Source { get; }
+    private ManualLogSource Source { get; }
 
     /// <summary>
     /// Logs the error the first time it comes; the same code with the same text later is dropped. A

@@ -91,8 +91,6 @@ public sealed class LazyPatch
         _apply = apply;
     }
 
-    public bool Applied { get; private set; }
-
     /// <summary>
     /// Applies the patch the first time; true only on that call, when it went on. A failure is
     /// logged and not tried again.
@@ -107,7 +105,7 @@ public sealed class LazyPatch
         try
         {
             _apply(new Harmony(_id));
-            return Applied = true;
+            return true;
         }
         catch (Exception error)
         {

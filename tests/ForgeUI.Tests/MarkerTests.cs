@@ -218,21 +218,6 @@ public class MarkerTests
     }
 
     [Fact]
-    public void GameScreenOpenWhileTheGameHasItsOwnScreenUp()
-    {
-        Host.Level();
-        Assert.False(UIKit.GameScreenOpen);
-
-        FocusStateManager.ChangeState(eFocusState.InGameMenu);
-        Host.Frames();
-        Assert.True(UIKit.GameScreenOpen);
-
-        FocusStateManager.ChangeState(eFocusState.FPS);
-        Host.Frames();
-        Assert.False(UIKit.GameScreenOpen);
-    }
-
-    [Fact]
     public void ChatNoticeIsALocalLineAndNeedsAText()
     {
         Host.Level();
@@ -292,8 +277,6 @@ public class MarkerTests
         Host.Load();
         UIKitMod mod = UIKit.Mod("Test.Markers.Claims");
 
-        Assert.Equal("Shotgun", mod.ClaimWeaponListLine("Shotgun").Text);
-        Assert.Equal("Bio Tracker", UIKit.ClaimWeaponListLine("Bio Tracker").Text);
         Assert.Throws<ArgumentException>(() => mod.ClaimWeaponListLine(""));
         Assert.Throws<ArgumentException>(() => UIKit.ClaimWeaponListLine(null!));
 

@@ -1,12 +1,10 @@
-// The arithmetic the interaction and scan readings share: the game's bar widths, prompt styles and
-// scan requirements turned into the plug-in's values.
 namespace ForgeUI;
 
 /// <summary>
 /// The interaction and scan readings' plain arithmetic: the game's values in, the plug-in's out,
 /// host-free so a test can run it.
 /// </summary>
-internal static class InteractionMath
+internal static class InteractionReading
 {
     /// <summary>A bar's share, 0 to 1, of its full width, or -1 when the bar does not show.</summary>
     public static float Fill(bool shown, float width, float full) => shown ? MeterMath.Fraction(width, full) : -1f;
