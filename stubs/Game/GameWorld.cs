@@ -106,15 +106,18 @@ public static partial class GameWorld
         return page;
     }
 
-    /// <summary>A page's top menu bar with its six buttons, the expedition readout and the status align.</summary>
+    /// <summary>
+    /// A page's top menu bar with its six buttons, the expedition readout and the status align. Its
+    /// space runs from 0 at the screen's left edge to the screen's width, as the game's bar does.
+    /// </summary>
     private static CM_MenuBar MenuBar(CM_PageBase page)
     {
-        var go = GameGui.Node("CM_MenuBar", page.transform, 0f, Screen.height / 2f - 40f);
+        var go = GameGui.Node("CM_MenuBar", page.transform, -Screen.width / 2f, Screen.height / 2f - 40f);
         var bar = go.AddComponent<CM_MenuBar>();
         bar.m_basePage = page;
         bar.m_menuBarItemPrefab = GamePrefabs.MenuBarItem;
         bar.m_popupWindowPrefab = GamePrefabs.PopupWindow;
-        GameGui.Box("Background", go.transform, new Vector2(Screen.width, 60f), new Color(0f, 0f, 0f, 0.6f), -1);
+        GameGui.Box("Background", go.transform, new Vector2(Screen.width, 60f), new Color(0f, 0f, 0f, 0.6f), -1, Screen.width / 2f);
         bar.m_settings = BarItem(bar, "Settings", "SETTINGS");
         bar.m_rundown = BarItem(bar, "Rundown", "RUNDOWN");
         bar.m_loadout = BarItem(bar, "Loadout", "LOADOUT");
@@ -365,7 +368,7 @@ public static partial class GameWorld
         var layer = go.AddComponent<PlayerGuiLayer>();
         layer.m_root = go.transform;
 
-        var inventoryGo = GameGui.Node("Inventory", go.transform, w - 260f, -h + 320f);
+        var inventoryGo = GameGui.Node("Inventory", go.transform, w - 260f, -h + 440f);
         var inventory = inventoryGo.AddComponent<PUI_Inventory>();
         inventory.m_slotGUIOrder = WeaponListOrder;
         for (var i = 0; i < WeaponListOrder.Length; i++)

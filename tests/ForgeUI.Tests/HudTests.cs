@@ -141,7 +141,7 @@ public class HudTests
     public void HintLineShowsKeysAndWords()
     {
         using var level = new Level("Test.Hud.Hints");
-        var line = level.Mod.AddHintLine("Line", new HudSlot(HudRegion.BottomLeft, 0, 300f, 30f))!;
+        var line = level.Mod.AddHintLine("Line")!;
         line.Set(HintPart.Key("F"), HintPart.Word("open"), HintPart.Key("ESC"), HintPart.Word("close"));
         Host.Frames(20);
         Assert.Equal(["ESC", "F", "close", "open"], Texts(line.HudElement).Order(StringComparer.Ordinal));
@@ -155,11 +155,10 @@ public class HudTests
     {
         using var level = new Level("Test.Hud.Keys");
         var mod = level.Mod;
-        var slot = new HudSlot(HudRegion.BottomLeft, 0, 200f, 30f);
-        var byCode = mod.AddKeyHint("Code", KeyCode.G, "grab", slot)!;
-        var byGame = mod.AddKeyHint("Game", InputAction.ReloadWeapon, "reload", slot)!;
+        var byCode = mod.AddKeyHint("Code", KeyCode.G, "grab")!;
+        var byGame = mod.AddKeyHint("Game", InputAction.ReloadWeapon, "reload")!;
         var action = mod.AddKeyAction("Grab", "grab", "keys", "H")!;
-        var byAction = mod.AddKeyHint("Action", action, "act", slot)!;
+        var byAction = mod.AddKeyHint("Action", action, "act")!;
         Host.Frames(20);
         Assert.Equal(["G", "grab"], Texts(byCode.HudElement));
         Assert.Equal(["R", "reload"], Texts(byGame.HudElement));

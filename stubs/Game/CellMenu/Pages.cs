@@ -570,15 +570,14 @@ namespace CellMenu
                 m_expText.text = ExpeditionName;
             }
 
-            var halfWidth = Screen.width / 2f;
-            var x = -halfWidth + 60f;
+            var x = 60f;
             foreach (var item in new[] { m_settings, m_rundown, m_loadout })
             {
                 if (item == null || !item.gameObject.activeSelf) continue;
                 item.SetXOffset(x);
                 x += Math.Max(item.GetSize().x, m_buttonLeftSpacing);
             }
-            var right = halfWidth - 60f;
+            var right = Screen.width - 60f;
             foreach (var item in new[] { m_quitGame, m_returnToLobby, m_exitLobbyAndExpedition })
             {
                 if (item == null || !item.gameObject.activeSelf) continue;
