@@ -391,11 +391,8 @@ namespace CellMenu
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DoScrollDelta(float delta)
         {
-            // The delta is in handle units and moves the handle against its sign; the value is
-            // read back from where the handle lands.
-            var (left, right) = (m_handleLocalXPosMinMax.x, m_handleLocalXPosMinMax.y);
-            var x = left + (right - left) * m_value - delta;
-            m_value = right > left ? Math.Clamp((x - left) / (right - left), 0f, 1f) : 0f;
+            // The delta is in handle units and moves the handle against its sign.
+            m_value = Math.Clamp(m_value - delta / (m_handleLocalXPosMinMax.y - m_handleLocalXPosMinMax.x), 0f, 1f);
             CellSettingsManager.SetFloat(m_settingId, m_value);
             PlaceHandle();
             UpdateText();
