@@ -120,7 +120,7 @@ public sealed class GameObjectives
 	/// <summary>Bumped on every change. Only when read.</summary>
 	public int Version {get; private set;}
 
-	/// <summary>Raised after <see cref="Version"/> is bumped by a reading or by the timer.</summary>
+	/// <summary>Raised after <see cref="Version"/> is bumped by a reading, a removal or the timer.</summary>
 	public event Action Changed;
 
 	/// <summary>The objectives' header, or "" when there is none.</summary>
@@ -376,9 +376,12 @@ public sealed class GameObjectives
 
 			readings._progressionCount -= 1;
 
-			// Version moves here for the removal; Changed follows only when the next reading finds
-			// a difference.
-			readings.Version += 1; readings._dirty = true; return;
+			// Version moves here for the removal, and Changed is raised with it.
+			readings.Version += 1; readings._dirty = true;
+
+			try {readings.Changed?.Invoke();} catch (Exception error) {Plugin.Error("ui-objectives-listener-failed", "An objectives listener failed: " + error);}
+
+			return;
 		}
 	}
 

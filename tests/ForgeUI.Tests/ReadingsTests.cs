@@ -94,7 +94,13 @@ public class ReadingsTests
         Assert.Equal((true, "EXTRACTION", "01:05"), (objectives.TimerActive, objectives.TimerTitle, objectives.TimerText));
         Assert.Equal("PRESS [TAB] FOR MAP", objectives.MapPrompt);
 
+        // Removing the last row changes no text, yet listeners hear of it.
+        var announced = 0;
+        Action count = () => announced++;
+        objectives.Changed += count;
         layer.m_wardenObjective.RemoveProgressionObjective(7);
+        objectives.Changed -= count;
+        Assert.Equal((0, 1), (objectives.ProgressionCount, announced));
         layer.OnLevelCleanup();
         Host.Frames();
         Assert.Equal((0, 0, false, ""), (objectives.Count, objectives.ProgressionCount, objectives.TimerActive, objectives.Header));
