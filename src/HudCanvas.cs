@@ -456,6 +456,7 @@ public sealed partial class HudCanvas
             while (pool.Pieces.Count < target) AddText(pool);
         }
         // With every count at zero, End hides all the pieces just built.
+        _revealing = false;
         End();
     }
 
@@ -477,6 +478,7 @@ public sealed partial class HudCanvas
     {
         foreach (var p in Sprites()) p.Used = 0;
         foreach (var p in Texts()) p.Used = 0;
+        _revealing = false;
         End();
     }
 
