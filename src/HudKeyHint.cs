@@ -81,17 +81,18 @@ public sealed class HudKeyHint : HudWidget
 
         // The cap is never narrower than it is tall, so a single-letter key is a square 22px cap.
         // Longer names get 14px of padding around their text.
-        float cap = Math.Max(Height, TextWidth.Estimate(_keyName, KeyPx) + 14f);
-        float labelWidth = label.Length > 0 ? TextWidth.Estimate(label, LabelPx) : 0f;
+        float u = c.Unit;
+        float cap = Math.Max(Height, TextWidth.Estimate(_keyName, KeyPx) + 14f) * u;
+        float labelWidth = label.Length > 0 ? TextWidth.Estimate(label, LabelPx) * u : 0f;
         // The icon takes a square of the hint's height plus an 8px gap ahead of the cap.
-        float iconWidth = Icon != null ? Height + 8f : 0f;
-        float width = iconWidth + cap + (labelWidth > 0f ? Gap + labelWidth : 0f);
+        float iconWidth = Icon != null ? (Height + 8f) * u : 0f;
+        float width = iconWidth + cap + (labelWidth > 0f ? Gap * u + labelWidth : 0f);
         var (ox, oy) = HudFlow.Of(hud);
         // The whole row, meaning icon, cap, gap and label, is placed as one span from the flow
         // origin. The cap and label then follow the icon from its right edge.
         float left = ScreenMath.Span(ox, width);
         float right = left + iconWidth;
-        float cy = ScreenMath.Span(oy, Height) + Height / 2f;
+        float cy = ScreenMath.Span(oy, Height * u) + Height * u / 2f;
         float keyX = right + cap / 2f;
         float held = Progress;
         bool holding = held > 0f;
@@ -111,11 +112,11 @@ public sealed class HudKeyHint : HudWidget
         // This is recorded even without a fade, so a fade added later does not count the very
         // first tick as coming back from hidden.
         _lastTick = now;
-        if (Icon != null) _canvas.Icon(Icon, left + 11f, cy, Height, Height, UIKitColors.Faded(UIKitColors.Text, alpha));
-        KeyCap.Draw(_canvas, keyX, cy, cap, Height, _keyName,
+        if (Icon != null) _canvas.Icon(Icon, left + 11f * u, cy, Height * u, Height * u, UIKitColors.Faded(UIKitColors.Text, alpha));
+        KeyCap.Draw(_canvas, keyX, cy, cap, Height * u, _keyName,
             UIKitColors.Faded(holding ? UIKitColors.Accent : UIKitColors.Line, alpha), UIKitColors.Faded(holding && held > .5f ? UIKitColors.OnAccent : UIKitColors.Bright, alpha),
             held, UIKitColors.Faded(UIKitColors.Accent, .85f * alpha));
-        if (labelWidth > 0f) _canvas.Text(label, right + cap + Gap, cy, LabelPx, UIKitColors.Faded(UIKitColors.Text, alpha), HudAlign.Left, false);
+        if (labelWidth > 0f) _canvas.Text(label, right + cap + Gap * u, cy, LabelPx, UIKitColors.Faded(UIKitColors.Text, alpha), HudAlign.Left, false);
         _canvas.End();
     }
 }
