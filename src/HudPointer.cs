@@ -161,10 +161,10 @@ public static class HudPointer
         // Identifies a box by its element and rounded place and width, but not its height; a box
         // that differs only in height counts as the same box.
         var now = HashCode.Combine(hud, (int)MathF.Round(x), (int)MathF.Round(y), (int)MathF.Round(width));
-        _hoverNow = now;
-        // _hoverBefore holds the last frame's box, so the sound plays on the first frame only. A
+        _hoverNow.Add(now);
+        // _hoverBefore holds the last frame's boxes, so the sound plays on the first frame only. A
         // frame where Hover is not called clears it, and the next call sounds again.
-        if (_hoverBefore != now)
+        if (!_hoverBefore.Contains(now))
         {
             ButtonSound?.Invoke(ButtonSoundKind.Hover);
         }
@@ -213,8 +213,8 @@ public static class HudPointer
     private static float _downX;
     private static float _downY;
     private static bool _pressing;
-    private static int _hoverNow;
-    private static int _hoverBefore;
+    private static HashSet<int> _hoverNow = [];
+    private static HashSet<int> _hoverBefore = [];
     private static ConfigEntry<float>? _speed;
 
     /// <summary>
@@ -351,8 +351,8 @@ public static class HudPointer
 
         // Hover calls this frame wrote _hoverNow; moving it over lets next frame tell a new hover
         // from one that is still going on.
-        _hoverBefore = _hoverNow;
-        _hoverNow = 0;
+        (_hoverBefore, _hoverNow) = (_hoverNow, _hoverBefore);
+        _hoverNow.Clear();
     }
 
     /// <summary>

@@ -401,6 +401,17 @@ public class HudTests
         Host.Frames();
         Draw();
         Assert.Equal(1, clicks);
+        // Two boxes under the pointer, as a button inside its panel, sound once each.
+        var sounds = 0;
+        HudPointer.ButtonSound = kind => sounds++;
+        Host.Frames();
+        for (var frame = 0; frame < 2; frame++)
+        {
+            Host.Frames();
+            Assert.True(HudPointer.Hover(panel, -40f, -30f, 20f, 20f) && HudPointer.Hover(panel, -40f, -30f, 60f, 40f));
+        }
+        HudPointer.ButtonSound = null;
+        Assert.Equal(2, sounds);
         hold.Dispose();
         Host.Frames(2);
         Assert.False(HudPointer.Shown);
