@@ -322,10 +322,13 @@ internal sealed class MenuCanvas
             _textLast[0] = default;
         }
         var saved = label.fontSize;
+        var savedAuto = label.enableAutoSizing;
+        label.enableAutoSizing = false;
         label.fontSize = size / Math.Max(1e-5f, _textScale.y);
         var width = label.GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity).x
                     * _textScale.x;
         label.fontSize = saved;
+        label.enableAutoSizing = savedAuto;
         if (_widths.Count >= MaxWidths) _widths.Clear();
         return _widths[(text, size)] = width;
     }
