@@ -55,6 +55,7 @@ public sealed class ScreenArbiter
         claim.Last = now;
         claim.Preempted = preempted;
 
+        if (_holder != null && now - _holder.Last > WaitWindow) _holder = null;
         if (_holder != null)
         {
             // Strictly higher priority takes over. The displaced holder is dropped entirely, not

@@ -287,6 +287,13 @@ public class ScreenTests
         Assert.True(left.activeSelf);
         deck.Hide();
         Assert.False(left.activeSelf);
+        // One that stops asking without letting go loses the stage once its wait has run out.
+        over.PowerOn(0.1f);
+        Host.Frames(40);
+        deck.PowerOn(0.1f);
+        Assert.True(left.activeSelf);
+        deck.Hide();
+        over.Hide();
 
         // A timeline that does not cover the panels is refused with a reason.
         Assert.Null(mod.AddPowerOn("short", new PowerOnSpec
