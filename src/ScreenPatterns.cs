@@ -119,9 +119,9 @@ internal static class ScreenPatterns
     /// middle.</summary>
     public static float GlowBand(float v)
     {
-        // Full strength within 0.33 of each edge toward the middle; the inner third, within 1/6 of
+        // Full strength at each edge, fading toward the middle; the inner third, within 1/6 of
         // the centre, has none.
-        var d = Ease.Clamp01((Math.Abs(v - 0.5f) * 2f - 0.33f) / 0.67f);
+        var d = Ease.Clamp01((1f - Math.Abs(v - 0.5f) * 2f) / 0.67f);
         return (1f - d) * (1f - d);
     }
 
