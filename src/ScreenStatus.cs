@@ -54,7 +54,16 @@ public sealed class ScreenStatus
         else _held?.AcceptNativeUpdate();
         _held ??= new Borrow(text);
         // Layout is adjusted before the text is set so width is measured for the new line.
-        _held.Apply(line, Available(status), color);
+        try
+        {
+            _held.Apply(line, Available(status), color);
+        }
+        catch (ScreenTextLostException)
+        {
+            _held.Restore();
+            _held = null;
+            throw;
+        }
         ScreenTextWrite.Set(text, line, color);
         _held.Capture(line, color);
     }

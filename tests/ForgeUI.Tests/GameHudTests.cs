@@ -300,6 +300,13 @@ public class GameHudTests
         Assert.Null(line.ReadText());
         Assert.Throws<ScreenTextLostException>(() => line.Write(true, 0.3, "BARRIER 30", null));
         Assert.Equal("OTHER", text.text);
+        // A colour changed by another writer is reported once; the next write borrows afresh.
+        line.Write(true, 0.3, "BARRIER 30", Cyan);
+        text.color = Magenta;
+        Assert.Throws<ScreenTextLostException>(() => line.Write(true, 0.3, "BARRIER 30", Cyan));
+        Assert.False(line.Holding);
+        line.Write(true, 0.3, "BARRIER 30", Cyan);
+        Assert.Equal(("BARRIER 30", Cyan), (text.text, text.color));
         line.Write(false, 0, null, null);
         Assert.False(status.m_shieldUIParent.activeSelf);
     }
