@@ -52,9 +52,9 @@ public sealed class ScreenTimer
         // separately from a missing layer.
         if (timer.m_timerText == null)
             return color.HasValue ? ScreenTextRefusal.ColorUnsupported : ScreenTextRefusal.NoLayer;
-        // The original title and body are kept from the first show only, so repeated shows before
-        // Hide still restore the stock text.
-        _held ??= new Borrow(timer);
+        // The original title and body are kept from the first show on this timer instance only, so
+        // repeated shows before Hide still restore the stock text.
+        if (_held?.Timer != timer) _held = new Borrow(timer);
         timer.SetTimerActive(true);
         timer.UpdateTimerTitle(title);
         timer.SetTimerTextEnabled(true);
