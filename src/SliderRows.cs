@@ -206,7 +206,7 @@ internal sealed class SliderRows : PageRows
         {
             Group = this,
             Item = item,
-            Slider = source is null ? null : slider,
+            Slider = slider,
             Source = source,
         };
 
