@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ForgeUI.Tests;
 
-// The game's own HUD as mods change it (issue 13): parts hidden and given back, the HUD alone, the
+// The game's own HUD as mods change it: parts hidden and given back, the HUD alone, the
 // chat moved into a kit slot and restyled, and the game's text surfaces a mod writes through. Each
 // runs in a level and is read off the stand-in game's HUD objects.
 public class GameHudTests

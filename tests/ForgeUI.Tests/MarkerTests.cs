@@ -1,4 +1,4 @@
-// Issue 14's jobs: markers on the game's nav-marker layer (plain, enemy, counting down), teammate
+// Markers on the game's nav-marker layer (plain, enemy, counting down), teammate
 // tags on the rows and over the markers, pings, the camera readings, chat notices, the weapon list
 // and interaction prompts, each run as a calling mod or the game would and read off the stand-ins.
 using Enemies;
