@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ForgeUI;
 
-// One place decides what the banner is showing (v0.36.36).
+// One place decides what the banner is showing.
 //
 // Several modules share one banner. This is the decision, alone, so a later
 // owner is a rule change here and nowhere else.

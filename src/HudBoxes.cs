@@ -2,7 +2,7 @@ using System;
 
 namespace ForgeUI;
 
-// What counts as the same box a frame earlier (v0.36.36).
+// What counts as the same box a frame earlier.
 //
 // A box is placed from a target's screen-space bounds, and those are not one
 // measurement: measuring the same box twice can give it a slightly different

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ForgeUI;
 
-// One clock for an element's lifecycle (v0.36.36).
+// One clock for an element's lifecycle.
 //
 // A sequence runs a set of writes down one timeline, forwards to arrive and
 // backwards to leave. Each track moves its own element; the sequence only

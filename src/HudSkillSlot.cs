@@ -7,7 +7,7 @@ namespace ForgeUI;
 /// An ability slot: coloured border, icon or numeral at its centre, a radial cooldown sweep in
 /// the middle, a label beneath, and the binding in a small keycap along its base. When the ability
 /// is live it fills with colour and its readouts take the ability's own colour, so an active
-/// state reads at cockpit distance (lefthud-3f0). Generic: colour, command, cooldown.
+/// state reads at cockpit distance. Generic: colour, command, cooldown.
 /// </summary>
 public sealed class HudSkillSlot : HudWidget
 {
@@ -29,7 +29,7 @@ public sealed class HudSkillSlot : HudWidget
     /// Flash the border when cooldown reaches zero, then fall back to the normal frame.
     public bool ReadyFlash { get; set; } = true;
     /// The colour the slot takes while its state is live - its own colour, so the slot might be
-    /// warm or cool but is one slot, not two colours laid over each other (lefthud-3f0).
+    /// warm or cool but is one slot, not two colours laid over each other.
     public Color ActiveColour { get; set; } = UIKitColors.Orange;
     /// How full an active slot is made, of the colour behind the border.
     public float ActiveFill { get; set; } = 0.10f;
@@ -66,12 +66,12 @@ public sealed class HudSkillSlot : HudWidget
     public System.Func<int> Count { get; set; }
     /// <summary>
     /// Whether the ability is live now, so the slot asks for attention at a glance rather than
-    /// only on reading the timer - here, a heat that has not yet cooled. (lefthud-3f0)
+    /// only on reading the timer - here, a heat that has not yet cooled.
     /// </summary>
     public bool Active { get; set; }
     /// <summary>
     /// A value the ability itself reports, from 0 to 1, shown as a gauge along the slot's base.
-    /// Left out, no gauge is drawn. (lefthud-lrn)
+    /// Left out, no gauge is drawn.
     /// </summary>
     public System.Func<float> Progress { get; set; }
     /// <summary>How long the key is held before the slot fires - 0 means it simply fires.</summary>
@@ -85,7 +85,7 @@ public sealed class HudSkillSlot : HudWidget
 
     /// <summary>
     /// Whether the key's long hold has run out, so the command fires. It works out whether the
-    /// key is still down from the state passed each tick rather than from events (lefthud-w9i).
+    /// key is still down from the state passed each tick rather than from events.
     /// </summary>
     public bool Hold(bool down, float dt)
     {
@@ -96,7 +96,7 @@ public sealed class HudSkillSlot : HudWidget
 
     /// <summary>
     /// The key was pressed but the ability is not available: the slot's border flashes red
-    /// briefly on its next draw (lefthud-p4b).
+    /// briefly on its next draw.
     /// </summary>
     public void Deny() => _denyPending = true;
 
@@ -134,20 +134,19 @@ public sealed class HudSkillSlot : HudWidget
         float size = Math.Max(16f, Size) * unit;
         float cut = Math.Max(0f, Cut) * unit;
         // The label sits under the slot and joins the height, so it is not cut off.
-        float aboveH = label.Length > 0 ? 22f * unit : 0f;
+        float labelH = label.Length > 0 ? 22f * unit : 0f;
         // With a label the block is 22 units taller than the square; with none, height equals
         // size.
-        float height = size + aboveH;
+        float height = size + labelH;
 
         var (fx, fy) = HudFlow.Of(hud);
         float cx = ScreenMath.Span(fx, size) + size / 2;
         // The centre sits above the label band, so a 76-unit slot with a label spans 98 units and
         // its centre is 22 + 38 = 60 up from the block's edge.
-        float cy = ScreenMath.Span(fy, height) + aboveH + size / 2;
+        float cy = ScreenMath.Span(fy, height) + labelH + size / 2;
 
         Color plate = UIKitColors.Cockpit;
         // A live ability wears its own colour through the border, the fill, and the readout.
-        // (lefthud-3f0)
         Color accent = Active ? ActiveColour : plate;
         _canvas.Plate(cx, cy, size, size, cut, Active ? UIKitColors.Faded(ActiveColour, ActiveFill) : UIKitColors.Faded(UIKitColors.Plate, 0.35f));
 
@@ -180,7 +179,7 @@ public sealed class HudSkillSlot : HudWidget
             _canvas.Text(_cooldown.Text, cx, cy, 30, UIKitColors.Faded(plate, 0.95f), HudAlign.Centre, true);
         }
         // A hold still being made on a ready slot fills a ring around it, so the long hold reads
-        // as the key being kept down rather than nothing at all (lefthud-w9i).
+        // as the key being kept down rather than nothing at all.
         if (_holds && _hold.Running)
             _canvas.Ring(_hold, cx, cy, size * 0.82f, UIKitColors.Faded(plate, 0.35f), Color.clear, true);
         // Ready - flash the border briefly, then fall back
@@ -228,7 +227,7 @@ public sealed class HudSkillSlot : HudWidget
             }
         }
         // What the slot says about its own state - a temperature, right now - right of the slot
-        // on the bright reading line (lefthud-du5).
+        // on the bright reading line.
         if (note.Length > 0)
             _canvas.Text(note, cx + size / 2 + 8f * unit, cy, 14,
                 Active ? ActiveColour : UIKitColors.Faded(plate, 0.72f), HudAlign.Left);

@@ -29,9 +29,6 @@ namespace ForgeUI
         /// A flat white sprite, one unit square, that fills are drawn with.
         /// </summary>
         private static Sprite _white;
-        /// <summary>
-        /// Set nowhere in the code shown here.
-        /// </summary>
         private bool _layered;
 
         /// <summary>Set once this page says its text no longer fits, so it is said once.</summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ForgeUI;
 
-// One owner of the whole game screen (v0.36.36).
+// One owner of the whole game screen.
 //
 // Several pages want the game's dimmer and timeScale; this decides whose
 // opinion counts. Every claimant sends its claim each frame; the caller writes

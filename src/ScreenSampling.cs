@@ -3,7 +3,7 @@ using System;
 namespace ForgeUI;
 
 // What the game's camera reports for the screen, as a rectangle round the
-// screen's centre (v0.36.36).
+// screen's centre.
 internal readonly record struct ScreenSample(
     float CentreX,
     float CentreY,

@@ -3,7 +3,7 @@ using System;
 namespace ForgeUI;
 
 // What a HUD snipe shape should look like, as functions of the pixel they
-// would cover (v0.36.36).
+// would cover.
 //
 // A chamfer is a distance in pixels, so it cannot be a drawing at one
 // resolution: the renderer measures the box in real pixels and hands over the

@@ -3,8 +3,7 @@ using System.Globalization;
 
 namespace ForgeUI;
 
-// What a slider's handle does and what it says, unity-free so it can be proved
-// (v0.36.36).
+// What a slider's handle does and what it says, unity-free so it can be proved.
 internal static class SliderMath
 {
     // Move the handle by a step, kept between the track's ends

@@ -1,6 +1,6 @@
 namespace ForgeUI;
 
-// Hold or tap a key for anything that is a press-or-hold decision (v0.36.36).
+// Hold or tap a key for anything that is a press-or-hold decision.
 //
 // A tap toggles, a hold is on while held.
 //
