@@ -72,7 +72,7 @@ internal sealed class EnemyBarsView : HudWidget
 
         // Twelve is the slot count read from the book; a bar is skipped if its slot is unused, out
         // of sight or no longer tracked.
-        for (int i = 0; i < 12; i++)
+        for (int i = 0; i < EnemyBarBook.Capacity; i++)
         {
             ref EnemyBarBook.Bar bar = ref book.Bars[i];
 

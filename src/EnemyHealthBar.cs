@@ -196,8 +196,7 @@ internal static partial class EnemyHealthBars
         // A mask of 0 is replaced by the world mask; any non-zero mask set earlier is kept.
         _sightMask = _sightMask == 0 ? LayerManager.MASK_WORLD : _sightMask;
 
-        // 12 is the number of bar slots in every array here.
-        for (var index = 0; index < 12; index++)
+        for (var index = 0; index < EnemyBarBook.Capacity; index++)
         {
             ref var bar = ref Book.Bars[index];
             var damage = Damage[index];
@@ -296,19 +295,19 @@ internal static partial class EnemyHealthBars
     internal static bool Tracked(int slot) => Body[slot] != null;
 
     /// <summary>The damage behind each bar: its health field and max-health field.</summary>
-    private static readonly Dam_EnemyDamageBase[] Damage = new Dam_EnemyDamageBase[12];
+    private static readonly Dam_EnemyDamageBase[] Damage = new Dam_EnemyDamageBase[EnemyBarBook.Capacity];
 
     /// <summary>The enemy's transform, for the fallback position.</summary>
-    private static readonly Transform[] Body = new Transform[12];
+    private static readonly Transform[] Body = new Transform[EnemyBarBook.Capacity];
 
     /// <summary>The limb transforms the anchor reads each drawn frame.</summary>
-    private static readonly Transform[][] Points = new Transform[12][];
+    private static readonly Transform[][] Points = new Transform[EnemyBarBook.Capacity][];
 
     /// <summary>The skinned renderers of the body, the fallback anchor's tops.</summary>
-    private static readonly Renderer[][] Skins = new Renderer[12][];
+    private static readonly Renderer[][] Skins = new Renderer[EnemyBarBook.Capacity][];
 
-    private static readonly float[] Size = new float[12];
-    private static readonly Vector3[] Anchors = new Vector3[12];
+    private static readonly float[] Size = new float[EnemyBarBook.Capacity];
+    private static readonly Vector3[] Anchors = new Vector3[EnemyBarBook.Capacity];
     private static readonly int[] Due = new int[SightPerFrame];
 
     private static ConfigEntry<bool> _enabled;

@@ -7,7 +7,7 @@ public sealed class EnemyHealthBarStyle
     internal string Problem()
     {
         // Returns the first rule broken, or null when all hold.
-        if (MaxBars < 1 || MaxBars > 12) return "MaxBars must be 1..12";
+        if (MaxBars < 1 || MaxBars > EnemyBarBook.Capacity) return "MaxBars must be 1.." + EnemyBarBook.Capacity;
         // Written as a negated range so that NaN fails.
         if (!(Linger >= 0.5f && Linger <= 30f)) return "Linger must be 0.5..30 seconds";
         if (!(Range >= 5f && Range <= 200f)) return "Range must be 5..200 metres";

@@ -53,7 +53,7 @@ public sealed class HitFeedbackStyle
 	internal string? Problem()
 	{
 		// Every bound is inclusive. MaxNumbers 1 and 32 are both accepted.
-		if (MaxNumbers < 1 || MaxNumbers > 32) return "MaxNumbers must be 1.." + 32;
+		if (MaxNumbers < 1 || MaxNumbers > FloatingNumbers.Limit) return "MaxNumbers must be 1.." + FloatingNumbers.Limit;
 		// Written as negated ranges so a NaN value fails the check as well; a plain "< 8 || > 48"
 		// would let NaN through.
 		if (!(NumberPx >= 8f && NumberPx <= 48f)) return "NumberPx must be 8..48";

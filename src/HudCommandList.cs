@@ -86,9 +86,9 @@ public sealed class HudCommandList : HudWidget
     // ---- collision-aware dock ---------------------------------------------
     // Rectangles the list may not overlap: settled layout from
     // the previous pass plus vitals and the weapon list.
-    readonly HudBox[] _obstacles = new HudBox[48];
+    readonly HudBox[] _obstacles = new HudBox[MaxObstacles];
     /// <summary>
-    /// Must match the length of _obstacles; Add drops any rectangle past this count instead of
+    /// The length of _obstacles; Add drops any rectangle past this count instead of
     /// writing out of range.
     /// </summary>
     const int MaxObstacles = 48;
@@ -452,9 +452,9 @@ public sealed class HudCommandList : HudWidget
         float alpha = dim * shown;
 
         // One quiet plate and frame per row; usable rows get the brighter frame.
-        float cid = (left + right) / 2f;
-        c.Plate(cid * u, cy * u, width * u, h * u, 8f * u, Faded(PlateDark, 0.62f * shown));
-        c.Frame(cid * u, cy * u, width * u, h * u, 8f * u,
+        float midX = (left + right) / 2f;
+        c.Plate(midX * u, cy * u, width * u, h * u, 8f * u, Faded(PlateDark, 0.62f * shown));
+        c.Frame(midX * u, cy * u, width * u, h * u, 8f * u,
                 Faded(UIKitColors.Cockpit, (usable ? 0.42f : 0.18f) * alpha));
 
         // Everything inside the row reveals together once it has moved the last of
@@ -484,14 +484,14 @@ public sealed class HudCommandList : HudWidget
                 bool next = mode == CommandListMode.Entering && now && s == typed.Count;
 
                 // Armed codes go amber, and while ENTERING the typed prefix does.
-                float s6 = 26f * u;
-                c.Plate(cx * u, cy * u, s6, s6, 6f * u,
+                float chip = 26f * u;
+                c.Plate(cx * u, cy * u, chip, chip, 6f * u,
                         done? Faded(UIKitColors.Orange, 0.95f * grow): Faded(PlateDark, 0.7f * grow));
-                c.Frame(cx * u, cy * u, s6, s6, 6f * u,
+                c.Frame(cx * u, cy * u, chip, chip, 6f * u,
                         done? Faded(UIKitColors.Orange, grow): Faded(UIKitColors.Cockpit, (next ? 1f : 0.32f) * grow));
                 if (next)
                 {
-                    c.Frame(cx * u, cy * u, s6 - 2f * u, s6 - 2f * u, 5f * u,
+                    c.Frame(cx * u, cy * u, chip - 2f * u, chip - 2f * u, 5f * u,
                             Faded(UIKitColors.Cockpit, grow));
                 }
                 c.Sprite(UIKitSprites.ArrowGlyph(code[s]), cx * u, cy * u, Glyph * u, Glyph * u,

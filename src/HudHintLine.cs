@@ -51,12 +51,12 @@ public sealed class HudHintLine : HudWidget
         // Placed once from the right edge to measure the row, then moved by its width
         // when the line is centred or aligned the other way.
         (int x, int y) = HudFlow.Of(hud);
-        // 11 is half of Height, which centres the row vertically in its strip.
-        float yx = ScreenMath.Span(y, Height) + 11f;
-        float row = _row.Place(0f, yx);
+        // Half of Height centres the row vertically in its strip.
+        float centreY = ScreenMath.Span(y, Height) + Height / 2f;
+        float row = _row.Place(0f, centreY);
         // Right-aligned (x < 0) stays put. Left-aligned shifts by the full width, centred by half.
         float margin = x < 0 ? 0f : x > 0 ? row : row / 2f;
-        if (margin != 0f) _row.Place(margin, yx);
+        if (margin != 0f) _row.Place(margin, centreY);
     }
 
 }

@@ -82,7 +82,7 @@ public sealed class HudKeyHint : HudWidget
         // The cap is never narrower than it is tall, so a single-letter key is a square 22px cap.
         // Longer names get 14px of padding around their text.
         float u = c.Unit;
-        float cap = Math.Max(Height, TextWidth.Estimate(_keyName, KeyPx) + 14f) * u;
+        float cap = Math.Max(Height, TextWidth.Estimate(_keyName, KeyPx) + 2f * CapPad) * u;
         float labelWidth = label.Length > 0 ? TextWidth.Estimate(label, LabelPx) * u : 0f;
         // The icon takes a square of the hint's height plus an 8px gap ahead of the cap.
         float iconWidth = Icon != null ? (Height + 8f) * u : 0f;
@@ -112,7 +112,7 @@ public sealed class HudKeyHint : HudWidget
         // This is recorded even without a fade, so a fade added later does not count the very
         // first tick as coming back from hidden.
         _lastTick = now;
-        if (Icon != null) _canvas.Icon(Icon, left + 11f * u, cy, Height * u, Height * u, UIKitColors.Faded(UIKitColors.Text, alpha));
+        if (Icon != null) _canvas.Icon(Icon, left + Height / 2f * u, cy, Height * u, Height * u, UIKitColors.Faded(UIKitColors.Text, alpha));
         KeyCap.Draw(_canvas, keyX, cy, cap, Height * u, _keyName,
             UIKitColors.Faded(holding ? UIKitColors.Accent : UIKitColors.Line, alpha), UIKitColors.Faded(holding && held > .5f ? UIKitColors.OnAccent : UIKitColors.Bright, alpha),
             held, UIKitColors.Faded(UIKitColors.Accent, .85f * alpha));

@@ -399,7 +399,7 @@ internal static class ScreenStack
             if (!_shaderTried)
             {
                 _shaderTried = true;
-                _shader = UIKit.LoadShader(BuiltIn, ScreenEffectsShaderBytes.Read, "Assets/ForgeUIScreenEffects.shader");
+                _shader = UIKit.LoadShader(BuiltIn, ScreenEffectsShaderBytes.Read, ScreenEffectsShaderBytes.AssetName);
             }
             if (_shader == null) throw new InvalidOperationException("its shader is not loaded");
 

@@ -77,7 +77,7 @@ public sealed partial class UIKitMod
     }
 
     public GameHudHide? HideGameHud(string name,
-        GameHudPart keep = GameHudPart.NavMarkers | GameHudPart.Chat | GameHudPart.CrosshairFeedback | GameHudPart.GlassCurve)
+        GameHudPart keep = GameHudClaims.DefaultKeep)
     {
         string? full = Full(name, "game HUD claim");
 

@@ -21,8 +21,8 @@ public static class UIKitSprites
 
     /// <summary>Pie wedges, filled a forty-eighth of a turn at a time, disc and ring apart. Each step is
     /// its own sprite, built once on first use and kept; 49 entries so steps 1 to 48 index directly.</summary>
-    private static readonly Sprite[] DiscPies = new Sprite[49];
-    private static readonly Sprite[] RingPies = new Sprite[49];
+    private static readonly Sprite[] DiscPies = new Sprite[CooldownMath.PieSteps + 1];
+    private static readonly Sprite[] RingPies = new Sprite[CooldownMath.PieSteps + 1];
 
     /// <summary>A solid white 4x4 sprite at 4 pixels per unit.</summary>
     public static Sprite Pixel => _pixel ?? (_pixel = NativeUi.Build("ForgeUI.Pixel", 4, 4, 4,
@@ -122,7 +122,7 @@ public static class UIKitSprites
     public static Sprite Pie(int step, bool ring = false)
     {
         // Any step outside 1..48 is clamped, so 0 gives the smallest wedge and 100 a full disc.
-        step = Math.Clamp(step, 1, 48);
+        step = Math.Clamp(step, 1, CooldownMath.PieSteps);
         ref Sprite slot = ref (ring ? RingPies : DiscPies)[step];
         return slot ?? (slot = BuildPie(step, ring));
     }
@@ -133,7 +133,7 @@ public static class UIKitSprites
     public static bool WarmPies(int count, bool ring = false)
     {
         var slots = ring ? RingPies : DiscPies;
-        for (var step = 1; step <= 48; ++step)
+        for (var step = 1; step <= CooldownMath.PieSteps; ++step)
         {
             if (slots[step] != null) continue;
             // Stops once count is used up; a count of zero or less builds nothing and reports
@@ -147,7 +147,7 @@ public static class UIKitSprites
     private static Sprite BuildPie(int step, bool ring)
     {
         // Step 12 fills 12/48 of a turn, a quarter, i.e. π/2 radians.
-        var filled = step / 48f * Mathf.PI * 2f;
+        var filled = step / (float)CooldownMath.PieSteps * Mathf.PI * 2f;
         return NativeUi.Build("ForgeUI." + (ring ? "Ring" : "Disc") + step, 48, 48, 48,
             (x, y) =>
             {
