@@ -56,7 +56,7 @@ namespace ForgeUI;
 		private static void Skin(TextMeshPro text, float size, Color? colour,
 			bool bold, float? right) {
 			if (text == null || text.WasCollected) return;
-			var key = (nint) text.Pointer;
+			var key = text.Pointer;
 			// Original values are captured only on the first touch, so Restore always returns to
 			// the game's own look rather than to an earlier restyle.
 			if (!Texts.TryGetValue(key, out TextWas was)) {
@@ -132,7 +132,7 @@ namespace ForgeUI;
 		}
 
 		private static void Track(TextMeshPro text) {
-			var p = (nint) text.Pointer;
+			var p = text.Pointer;
 			for (int i = 0; i < Alphas.Count; i++)
 				if (Alphas[i].Text.Pointer == p) return;
 			float alpha = text.color.a;
@@ -213,7 +213,7 @@ namespace ForgeUI;
 		}
 
 		private static void Recolour(PUI_GameEventLog_Item item, ChatLook look) {
-			var key = (nint) item.Pointer;
+			var key = item.Pointer;
 			if (Lines.ContainsKey(key)) return;
 			Lines[key] = new LineWas {
 				Item = item,
@@ -270,24 +270,23 @@ namespace ForgeUI;
 			}
 			Lines.Clear();
 			foreach (TextWas was in Texts.Values) {
-				TextWas restore = was;
-				TextMeshPro text = restore.Text;
+				TextMeshPro text = was.Text;
 				if (text == null || text.WasCollected) continue;
-				text.font = restore.Font;
-				text.fontSharedMaterial = restore.Material;
-				text.fontSize = restore.Size;
-				text.fontStyle = restore.Style;
-				if (restore.Fitted) {
+				text.font = was.Font;
+				text.fontSharedMaterial = was.Material;
+				text.fontSize = was.Size;
+				text.fontStyle = was.Style;
+				if (was.Fitted) {
 					RectTransform rect = text.rectTransform;
-					rect.sizeDelta = restore.SizeDelta;
-					rect.localPosition = restore.Position;
-					text.overflowMode = restore.Overflow;
-					text.enableWordWrapping = restore.Wrapping;
+					rect.sizeDelta = was.SizeDelta;
+					rect.localPosition = was.Position;
+					text.overflowMode = was.Overflow;
+					text.enableWordWrapping = was.Wrapping;
 				}
-				if (restore.Coloured) {
+				if (was.Coloured) {
 					Color a = text.color;
-					text.color = new Color(restore.Colour.r, restore.Colour.g,
-						restore.Colour.b, a.a);
+					text.color = new Color(was.Colour.r, was.Colour.g,
+						was.Colour.b, a.a);
 				}
 			}
 			Texts.Clear();

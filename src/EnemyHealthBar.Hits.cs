@@ -13,7 +13,7 @@ internal static partial class EnemyHealthBars
         if (style == null) return;
         // The damage base is the key, as for the hit feedback. An evicted enemy's slot is taken over
         // whole by the Attach below.
-        var slot = Book.Hit((nint)target.Pointer, Time.time, before, after, target._HealthMax_k__BackingField,
+        var slot = Book.Hit(target.Pointer, Time.time, before, after, target._HealthMax_k__BackingField,
             style.MaxBars, out _);
         if (Damage[slot] == null || Damage[slot].Pointer != target.Pointer) Attach(slot, target);
     }

@@ -475,8 +475,7 @@ namespace ForgeUI
                     Root(into, layer?.m_wardenIntel);
                     break;
                 case GameHudPart.Crosshair:
-                    var xhLayer = GuiManager.CrosshairLayer;
-                    var crosshairs = xhLayer?.m_crosshairs;
+                    var crosshairs = GuiManager.CrosshairLayer?.m_crosshairs;
                     if (crosshairs == null) break;
                     for (var i = 0; i < crosshairs.Length; i++) Root(into, crosshairs[i]);
                     break;

@@ -114,7 +114,7 @@ public sealed class GameObjectives
 	{
 		// Every row starts hidden with empty texts, so the first reading compares against real
 		// values instead of defaults.
-		for (var i = 0; i < 3; i += 1) _layers[i] = new ObjectiveLayer((ObjectiveTier)(byte)i, "", "", "", ObjectiveStatus.FindLocationInfo, false);
+		for (var i = 0; i < 3; i += 1) _layers[i] = new ObjectiveLayer((ObjectiveTier)i, "", "", "", ObjectiveStatus.FindLocationInfo, false);
 	}
 
 	/// <summary>Bumped on every change. Only when read.</summary>

@@ -12,7 +12,7 @@ namespace ForgeUI;
 public sealed class HudArcGauge : HudWidget
 {
     const int Steps = 40; // step count when no cell count is known
-    const float F = 0.017453292f; // degrees to radians
+    const float DegToRad = 0.017453292f;
     readonly System.Func<float> _value;
     readonly ArcSide _side;
     HudCanvas? _canvas;
@@ -128,7 +128,7 @@ public sealed class HudArcGauge : HudWidget
             float ir = radius - thick - 5f * u;
             Color ring = UIKitColors.Faded(UIKitColors.Cockpit, 0.1f);
             for (int i = 0; i < 24; i++)
-                Arc(GaugeMath.ArcAngle(_side, Sweep, (float)i / 24f), GaugeMath.ArcAngle(_side, Sweep, (float)(i + 1) / 24f), ir, ring, u);
+                Arc(GaugeMath.ArcAngle(_side, Sweep, i / 24f), GaugeMath.ArcAngle(_side, Sweep, (i + 1) / 24f), ir, ring, u);
         }
         int ticks = Math.Max(0, OuterTicks);
         if (ticks > 0)
@@ -140,7 +140,7 @@ public sealed class HudArcGauge : HudWidget
             {
                 // A single tick sits at the middle of the sweep. With more ticks, the first and
                 // last fall on the two ends.
-                float angle = GaugeMath.ArcAngle(_side, Sweep, ticks == 1 ? 0.5f : (float)i / (ticks - 1)) * F;
+                float angle = GaugeMath.ArcAngle(_side, Sweep, ticks == 1 ? 0.5f : (float)i / (ticks - 1)) * DegToRad;
                 _canvas.Line(MathF.Cos(angle) * tr, MathF.Sin(angle) * tr, MathF.Cos(angle) * (tr + 5f * u), MathF.Sin(angle) * (tr + 5f * u), u, tickCol);
             }
         }
@@ -157,7 +157,7 @@ public sealed class HudArcGauge : HudWidget
             if (_readoutText.Length > 0)
             {
                 // Just past the 0 end, outboard along the arc's own direction with a small nudge
-                float angle = (GaugeMath.ArcAngle(_side, Sweep, 0f) - Sign() * 6f) * F;
+                float angle = (GaugeMath.ArcAngle(_side, Sweep, 0f) - Sign() * 6f) * DegToRad;
                 float lr = radius + 12f * u;
                 _canvas.Text(_readoutText, MathF.Cos(angle) * lr, MathF.Sin(angle) * lr, 18f, fill, align, bold: true);
             }
@@ -165,7 +165,7 @@ public sealed class HudArcGauge : HudWidget
         if (EndIcon != null)
         {
             // Resource icon just past the full end
-            float angle = (GaugeMath.ArcAngle(_side, Sweep, 1f) + Sign() * 7f) * F;
+            float angle = (GaugeMath.ArcAngle(_side, Sweep, 1f) + Sign() * 7f) * DegToRad;
             float er = radius + 10f * u;
             _canvas.Icon(EndIcon, MathF.Cos(angle) * er, MathF.Sin(angle) * er, 14f * u, 14f * u, UIKitColors.Faded(fill, 0.8f));
         }
@@ -183,7 +183,7 @@ public sealed class HudArcGauge : HudWidget
     // Arc piece between two angles in degrees, drawn as a straight line
     void Arc(float a0, float a1, float radius, Color colour, float thickness)
     {
-        float ra = a0 * F, rb = a1 * F;
+        float ra = a0 * DegToRad, rb = a1 * DegToRad;
         _canvas!.Line(MathF.Cos(ra) * radius, MathF.Sin(ra) * radius, MathF.Cos(rb) * radius, MathF.Sin(rb) * radius, thickness, colour);
     }
 

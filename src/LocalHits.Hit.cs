@@ -28,7 +28,7 @@ internal static partial class LocalHits
         var after = target._Health_k__BackingField;
         // Only the hit that took the last health counts as the kill; a hit on a body already at zero does not.
         var killed = _hitBefore > 0f && after <= 0f;
-        HitFeedbacks.LocalHit((nint)target.Pointer, _hitBefore - after, position, killed);
+        HitFeedbacks.LocalHit(target.Pointer, _hitBefore - after, position, killed);
         EnemyHealthBars.Hit(target, _hitBefore, after);
     }
 }

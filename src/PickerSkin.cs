@@ -449,8 +449,7 @@ internal sealed class PickerDetailSkin
         if (art != null) canvas.Icon(art, MenuCanvas.Inset(pic, h * 0.035f), Color.white);
 
         // corner brackets just inside the bay
-        var screen = MenuCanvas.Inset(pic, 8f);
-        Brackets(canvas, screen);
+        Brackets(canvas, MenuCanvas.Inset(pic, 8f));
 
         // the subtitle with its accent dot, then the title
         float y = pic.yMin - h * 0.045f;

@@ -43,8 +43,7 @@ internal static class ScreenTextWrite
         text.SetText(body);
         if (color.HasValue)
         {
-            Color value = color.GetValueOrDefault();
-            text.color = value;
+            text.color = color.GetValueOrDefault();
         }
 
         // Reads back both values so a silent rejection by the text component surfaces as an
