@@ -318,11 +318,11 @@ public sealed partial class BootMessage
             // Letters typed so far, spread evenly over CheckType. Example: 10 letters 0.05 s in
             // gives 5.
             int visible = (int)(label.Length * Math.Min(1f, (b - at) / Math.Max(0.0001f, t.CheckType)));
-            string shown2 = letters[Math.Clamp(visible, 0, label.Length)];
-            Text(shown2, left, cy, l.CheckPx, 0, l.Accent, 0.9f * fade);
+            string typedText = letters[Math.Clamp(visible, 0, label.Length)];
+            Text(typedText, left, cy, l.CheckPx, 0, l.Accent, 0.9f * fade);
             // A block cursor follows the typed text until the row is complete.
             if (visible < label.Length)
-                Rect(left + W(shown2, l.CheckPx) + 6f, cy, 8f, l.CheckPx * 0.85f, l.Bright, 0.85f * fade);
+                Rect(left + W(typedText, l.CheckPx) + 6f, cy, 8f, l.CheckPx * 0.85f, l.Bright, 0.85f * fade);
             if (b >= at + t.CheckOk)
             {
                 float okW = W(_ok, l.CheckPx);

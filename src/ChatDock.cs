@@ -261,13 +261,13 @@ internal static class ChatDock {
                         && System.Math.Abs(cornerPx.y - measurePx.y) < 0.5f) return;
                 // The original depth of the corner is reused so the shift stays in the chat's own
                 // plane.
-                UnityEngine.Vector3 now = cam != null
+                UnityEngine.Vector3 targetWorld = cam != null
                         ? cam.ScreenToWorldPoint(new UnityEngine.Vector3(
                                 measurePx.x, measurePx.y, cornerPx.z))
                         : new UnityEngine.Vector3(measurePx.x, measurePx.y, cornerWorld.z);
                 // Moving by the difference of the corners keeps the pivot and size as they were;
                 // only the bottom-left corner lands on the slot.
-                _rect.position += now - cornerWorld;
+                _rect.position += targetWorld - cornerWorld;
         }
 
         private static float Lines(float ceiling) {
@@ -287,20 +287,20 @@ internal static class ChatDock {
                                 // Hidden renderers are remembered in Overflow, so only lines this
                                 // code hid get turned back on, and lines the game disabled stay
                                 // off.
-                                bool out_ = ChatDockMath.Overflows(ceiling, lineBottom);
-                                TMPro.TextMeshPro ltext = item.m_text;
-                                UnityEngine.Renderer rend = ltext != null
-                                        && !ltext.WasCollected ? ltext.renderer : null;
+                                bool overflows = ChatDockMath.Overflows(ceiling, lineBottom);
+                                TMPro.TextMeshPro lineText = item.m_text;
+                                UnityEngine.Renderer rend = lineText != null
+                                        && !lineText.WasCollected ? lineText.renderer : null;
                                 if (rend != null) {
-                                        var p = (nint)rend.Pointer;
-                                        if (out_) {
+                                        var p = rend.Pointer;
+                                        if (overflows) {
                                                 if (rend.enabled) {
                                                         rend.enabled = false;
                                                         Overflow[p] = rend;
                                                 }
                                         } else if (Overflow.Remove(p)) rend.enabled = true;
                                 }
-                                if (!out_ && lineBottom > bottom) bottom = lineBottom;
+                                if (!overflows && lineBottom > bottom) bottom = lineBottom;
                         }
                 }
                 // Dead keys are gathered first and removed afterwards, because the dictionary

@@ -25,7 +25,7 @@ namespace ForgeUI;
 				// canvas expects positions.
 				float cx = (box.Left + box.Right) / 2f - HudScreen.CentreX;
 				float cy = (box.Bottom + box.Top) / 2f - HudScreen.CentreY;
-				float top = box.Bottom - HudScreen.CentreY;
+				float bottom = box.Bottom - HudScreen.CentreY;
 				float radius = 12f * px;
 				_canvas.Plate(cx, cy, box.Width, box.Height, radius,
 					UIKitColors.Faded(UIKitColors.Plate, 0.8f * alpha));
@@ -33,9 +33,9 @@ namespace ForgeUI;
 				// past the plate.
 				float band = System.Math.Min(box.Height - 4f * px,
 					10f + ChatDock.Band - 2.5f);
-				_canvas.Rect(cx, top + band / 2f + px, box.Width - 4f * px,
+				_canvas.Rect(cx, bottom + band / 2f + px, box.Width - 4f * px,
 					band - 2f * px, UIKitColors.Faded(hue, 0.16f * alpha));
-				_canvas.Rect(cx, top + band, box.Width - 24f * px, px,
+				_canvas.Rect(cx, bottom + band, box.Width - 24f * px, px,
 					UIKitColors.Faded(hue, 0.55f * alpha));
 				_canvas.Frame(cx, cy, box.Width, box.Height, radius,
 					UIKitColors.Faded(UIKitColors.Bright, 0.95f * alpha));

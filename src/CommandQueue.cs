@@ -168,13 +168,13 @@ internal sealed class CommandMotion
         }
 
         // Any value that has not yet reached its target clears this, leaving Settled false.
-        var busy = true;
-        Table = Approach(Table, _tableTarget, dt, ref busy);
-        Note = Approach(Note, _noteTarget, dt, ref busy);
+        var settled = true;
+        Table = Approach(Table, _tableTarget, dt, ref settled);
+        Note = Approach(Note, _noteTarget, dt, ref settled);
         // Codes snaps within 0.05, looser than the other weights.
-        Codes = Approach(Codes, codes, dt, ref busy, 0.05f);
-        for (var i = 0; i < count; i++) _shown[i] = Approach(_shown[i], _shownTarget[i], dt, ref busy);
-        Settled = busy;
+        Codes = Approach(Codes, codes, dt, ref settled, 0.05f);
+        for (var i = 0; i < count; i++) _shown[i] = Approach(_shown[i], _shownTarget[i], dt, ref settled);
+        Settled = settled;
     }
 
     static float Approach(float value, float target, float dt, ref bool settled, float snap = Settle)

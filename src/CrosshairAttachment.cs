@@ -159,8 +159,8 @@ internal static class CrosshairAttachments
         pieces.Ring = Copy(template, root.transform, _ring, "Ring");
         pieces.Dot = Copy(template, root.transform, _dot, "Dot");
         pieces.Mark = Copy(template, root.transform, _markRing, "Mark");
-        for (var lit = 0; lit < MaxTicks; lit++)
-            pieces.Ticks[lit] = Copy(template, root.transform, UIKitSprites.Pixel, "Tick" + lit);
+        for (var index = 0; index < MaxTicks; index++)
+            pieces.Ticks[index] = Copy(template, root.transform, UIKitSprites.Pixel, "Tick" + index);
         return pieces;
     }
 

@@ -969,8 +969,8 @@ namespace ForgeUI
             if (flow < 0) return Ease.Clamp01((right - front) / width);
             // For example, with an opened span from -20 to 20 and an element from 10 to 30, the
             // overlap is 10, which returns 0.5.
-            var middle = Math.Max(0f, Math.Min(right, front) - Math.Max(left, other));  // overlap with [other,front]
-            return Ease.Clamp01(middle / width);
+            var overlap = Math.Max(0f, Math.Min(right, front) - Math.Max(left, other));  // overlap with [other,front]
+            return Ease.Clamp01(overlap / width);
         }
     }
 }

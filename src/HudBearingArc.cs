@@ -194,14 +194,14 @@ public sealed class HudBearingArc : HudWidget
             // 2.5-8.5 degrees, then a fainter 8.5-14.5.
             if (Tail > 0f && st >= EnemyAlert.Awake)
             {
-                Color t = UIKitColors.Faded(c, 0.5f);
-                for (int s2 = -1; s2 <= 1; s2 += 2)
+                Color tailColour = UIKitColors.Faded(c, 0.5f);
+                for (int side = -1; side <= 1; side += 2)
                 {
-                    (float a, float b, _) = Bearing.ArcPoint(az + s2 * 2.5f, radius, span);
-                    (float c2, float d, _) = Bearing.ArcPoint(az + s2 * (2.5f + Tail / 2), radius, span);
-                    (float e, float f, _) = Bearing.ArcPoint(az + s2 * (2.5f + Tail), radius, span);
-                    _canvas.Line(a, b, c2, d, 1.4f * u, t);
-                    _canvas.Line(c2, d, e, f, 1.4f * u, UIKitColors.Faded(t, 0.4f));
+                    (float x0, float y0, _) = Bearing.ArcPoint(az + side * 2.5f, radius, span);
+                    (float x1, float y1, _) = Bearing.ArcPoint(az + side * (2.5f + Tail / 2), radius, span);
+                    (float x2, float y2, _) = Bearing.ArcPoint(az + side * (2.5f + Tail), radius, span);
+                    _canvas.Line(x0, y0, x1, y1, 1.4f * u, tailColour);
+                    _canvas.Line(x1, y1, x2, y2, 1.4f * u, UIKitColors.Faded(tailColour, 0.4f));
                 }
             }
         }

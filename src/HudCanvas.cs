@@ -804,8 +804,8 @@ public sealed partial class HudCanvas
             HudAlign.Left => x,
             _ => x - width,
         };
-        // With the text fully shown, cut stays 0 and the fast path stays open.
-        var cut = 0;
+        // With the text fully shown, typed stays 0 and the fast path stays open.
+        var typed = 0;
         var visible = int.MaxValue;
         if (_revealing && !_overlay)
         {
@@ -816,7 +816,7 @@ public sealed partial class HudCanvas
                 visible = (int)MathF.Ceiling(text.Length * share);
                 // The +1 keeps the mark above zero even when nothing shows yet. "STATUS" at share
                 // 0.4 shows 3 characters and records 4; at share 0 it records 1.
-                cut = visible + 1;
+                typed = visible + 1;
             }
             colour = Flashed(colour);
         }
@@ -825,7 +825,7 @@ public sealed partial class HudCanvas
         {
             A = x, B = y, C = px, D = width,
             R = colour.r, G = colour.g, Bl = colour.b, Al = colour.a, Align = (byte)align, Face = face,
-            Text = text, Typed = cut,
+            Text = text, Typed = typed,
         };
         label.transform.localPosition = new Vector3(origin,
             y - Lift(label.font) * size, 0f);

@@ -77,9 +77,9 @@ public sealed class HudInteraction : HudWidget
         // Placing at the game prompt wins over Above. Above does a dry run (no drawing) to find
         // the last row's height. It then shifts the stack so that row ends Offset units above
         // centre.
-        if (AtGamePrompt && GameHeight(hud, false, out float gap)) y = gap; else if (Above) y = Offset * u - Stack(_canvas, false, u, 0.0f, game);
+        if (AtGamePrompt && GameHeight(hud, false, out float promptY)) y = promptY; else if (Above) y = Offset * u - Stack(_canvas, false, u, 0.0f, game);
         // NaN means the message block carries on directly below the prompt rows.
-        _messageStart = AtGameMessage && GameHeight(hud, true, out float messagegap) ? messagegap : float.NaN;
+        _messageStart = AtGameMessage && GameHeight(hud, true, out float messageY) ? messageY : float.NaN;
         Stack(_canvas, true, u, y, game);
         _canvas.End();
     }

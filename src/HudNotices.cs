@@ -39,9 +39,9 @@ internal sealed class NoticesView : HudWidget {
             if (_view == null) return null;
             _view.Visible = false;
         }
-        var handle2 = new HudNotices(id);
-        Handles.Add(handle2);
-        return handle2;
+        var created = new HudNotices(id);
+        Handles.Add(created);
+        return created;
     }
 
     private HudCanvas _canvas;

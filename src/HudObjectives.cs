@@ -49,7 +49,7 @@ public sealed class HudObjectives : HudWidget
     private readonly System.Collections.Generic.List<string> _shown = [];
 
     /// The coloured spans of the run being wrapped, and the colour they are marked up in.
-    private readonly System.Collections.Generic.List<(int At, int Length)> _spans = [];
+    private readonly System.Collections.Generic.List<(int Start, int End)> _spans = [];
 
     private string _highlight = "";
 

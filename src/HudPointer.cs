@@ -160,11 +160,11 @@ public static class HudPointer
 
         // Identifies a box by its element and rounded place and width, but not its height; a box
         // that differs only in height counts as the same box.
-        var now = HashCode.Combine(hud, (int)MathF.Round(x), (int)MathF.Round(y), (int)MathF.Round(width));
-        _hoverNow.Add(now);
+        var box = HashCode.Combine(hud, (int)MathF.Round(x), (int)MathF.Round(y), (int)MathF.Round(width));
+        _hoverNow.Add(box);
         // _hoverBefore holds the last frame's boxes, so the sound plays on the first frame only. A
         // frame where Hover is not called clears it, and the next call sounds again.
-        if (!_hoverBefore.Contains(now))
+        if (!_hoverBefore.Contains(box))
         {
             ButtonSound?.Invoke(ButtonSoundKind.Hover);
         }

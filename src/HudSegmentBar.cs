@@ -153,10 +153,10 @@ public sealed class HudSegmentBar : HudWidget
         _lit = lit;
 
         // Optional overlay row: own provider + own ease, drawn above the bar.
-        float ohov = Overlay != null ? Read(Overlay, "overlay") : -1f;
+        float overlayValue = Overlay != null ? Read(Overlay, "overlay") : -1f;
         // The progress reading is signed: a non-finite or failed read gives -1, which means none.
         float overlayHeldAt = OverlayProgress != null ? Read(OverlayProgress, "overlay progress", signed: true) : -1f;
-        float uhov = Under != null ? Read(Under, "under") : -1f;
+        float underValue = Under != null ? Read(Under, "under") : -1f;
         float infectionShown = Infection != null ? Read(Infection, "infection") : 0f;
         bool overlayLive = Overlay != null && (OverlayShown == null || ReadBool(OverlayShown));
         // An OverlaySegments of 0 or less follows the main row's count; both are held to
@@ -166,10 +166,10 @@ public sealed class HudSegmentBar : HudWidget
         {
             // While the overlay is hidden the trail keeps snapping to the value, so it does not
             // sweep in a stale wake when the row shows again.
-            if (!_overlayTrailSet || !overlayLive) { _overlayTrail.Reset(ohov); _overlayTrailSet = true; }
-            _overlayTrail.Update(ohov, dt);
-            _overlayHits.Update(ohov, overlayLive, now);
-            _overlayMotion.Update(ohov, dt, now, EaseRate, overlayN, false, -1f, OverlayReadoutMax);
+            if (!_overlayTrailSet || !overlayLive) { _overlayTrail.Reset(overlayValue); _overlayTrailSet = true; }
+            _overlayTrail.Update(overlayValue, dt);
+            _overlayHits.Update(overlayValue, overlayLive, now);
+            _overlayMotion.Update(overlayValue, dt, now, EaseRate, overlayN, false, -1f, OverlayReadoutMax);
         }
         float overlayShown = Overlay != null ? _overlayMotion.Shown : 0f;
 
@@ -204,20 +204,20 @@ public sealed class HudSegmentBar : HudWidget
             + (Under != null ? 4f + UnderHeight : 0f) + (Ruler ? 7f : 0f);
         float rowHeight = Math.Max(hRaised, ReadoutPx) * u;
         var (sx, sy) = HudFlow.Of(hud);
-        // The reserve goes on both sides so the bar stays centred in the span. cx is its left edge
-        // and cy its right edge, which is an x value despite the name.
-        float cx = ScreenMath.Span(sx, readoutWidth + w + readoutWidth) + readoutWidth;
-        float cy = cx + w;
-        float cyB = ScreenMath.Span(sy, rowHeight + curve) + rowHeight / 2f + curve;
+        // The reserve goes on both sides so the bar stays centred in the span. barLeft is its left
+        // edge and barRight its right edge.
+        float barLeft = ScreenMath.Span(sx, readoutWidth + w + readoutWidth) + readoutWidth;
+        float barRight = barLeft + w;
+        float centreY = ScreenMath.Span(sy, rowHeight + curve) + rowHeight / 2f + curve;
         // Stacking cursor for the rows; readouts centre on the main row.
-        float barY = cyB + hRaised * u / 2f;
+        float barY = centreY + hRaised * u / 2f;
         // The readouts line up with the centre of the main row, below the overlay row and its
         // 2-unit spacing.
         float mainY = barY - ((Overlay != null ? OverlayHeight + 2f : 0f) + Height / 2f) * u;
 
         // Backing plate behind the bars and readouts.
         if (Plate > 0f)
-            _canvas.Plate((cx + cy) / 2f, cyB, w + 2f * readoutWidth + 24f * u, rowHeight + 14f * u, 10f * u,
+            _canvas.Plate((barLeft + barRight) / 2f, centreY, w + 2f * readoutWidth + 24f * u, rowHeight + 14f * u, 10f * u,
                 UIKitColors.Faded(UIKitColors.Plate, Ease.Clamp01(Plate)));
 
         if (Overlay != null)
@@ -226,12 +226,12 @@ public sealed class HudSegmentBar : HudWidget
             // The overlay starts one lean in and is one lean narrower. When its count equals the
             // main row's, the gap grows by a lean so its segment edges line up with the main
             // row's.
-            float ox = cx + lean, ow = w - lean, rb = overlayN == n ? gap + lean : gap;
+            float ox = barLeft + lean, ow = w - lean, rb = overlayN == n ? gap + lean : gap;
             if (overlayLive)
             {
-                // Ohov is -1 when there is no provider and 0 when the read failed or is empty, so
-                // both cases show the dim red row.
-                if (ohov <= 0f) // no value: the whole row dim red, progress drawn over it
+                // overlayValue is -1 when there is no provider and 0 when the read failed or is
+                // empty, so both cases show the dim red row.
+                if (overlayValue <= 0f) // no value: the whole row dim red, progress drawn over it
                 {
                     Band(ox, oy, oh, overlayN, 0f, rb, curve, 0f, 1f, UIKitColors.Faded(UIKitColors.Red, 0.4f), HudSegmentBar.BandLook.Flat, ow);
                     if (overlayHeldAt > 0f)
@@ -256,8 +256,8 @@ public sealed class HudSegmentBar : HudWidget
 
                 if (overlayText.Length > 0)
                 {
-                    var oc = Color.Lerp(UIKitColors.Faded(ohov <= 0f ? UIKitColors.Red : OverlayColour, 0.95f), Color.white, hitFlash);
-                    float orightEdge = cx - 22f * u;
+                    var oc = Color.Lerp(UIKitColors.Faded(overlayValue <= 0f ? UIKitColors.Red : OverlayColour, 0.95f), Color.white, hitFlash);
+                    float orightEdge = barLeft - 22f * u;
                     float oUsed = _canvas.Text(overlayText, orightEdge, mainY - curve, OverlayReadoutPx, oc, HudAlign.Right, bold: true);
                     if (OverlayIcon != null)
                         _canvas.Icon(OverlayIcon, orightEdge - oUsed - 4f * u - iconPx / 2f, mainY - curve, iconPx, iconPx, oc);
@@ -273,13 +273,13 @@ public sealed class HudSegmentBar : HudWidget
         float mh = Height * u, my = barY - mh / 2f;
         Color track = UIKitColors.Tone(readTone, Colour);
         // Hollow track for the empty remainder.
-        Band(cx, my, mh, n, lean, gap, curve, shown, 1f, track, HudSegmentBar.BandLook.Hollow);
+        Band(barLeft, my, mh, n, lean, gap, curve, shown, 1f, track, HudSegmentBar.BandLook.Hollow);
         // Trail behind the main fill.
         if (Trail && _trail.Trail > shown + 0.002f)
-            Band(cx, my, mh, n, lean, gap, curve, shown, Math.Min(_trail.Trail, 1f),
+            Band(barLeft, my, mh, n, lean, gap, curve, shown, Math.Min(_trail.Trail, 1f),
                 UIKitColors.Faded(readTone == MeterTone.Critical ? UIKitColors.Red : UIKitColors.Orange, 0.8f), HudSegmentBar.BandLook.Flat);
         // Fill: each segment is its own top-lit skewed quad.
-        Band(cx, my, mh, n, lean, gap, curve, 0f, shown, toneCol, HudSegmentBar.BandLook.Lit);
+        Band(barLeft, my, mh, n, lean, gap, curve, 0f, shown, toneCol, HudSegmentBar.BandLook.Lit);
         // Engage pop over newly lit segments.
         float seg = (w - gap * (n - 1)) / n;
         for (int s = 0; s < n; s++)
@@ -287,7 +287,7 @@ public sealed class HudSegmentBar : HudWidget
             // Each pop lasts 80 ms from the moment its segment lit. Slots that were never stamped
             // hold 0, which is long past, so they are skipped.
             if (now - _filledAt[s] >= 0.08f) continue;
-            float px = cx + s * (seg + gap) + seg / 2f;
+            float px = barLeft + s * (seg + gap) + seg / 2f;
             float py = my - GaugeMath.Droop((s + 0.5f) / n, curve);
             _canvas.Skew(px, py, seg, mh, Math.Min(lean, seg / 2f),
                 UIKitColors.Faded(Color.white, 0.7f));
@@ -302,7 +302,7 @@ public sealed class HudSegmentBar : HudWidget
             Color minor = UIKitColors.Faded(UIKitColors.Cockpit, 0.15f), major = UIKitColors.Faded(UIKitColors.Cockpit, 0.38f);
             for (int t = 0; t <= 40; t++)
             {
-                float frac = t / 40f, tx = cx + w * frac;
+                float frac = t / 40f, tx = barLeft + w * frac;
                 float tdrop = GaugeMath.Droop(frac, curve);
                 // A tick is big when t/40 falls on a segment boundary, that is when t × segments
                 // is a multiple of 40. Example: 8 segments give big ticks every 5 ticks.
@@ -318,35 +318,35 @@ public sealed class HudSegmentBar : HudWidget
         if (Under != null)
         {
             barY -= 4f * u;
-            float uh = UnderHeight * u, my2 = barY - uh / 2f;
+            float uh = UnderHeight * u, underY = barY - uh / 2f;
             const float S = 0.001f;
             // Keeping the warn level at least S above the critical level stops the division below
             // from hitting zero or going negative. Example: warn 0.5, critical 0.25 and fill 0.375
             // give heat 0.5.
             float fillWarnAt = Math.Max(UnderWarnAt, UnderCriticalAt + S);
-            float heat = 1f - Ease.Clamp01((uhov - UnderCriticalAt) / (fillWarnAt - UnderCriticalAt));
+            float heat = 1f - Ease.Clamp01((underValue - UnderCriticalAt) / (fillWarnAt - UnderCriticalAt));
             Color unDim = Color.Lerp(UnderColour, UIKitColors.Faded(UIKitColors.Red, UnderColour.a), heat);
             // Gap between under segments: matches the bar's when the counts agree, none for a single segment.
-            int undersegments = Math.Clamp(UnderSegments, 1, MaxSegments);
+            int underCount = Math.Clamp(UnderSegments, 1, MaxSegments);
             // When the under row's count matches the main row's, the extra lean lines up its
             // boundaries with the main row's, as the overlay does.
-            float un = undersegments == n ? gap + lean : undersegments > 1 ? gap : 0f;
-            float ususpan = w - lean;
-            Band(cx, my2, uh, undersegments, 0f, un, curve, 0f, uhov, unDim, HudSegmentBar.BandLook.Flat, ususpan);
+            float un = underCount == n ? gap + lean : underCount > 1 ? gap : 0f;
+            float underSpan = w - lean;
+            Band(barLeft, underY, uh, underCount, 0f, un, curve, 0f, underValue, unDim, HudSegmentBar.BandLook.Flat, underSpan);
             // Remainder of the under row as a faint track.
-            Band(cx, my2, uh, undersegments, 0f, un, curve, uhov, 1f, UIKitColors.Faded(UIKitColors.Cockpit, 0.13f), HudSegmentBar.BandLook.Flat, ususpan);
+            Band(barLeft, underY, uh, underCount, 0f, un, curve, underValue, 1f, UIKitColors.Faded(UIKitColors.Cockpit, 0.13f), HudSegmentBar.BandLook.Flat, underSpan);
             // The infection tint runs from the far end inward and is drawn over both the fill and
             // the track.
             if (infectionShown > 0f)
-                Band(cx, my2, uh, undersegments, 0f, un, curve, 1f - infectionShown, 1f, InfectionColour, HudSegmentBar.BandLook.Flat, ususpan);
+                Band(barLeft, underY, uh, underCount, 0f, un, curve, 1f - infectionShown, 1f, InfectionColour, HudSegmentBar.BandLook.Flat, underSpan);
         }
 
         // Corner brackets hug the whole bar stack.
-        Brackets(cx, cy, cyB, hRaised * u + 6f * u, curve, u, UIKitColors.Faded(UIKitColors.Cockpit, 0.45f));
+        Brackets(barLeft, barRight, centreY, hRaised * u + 6f * u, curve, u, UIKitColors.Faded(UIKitColors.Cockpit, 0.45f));
 
         // Readout right of the bar.
         if (text.Length > 0)
-            _canvas.Text(text, cy + 22f * u, mainY - curve, ReadoutPx,
+            _canvas.Text(text, barRight + 22f * u, mainY - curve, ReadoutPx,
                 UIKitColors.Faded(toneCol, 1f / Math.Max(0.01f, toneCol.a) * 0.95f), HudAlign.Left, bold: true);
         _canvas.End();
     }

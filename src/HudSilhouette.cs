@@ -111,7 +111,7 @@ public sealed class HudSilhouette : HudWidget
 
         if (TickRing)
         {
-            Color quarter = UIKitColors.Faded(UIKitColors.Cockpit, 0.15f);
+            Color minor = UIKitColors.Faded(UIKitColors.Cockpit, 0.15f);
             Color major = UIKitColors.Faded(UIKitColors.Cockpit, 0.38f);
             for (int i = 0; i < 72; i++)
             {
@@ -122,7 +122,7 @@ public sealed class HudSilhouette : HudWidget
                 float to = from + (quad ? 9f : 4f) * u;
                 _canvas.Line(cx + MathF.Cos(rad) * from, cy + MathF.Sin(rad) * from,
                              cx + MathF.Cos(rad) * to, cy + MathF.Sin(rad) * to,
-                             u, quad ? major : quarter);
+                             u, quad ? major : minor);
             }
         }
 

@@ -89,7 +89,7 @@ public sealed class HudTeammates : HudWidget
         for (int row = 0; row < count; row++)
         {
             TeammateState state = data.Get(row);
-            float top2 = top - rowH / 2.0f;
+            float rowY = top - rowH / 2.0f;
             Sprite? picture = null;
             try { if (Icon is not null) picture = Icon(state.Player); }
             catch (Exception ex) { Plugin.Error("ui-teammates-picture-callback-failed-turned-off", "Teammates '" + Id + "' picture callback failed and is turned off: " + ex); Icon = null; }
@@ -101,12 +101,12 @@ public sealed class HudTeammates : HudWidget
             // -1 elapsed stands for "not in trouble".
             float flash = GaugeMath.CriticalAlpha(MeterPulse.FlashThenSteady, trouble ? now - _troubleSince[row] : -1.0f, now);
             Color colour = trouble ? UIKitColors.Faded(UIKitColors.Red, 0.95f * flash) : UIKitColors.Faded(UIKitColors.Cockpit, 0.92f);
-            if (RowBacking.a > 0.0f) _canvas.Plate(left + width / 2.0f, top2, width, rowH, low, RowBacking);
-            if (trouble) _canvas.Frame(left + width / 2.0f, top2, width, rowH, low, UIKitColors.Faded(UIKitColors.Red, 0.8f * flash));
-            else if (RowFrame.a > 0.0f) _canvas.Frame(left + width / 2.0f, top2, width, rowH, low, RowFrame);
+            if (RowBacking.a > 0.0f) _canvas.Plate(left + width / 2.0f, rowY, width, rowH, low, RowBacking);
+            if (trouble) _canvas.Frame(left + width / 2.0f, rowY, width, rowH, low, UIKitColors.Faded(UIKitColors.Red, 0.8f * flash));
+            else if (RowFrame.a > 0.0f) _canvas.Frame(left + width / 2.0f, rowY, width, rowH, low, RowFrame);
             const float edge = 4.0f;
-            _canvas.Rect(left + edge * unit, top2, 2.0f * unit, Math.Max(unit, rowH - 16.0f * unit), trouble ? colour : UIKitColors.Faded(UIKitColors.Cockpit, 0.55f));
-            float inner = left + (edge + 8.0f) * unit, line1 = top2 + 7.0f * unit;
+            _canvas.Rect(left + edge * unit, rowY, 2.0f * unit, Math.Max(unit, rowH - 16.0f * unit), trouble ? colour : UIKitColors.Faded(UIKitColors.Cockpit, 0.55f));
+            float inner = left + (edge + 8.0f) * unit, line1 = rowY + 7.0f * unit;
             if (picture != null)
             {
                 _canvas.Icon(picture, inner + 8.0f * unit, line1, 14.0f * unit, 14.0f * unit, trouble ? colour : IconColour);
@@ -132,7 +132,7 @@ public sealed class HudTeammates : HudWidget
             float line1Right = left + width - 9.0f * unit;
             if (ShowAmmo && state.Ammo >= 0.0f)
             {
-                _canvas.CellGauge(line1Right - 2.5f * unit, top2, 5.0f * unit, Math.Max(unit, rowH - 14.0f * unit), AmmoCells, state.Ammo, AmmoWarnBelow, UIKitColors.Faded(UIKitColors.Cockpit, 0.85f), AmmoWarnColour);
+                _canvas.CellGauge(line1Right - 2.5f * unit, rowY, 5.0f * unit, Math.Max(unit, rowH - 14.0f * unit), AmmoCells, state.Ammo, AmmoWarnBelow, UIKitColors.Faded(UIKitColors.Cockpit, 0.85f), AmmoWarnColour);
                 line1Right -= 12.0f * unit;
             }
             if (ShowNumber)
@@ -167,21 +167,21 @@ public sealed class HudTeammates : HudWidget
             }
             // The bar is at least 10 units wide. It stops short of the ammo gauge when that is
             // shown.
-            float barLeft = inner, barRight = Math.Max(10.0f * unit, left + width - (edge + (ShowAmmo ? 19.0f : 6.0f)) * unit - barLeft), barY = top2 - 6.0f * unit;
+            float barLeft = inner, barWidth = Math.Max(10.0f * unit, left + width - (edge + (ShowAmmo ? 19.0f : 6.0f)) * unit - barLeft), barY = rowY - 6.0f * unit;
             Color tone = UIKitColors.Faded(UIKitColors.Tone(MeterMath.Tone(state.Health, 0.4f, 0.25f, false), UIKitColors.Cockpit), 0.92f * (trouble ? flash : 1.0f));
-            if (Segments > 0) Cells(barLeft, barY, barRight, state.Health, tone, unit);
-            else Bar(barLeft, barY, barRight, 3.0f * unit, state.Health, tone);
+            if (Segments > 0) Cells(barLeft, barY, barWidth, state.Health, tone, unit);
+            else Bar(barLeft, barY, barWidth, 3.0f * unit, state.Health, tone);
             // Infection and tag bars stack downward 3 units apart, under the health bar or cells.
             float hold = barY - (Segments > 0 ? 5.5f : 4.0f) * unit;
             if (ShowInfection && state.Infection > 0.0f)
             {
-                Bar(barLeft, hold, barRight, 1.5f * unit, state.Infection, InfectionColour);
+                Bar(barLeft, hold, barWidth, 1.5f * unit, state.Infection, InfectionColour);
                 hold -= 3.0f * unit;
             }
             for (int i = 0; i < tags.Count; i++)
             {
                 if (!_tagShown[i] || _tags[i].Bar is not float segment) continue;
-                Bar(barLeft, hold, barRight, 1.5f * unit, segment, _tags[i].Colour ?? tags[i].Colour);
+                Bar(barLeft, hold, barWidth, 1.5f * unit, segment, _tags[i].Colour ?? tags[i].Colour);
                 hold -= 3.0f * unit;
             }
             top -= step;

@@ -36,8 +36,8 @@ public sealed class HudWheel : HudWidget
     private const int Max = 8;
     private const int Size = 512;
     private const int Super = 2;
-    private const float Rad = 57.29578f;
-    private const float DegToM = 0.01745f;
+    private const float DegreesPerRadian = 57.29578f;
+    private const float RadiansPerDegree = 0.01745f;
     private static ConfigEntry<float> _deadZone;
     private static ConfigEntry<float> _hoverSeconds;
     private static ConfigEntry<float> _textScale;
@@ -48,7 +48,7 @@ public sealed class HudWheel : HudWidget
     private InputLease _lease;
     private int _shownPage;
     private float _x, _y;
-    private readonly float[] _hover = new float[8];
+    private readonly float[] _hover = new float[Max];
     private WheelPage[] _pages = Array.Empty<WheelPage>();
     private int _closedFrame = -1;
     private int _flashSlot = -1;
@@ -258,8 +258,7 @@ public sealed class HudWheel : HudWidget
         // width in screen pixels, then divided by the radius in pixels.
         var heading = HudPointer.Speed * (right - left) / Math.Max(1, Screen.width) / radius;
         // Reach (1.15) lets the pointer travel a little past the rim but no further.
-        var next = WheelMath.Clamp(_x + UnityEngine.Input.GetAxisRaw("Mouse X") * heading, _y + UnityEngine.Input.GetAxisRaw("Mouse Y") * heading, Reach);
-        (_x, _y) = next;
+        (_x, _y) = WheelMath.Clamp(_x + UnityEngine.Input.GetAxisRaw("Mouse X") * heading, _y + UnityEngine.Input.GetAxisRaw("Mouse Y") * heading, Reach);
     }
 
     /// <summary>Screen pixels per unit: the window height over 1080.</summary>
@@ -415,8 +414,8 @@ public sealed class HudWheel : HudWidget
 
         if (!open) return;
 
-        var mark = cx + _x * inner;
-        var pivot = cy + _y * inner;
+        var pointerX = cx + _x * inner;
+        var pointerY = cy + _y * inner;
 
         // A chevron outside the hub, pointing the way the pointer has left the centre.
         var distance = MathF.Sqrt(_x * _x + _y * _y);
@@ -428,17 +427,17 @@ public sealed class HudWheel : HudWidget
             var uy = _y / distance;
             var r = area * inner * 0.92f + 13f * unit;
             var t = r - 10f * unit;
-            var half1 = 9f * unit;
+            var chevronHalf = 9f * unit;
             // The line width reuses the value of TickDegreesPerSecond, so it is 2.5 units.
             var lineWidth = TickDegreesPerSecond * unit;
-            var mark2 = UIKitColors.Faded(contrast ? Color.white : UIKitColors.Accent, unfold);
-            canvas.Line(cx + ux * t - uy * half1, cy + uy * t + ux * half1, cx + ux * r, cy + uy * r, lineWidth, mark2);
-            canvas.Line(cx + ux * t + uy * half1, cy + uy * t - ux * half1, cx + ux * r, cy + uy * r, lineWidth, mark2);
+            var chevronColour = UIKitColors.Faded(contrast ? Color.white : UIKitColors.Accent, unfold);
+            canvas.Line(cx + ux * t - uy * chevronHalf, cy + uy * t + ux * chevronHalf, cx + ux * r, cy + uy * r, lineWidth, chevronColour);
+            canvas.Line(cx + ux * t + uy * chevronHalf, cy + uy * t - ux * chevronHalf, cx + ux * r, cy + uy * r, lineWidth, chevronColour);
         }
 
         // The pointer: a dark diamond with a bright one inside.
-        canvas.Sprite(UIKitSprites.Pixel, mark, pivot, 12f * unit, 12f * unit, UIKitColors.Shade, 45f);
-        canvas.Sprite(UIKitSprites.Pixel, mark, pivot, 7f * unit, 7f * unit, contrast ? Color.white : UIKitColors.Bright, 45f);
+        canvas.Sprite(UIKitSprites.Pixel, pointerX, pointerY, 12f * unit, 12f * unit, UIKitColors.Shade, 45f);
+        canvas.Sprite(UIKitSprites.Pixel, pointerX, pointerY, 7f * unit, 7f * unit, contrast ? Color.white : UIKitColors.Bright, 45f);
     }
 
     /// <summary>
@@ -458,14 +457,13 @@ public sealed class HudWheel : HudWidget
             return shapes;
 
         page.ShapesKey = key;
-        var result = page.Shapes = new[]
+        return page.Shapes = new[]
         {
             Shape(ShapeKind.Fill, count, inner, FaceOuter),
             Shape(ShapeKind.Edge, count, inner, FaceOuter),
             Shape(ShapeKind.Fill, count, RimInner, RimOuter),
             Shape(ShapeKind.Fill, count, RimInner, RimLitOuter),
         };
-        return result;
     }
 
     /// <summary>
@@ -530,11 +528,11 @@ public sealed class HudWheel : HudWidget
                             if (r > 0.5f || r < 0.47f) break;
                             // Angles run clockwise from the top in 0..360. Major ticks fall every
                             // 30° and minor ones every 6° on the outer band only.
-                            var angle = (MathF.Atan2(x, y) * Rad + 360f) % 360f;
+                            var angle = (MathF.Atan2(x, y) * DegreesPerRadian + 360f) % 360f;
                             var spacing = angle % 30f;
-                            if (MathF.Min(spacing, 30f - spacing) * DegToM * r < 0.0018f) { covered += 1f; break; }
+                            if (MathF.Min(spacing, 30f - spacing) * RadiansPerDegree * r < 0.0018f) { covered += 1f; break; }
                             var minor = angle % 6f;
-                            if (r >= 0.485f && MathF.Min(minor, 6f - minor) * DegToM * r < 0.0011f) covered += 1f;
+                            if (r >= 0.485f && MathF.Min(minor, 6f - minor) * RadiansPerDegree * r < 0.0011f) covered += 1f;
                             break;
                         }
                         default:

@@ -361,19 +361,19 @@ public static class ItemModelIcons
             const int onlyStageLayer = int.MinValue;
             GameObject key = new GameObject("key") { layer = Layer };
             key.transform.SetParent(rig.transform, false);
-            Light off = key.AddComponent<Light>();
-            off.type = LightType.Directional;
-            off.shadows = LightShadows.None;
-            off.cullingMask = onlyStageLayer;
-            off.intensity = 1.1f;
+            Light keyLight = key.AddComponent<Light>();
+            keyLight.type = LightType.Directional;
+            keyLight.shadows = LightShadows.None;
+            keyLight.cullingMask = onlyStageLayer;
+            keyLight.intensity = 1.1f;
 
             GameObject fill = new GameObject("fill") { layer = Layer };
             fill.transform.SetParent(rig.transform, false);
-            Light on = fill.AddComponent<Light>();
-            on.type = LightType.Directional;
-            on.shadows = LightShadows.None;
-            on.cullingMask = onlyStageLayer;
-            on.intensity = 0.45f;
+            Light fillLight = fill.AddComponent<Light>();
+            fillLight.type = LightType.Directional;
+            fillLight.shadows = LightShadows.None;
+            fillLight.cullingMask = onlyStageLayer;
+            fillLight.intensity = 0.45f;
 
             Camera camera = rig.AddComponent<Camera>();
             // Disabled, so the camera renders only when Shot calls Render explicitly, never on its

@@ -285,16 +285,16 @@ internal static class KeyBindSettings
     private static string Value(Row row)
     {
         var ui = UIKit.Mod("EvtaNix.ForgeUI");
-        var book = KeyBinds.Book[row.Action];
+        var entry = KeyBinds.Book[row.Action];
         switch (row.Kind)
         {
-            case RowKind.Mode: return ui.Text("keys.mode." + book.Mode.ToString().ToLowerInvariant());
+            case RowKind.Mode: return ui.Text("keys.mode." + entry.Mode.ToString().ToLowerInvariant());
             // Seconds are formatted invariantly with at most two decimals, e.g. 0.5 or 1.25.
             case RowKind.Hold: return UsesHold(row.Action) ? ui.Text("keys.seconds", new object[] { KeyBinds.Book.HoldOf(row.Action).ToString("0.##", CultureInfo.InvariantCulture) }) : NotApplicable;
-            case RowKind.Window: return book.Mode == KeyMode.Double ? ui.Text("keys.seconds", new object[] { KeyBinds.Book.WindowOf(row.Action).ToString("0.##", CultureInfo.InvariantCulture) }) : NotApplicable; // The wait for a second press.
+            case RowKind.Window: return entry.Mode == KeyMode.Double ? ui.Text("keys.seconds", new object[] { KeyBinds.Book.WindowOf(row.Action).ToString("0.##", CultureInfo.InvariantCulture) }) : NotApplicable; // The wait for a second press.
             case RowKind.Game:
-                return SharesGameButton(row.Action) ? ui.Text(book.WithGame ? "keys.game.both" : "keys.game.split") : NotApplicable;
-            default: return KeyBinds.Display(book.Effective);
+                return SharesGameButton(row.Action) ? ui.Text(entry.WithGame ? "keys.game.both" : "keys.game.split") : NotApplicable;
+            default: return KeyBinds.Display(entry.Effective);
         }
     }
 
@@ -316,8 +316,8 @@ internal static class KeyBindSettings
         // A shared key's game row adds a hint on how its press is shared.
         var title = "    " + ui.Text("keys.game");
         if (!SharesGameButton(action)) return title;
-        var book = KeyBinds.Book[action];
-        return title + "  " + ui.Text(book.WithGame ? "keys.game.hint.both" : book.Mode == KeyMode.Hold ? "keys.game.hint.hold" : book.Mode == KeyMode.Double ? "keys.game.hint.double" : "keys.game.hint.tap");
+        var entry = KeyBinds.Book[action];
+        return title + "  " + ui.Text(entry.WithGame ? "keys.game.hint.both" : entry.Mode == KeyMode.Hold ? "keys.game.hint.hold" : entry.Mode == KeyMode.Double ? "keys.game.hint.double" : "keys.game.hint.tap");
     }
 
     // Reads the game's own table when asked or not yet read, then retitles the rows and redraws their boxes.

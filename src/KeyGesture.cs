@@ -68,17 +68,17 @@ internal struct KeyGesture
                 {
                     // The comparison uses >=, so with a 0.25 hold a key held exactly 0.25 seconds
                     // counts as held.
-                    var elapsed = now - _downAt >= hold;
+                    var heldLongEnough = now - _downAt >= hold;
                     if (!down)
                     {
                         // A Tap that a Double on the same key could still turn into a double press
                         // waits for the second press before it counts.
-                        if (mode == KeyMode.Tap && !elapsed && tapWait > 0f) _phase = Phase.Pending;   // wait for a second press
-                        else if (mode == KeyMode.Tap && !elapsed) Instant();                           // a quick tap fires the action
+                        if (mode == KeyMode.Tap && !heldLongEnough && tapWait > 0f) _phase = Phase.Pending;   // wait for a second press
+                        else if (mode == KeyMode.Tap && !heldLongEnough) Instant();                           // a quick tap fires the action
                         else { GiveDown = true; _giveUpNext = true; }                                  // the game gets the press back
                         if (_phase != Phase.Pending) _phase = Phase.Idle;
                     }
-                    else if (elapsed)
+                    else if (heldLongEnough)
                     {
                         if (mode == KeyMode.Hold) { Start(); _phase = Phase.Active; }  // the action is on
                         else { GiveDown = true; _phase = Phase.Given; }                // held too long: the key goes to the game

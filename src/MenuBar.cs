@@ -762,12 +762,12 @@ internal static class MenuBar
         var background = window.m_background;
         if (span == null || background == null) return;
 
-        var barLeft = native.transform.InverseTransformPoint(background.bounds.min).x;
-        var barRight = native.transform.InverseTransformPoint(background.bounds.max).x;
+        var backgroundLeft = native.transform.InverseTransformPoint(background.bounds.min).x;
+        var backgroundRight = native.transform.InverseTransformPoint(background.bounds.max).x;
 
         // Centre of the span minus centre of the background. For example, a span of 0 to 600
         // (centre 300) and a background of -100 to 500 (centre 200) gives a shift of 100.
-        var shift = (span.Value.left + span.Value.right) / 2f - (barLeft + barRight) / 2f;
+        var shift = (span.Value.left + span.Value.right) / 2f - (backgroundLeft + backgroundRight) / 2f;
 
         var transform = window.transform;
         // The shift is worked out in the bar's space and turned into the window parent's space

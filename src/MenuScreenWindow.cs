@@ -39,15 +39,15 @@ public sealed class MenuScreenWindow
         if (box.sprite == null) return;
 
         bool simple = box.drawMode == SpriteDrawMode.Simple;
-        var pivot = box.transform.localScale;
+        var scale = box.transform.localScale;
         Vector2 ext = simple ? (Vector2)box.sprite.bounds.size : box.size;
-        var size = new Vector2(ext.x * Mathf.Abs(pivot.x), ext.y * Mathf.Abs(pivot.y));
+        var size = new Vector2(ext.x * Mathf.Abs(scale.x), ext.y * Mathf.Abs(scale.y));
         // A box with no measurable area gets no highlight.
         if (size.x <= 0f || size.y <= 0f) return;
 
         // The outline's thickness as a share of either side of the box.
-        var wv = (float)OutlineWidth / size.x;
-        var hv = (float)OutlineWidth / size.y;
+        var wv = OutlineWidth / size.x;
+        var hv = OutlineWidth / size.y;
         Piece(box, SelectedFill, size, 0f, 0f, 1f, 1f);
         Piece(box, SelectedLine, size, 0, 0.5f - hv / 2, 1, hv);
         Piece(box, SelectedLine, size, 0, hv / 2 - 0.5f, 1, hv);
@@ -220,10 +220,8 @@ public sealed class MenuScreenWindow
         var local = row.transform.InverseTransformPoint(camera.ScreenToWorldPoint(
             new Vector3(mouse.x, mouse.y, depth))).x;
         // The span comes from the same place Cells places the text.
-        float x0, W;
-        var span = Span(row);
-        x0 = span.x0; W = span.width;
-        float cell = (local - x0) / W * 100f;
+        var (x0, width) = Span(row);
+        float cell = (local - x0) / width * 100f;
         while (column < stops.Count && cell >= stops[column]) column++;
         return true;
     }
@@ -241,11 +239,11 @@ public sealed class MenuScreenWindow
         var head = cells[0]; var field = cells[1];
         // This is how far the label's preferred width overruns its cell. A label that fits leaves
         // both cells alone.
-        var title = head.GetPreferredValues(head.text).x - head.rectTransform.sizeDelta.x;
-        if (title <= 0f) return;
+        var overrun = head.GetPreferredValues(head.text).x - head.rectTransform.sizeDelta.x;
+        if (overrun <= 0f) return;
         // One "m" width is added as spacing between the grown label and the field.
-        title += head.GetPreferredValues("m").x;
-        Grow(head, title); Grow(field, -title);
+        overrun += head.GetPreferredValues("m").x;
+        Grow(head, overrun); Grow(field, -overrun);
     }
 
     /// <summary>Changes a cell's width by <paramref name="by"/> and moves it
@@ -289,21 +287,21 @@ public sealed class MenuScreenWindow
     {
         // This is the fallback span when the background cannot be measured or the measured span
         // comes out empty.
-        var better = (HorizontalInset, _width - RowMargin - 2 * HorizontalInset);
+        var fallback = (HorizontalInset, _width - RowMargin - 2 * HorizontalInset);
         var background = row.m_background;
-        if (background == null || background.sprite == null) return better;
+        if (background == null || background.sprite == null) return fallback;
 
-        var pivot = background.transform.localScale;
+        var scale = background.transform.localScale;
         Vector2 extent = background.drawMode == SpriteDrawMode.Simple
             ? (Vector2)background.sprite.bounds.size : background.size;
-        var size = new Vector2(extent.x * Mathf.Abs(pivot.x), extent.y * Mathf.Abs(pivot.y));
-        if (size.x <= 0) return better;
+        var size = new Vector2(extent.x * Mathf.Abs(scale.x), extent.y * Mathf.Abs(scale.y));
+        if (size.x <= 0) return fallback;
 
-        var centre = new Vector2(background.sprite.pivot.x / background.sprite.rect.width,
-                                 background.sprite.pivot.y / background.sprite.rect.height);
+        var pivot = new Vector2(background.sprite.pivot.x / background.sprite.rect.width,
+                                background.sprite.pivot.y / background.sprite.rect.height);
         var local = background.transform.localPosition +
             background.transform.localRotation * new Vector3(
-                (0.5f - centre.x) * size.x, (0.5f - centre.y) * size.y, 0);
+                (0.5f - pivot.x) * size.x, (0.5f - pivot.y) * size.y, 0);
 
         // The two ends measured as two points rather than their midpoint.
         var parent = background.transform.parent;
@@ -322,8 +320,8 @@ public sealed class MenuScreenWindow
         }
 
         float x0 = left + HorizontalInset;
-        float WT = right - x0 - HorizontalInset;
-        return WT > 0f ? (x0, WT) : better;
+        float width = right - x0 - HorizontalInset;
+        return width > 0f ? (x0, width) : fallback;
     }
 
     /// <summary>What the enclosing scroll window lets this row show, in the

@@ -47,10 +47,10 @@ public static class NumberText
 
     public static string Damage(float amount)
     {
-        var hundredths = (int)Math.Round(Math.Max(0f, amount) * 10f);
-        if (hundredths >= 100) return Count((int)Math.Round(amount));
+        var tenths = (int)Math.Round(Math.Max(0f, amount) * 10f);
+        if (tenths >= 100) return Count((int)Math.Round(amount));
 
-        return Tenths[hundredths] ??= Make(hundredths / 10) + "." + Make(hundredths % 10);
+        return Tenths[tenths] ??= Make(tenths / 10) + "." + Make(tenths % 10);
     }
 
     public static string Percent(int n)

@@ -344,7 +344,7 @@ internal sealed partial class Picker
         var background = _window.m_background ?? throw new InvalidOperationException("the pop-up window has no background");
         var own = _window.transform;
         var panel = LocalBounds(background.bounds, own);
-        var columnLeft_ = panel.Left;
+        var windowLeft = panel.Left;
         var bottom = panel.Bottom;
         var top = panel.Top;
         var height = top - bottom;
@@ -362,11 +362,10 @@ internal sealed partial class Picker
 
         // The column sits one gap clear of the window's left edge.
         const float ColumnWidth = TileWidth + ColumnPadding * 2f;
-        var columnRight = columnLeft_ - Gap;
-        var at = columnRight - ColumnWidth;
+        var columnRight = windowLeft - Gap;
         // The value reported back is the column's left edge, which Fit uses as the left of the
         // whole block.
-        columnLeft = at;
+        columnLeft = columnRight - ColumnWidth;
 
         // The column sits at the depth of the content container, or of the
         // window when there is none.
@@ -395,10 +394,9 @@ internal sealed partial class Picker
         }
         // Over the window's own top and bottom. LayOutColumn runs again when
         // the column changes, so the box keeps pace with it.
-        var area_ = _columnHitArea.transform;
         // z = 1 puts the hit area behind the slot buttons, which sit at z = 0, so a press on a
         // button reaches the button first.
-        area_.localPosition = new Vector3((columnLeft + columnRight) / 2f, (bottom + top) / 2f, 1f);
+        _columnHitArea.transform.localPosition = new Vector3((columnLeft + columnRight) / 2f, (bottom + top) / 2f, 1f);
         _columnHitArea.m_collider.size = new Vector2(ColumnWidth, height);
 
         if (_columnSkin == null)
@@ -410,7 +408,7 @@ internal sealed partial class Picker
 
         // One tile per owned slot, stacked down from the title, each centred
         // on the column.
-        var top_ = top - TitleHeight;
+        var tileTop = top - TitleHeight;
         foreach (var (item, _, _) in _slots)
         {
             var part = item.transform;
@@ -428,8 +426,8 @@ internal sealed partial class Picker
             // The collider is centred on _tile.center inside the button, so the button is moved by
             // that amount. This puts the tile's centre on the column's centre line, half a tile
             // below the running top.
-            part.localPosition = new Vector3((columnLeft + columnRight) / 2f - _tile.center.x, top_ - tile / 2f - _tile.center.y, 0f);
-            top_ -= tile + TileGap;
+            part.localPosition = new Vector3((columnLeft + columnRight) / 2f - _tile.center.x, tileTop - tile / 2f - _tile.center.y, 0f);
+            tileTop -= tile + TileGap;
         }
     }
 

@@ -181,9 +181,9 @@ internal sealed class ScreenPanels
         _user.Reset();
         Shader unlit = Shader.Find("Sprites/Default")
             ?? throw new InvalidOperationException("the game has no Sprites/Default shader");
-        Color clear = new(0, 0, 0, 1);
+        Color black = new(0, 0, 0, 1);
 
-        _fadeMaterial = ScreenLayer.Material(unlit, clear, 4000);
+        _fadeMaterial = ScreenLayer.Material(unlit, black, 4000);
         _fade = ScreenLayer.Piece("Fade", ScreenLayer.Quad, _fadeMaterial);
         // Five percent larger than the screen in both directions so the fade leaves no edge at the
         // borders.
@@ -195,7 +195,7 @@ internal sealed class ScreenPanels
         _material = new Material[count];
         for (int i = 0; i < count; i++)
         {
-            _material[i] = ScreenLayer.Material(_spec.Shader ?? unlit, clear, 4000);
+            _material[i] = ScreenLayer.Material(_spec.Shader ?? unlit, black, 4000);
             if (_spec.Shader != null)
                 foreach ((string p, Color c) in _spec.Colours) _material[i].SetColor(p, c);
             _mesh[i] = Polygon(_spec.Panels[i], Id + ".Panel" + i);

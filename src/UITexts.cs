@@ -281,11 +281,11 @@ public sealed class UITexts
                 else
                 {
                     var mine = Placeholders(text);
-                    var mineOf = Placeholders(english);
+                    var referencePlaceholders = Placeholders(english);
                     // Compared as sets of indices: "{0} {0}" and "{0}" match, and the order they
                     // appear in does not matter.
-                    if (mine != mineOf)
-                        _error($"{_owner} {code}.forge: '{key}' has placeholders {Describe(mine)} but {Reference}.forge has {Describe(mineOf)}.");
+                    if (mine != referencePlaceholders)
+                        _error($"{_owner} {code}.forge: '{key}' has placeholders {Describe(mine)} but {Reference}.forge has {Describe(referencePlaceholders)}.");
                 }
             if (missing.Count > 0) _error($"{_owner} {code}.forge: missing {missing.Count} text(s) that {Reference}.forge has: {string.Join(", ", missing)}.");
             if (extra.Count > 0) _error($"{_owner} {code}.forge: {extra.Count} text(s) that {Reference}.forge does not have: {string.Join(", ", extra)}.");

@@ -128,8 +128,8 @@ public sealed class HudTimeline : HudWidget
         float centreY = bottom + bandH / 2f;
         float width = right - left - 2f * Margin;
 
-        float trackLeft = left + Margin + SmallPx;
-        float trackRight = trackLeft + nameW, trackW = width - TipRow - nameW;
+        float namesLeft = left + Margin + SmallPx;
+        float trackStart = namesLeft + nameW, trackW = width - TipRow - nameW;
         float buttonsY = bottom + TipRow;
         // With no lanes the bar sits 70 above the bottom. With lanes it sits below them. For two
         // lanes: 156 - 32 - 22 - 40 = bottom + 62.
@@ -142,54 +142,54 @@ public sealed class HudTimeline : HudWidget
 
         uint shown = _dragging ? _dragMs : PositionMs;
         float frac = TimelineMath.Fraction(shown, DurationMs);
-        _canvas.Rect(trackRight + trackW / 2f, barY, trackW, 4f, Track);
+        _canvas.Rect(trackStart + trackW / 2f, barY, trackW, 4f, Track);
         // Skipped at zero so no zero-width fill is drawn.
-        if (frac > 0f) _canvas.Rect(trackRight + trackW * frac / 2f, barY, trackW * frac, 4f, Colour);
+        if (frac > 0f) _canvas.Rect(trackStart + trackW * frac / 2f, barY, trackW * frac, 4f, Colour);
 
         foreach (TimelineSpan span in Spans)
         {
-            float f0 = trackRight + TimelineMath.Fraction(span.FromMs, DurationMs) * trackW;
-            float f1 = trackRight + TimelineMath.Fraction(span.ToMs, DurationMs) * trackW;
+            float f0 = trackStart + TimelineMath.Fraction(span.FromMs, DurationMs) * trackW;
+            float f1 = trackStart + TimelineMath.Fraction(span.ToMs, DurationMs) * trackW;
             // Empty or reversed spans draw nothing.
             if (f1 > f0) _canvas.Rect((f0 + f1) / 2f, barY - 6f, f1 - f0, 3f, span.Colour);
         }
 
         for (int lane = 0; lane < lanes; lane++)
-            _canvas.Text(Lanes[lane], trackLeft, LaneY(barY, lane, lanes), LanePx,
+            _canvas.Text(Lanes[lane], namesLeft, LaneY(barY, lane, lanes), LanePx,
                 UIKitColors.Faded(UIKitColors.Text, 0.75f), HudAlign.Left);
         // The top of the clickable strip area is half a row above the topmost lane. Without lanes
         // it is one LanePx above the bar.
         float laneTop = lanes > 0 ? LaneY(barY, 0, lanes) + LaneRow / 2f : barY + LanePx;
-        bool onStrips = HudPointer.Over(hud, trackRight + trackW / 2f,
+        bool onStrips = HudPointer.Over(hud, trackStart + trackW / 2f,
             (barY - LanePx + laneTop) / 2f, trackW + SmallPx, laneTop - barY + LanePx);
         HudPointer.Position(hud, out float ptrX, out _);
         // No mark is hot while dragging, so passing over marks does not snap the scrub or show
         // tips.
         int hot = onStrips && !_dragging
-            ? TimelineMath.NearestMark(ptrX, trackRight, trackW, DurationMs, Marks.Count, _markTime, 6f) : -1;
+            ? TimelineMath.NearestMark(ptrX, trackStart, trackW, DurationMs, Marks.Count, _markTime, 6f) : -1;
         for (int mi = 0; mi < Marks.Count; mi++)
         {
             TimelineMark mark = Marks[mi];
-            float markX = trackRight + TimelineMath.Fraction(mark.TimeMs, DurationMs) * trackW;
+            float markX = trackStart + TimelineMath.Fraction(mark.TimeMs, DurationMs) * trackW;
             bool isHot = mi == hot;
             if (lanes == 0)
                 _canvas.Rect(markX, barY + (isHot ? 11f : 8f), isHot ? 5f : 3f,
                     isHot ? LanePx : 9f, mark.Colour);
             else Shape(mark.Shape, markX, LaneY(barY, mark.Lane, lanes), isHot ? 18f : 13f, mark.Colour);
         }
-        float posX = trackRight + trackW * frac;
+        float posX = trackStart + trackW * frac;
         _canvas.Rect(posX, barY, 4f, LaneRow, UIKitColors.Bright);
 
         if (hot >= 0)
         {
             TimelineMark mark = Marks[hot];
-            float markX = trackRight + TimelineMath.Fraction(mark.TimeMs, DurationMs) * trackW;
+            float markX = trackStart + TimelineMath.Fraction(mark.TimeMs, DurationMs) * trackW;
             string tip = mark.Label.Length > 0 ? mark.Label + "  " + TimelineMath.Clock(mark.TimeMs)
                                                : TimelineMath.Clock(mark.TimeMs);
             // The tip is capped at the track width. The clamp below then keeps it wholly over the
             // track, even for a mark near either end.
             float tipW = Math.Min(_canvas.TextWidth(tip, SmallPx) + 20f, trackW);
-            float tipX = Math.Clamp(markX, trackRight + tipW / 2f, trackRight + trackW - tipW / 2f);
+            float tipX = Math.Clamp(markX, trackStart + tipW / 2f, trackStart + trackW - tipW / 2f);
             float tipY = bottom + bandH - SmallPx;
             _canvas.Plate(tipX, tipY, tipW, 28f, 6f, Backing ?? UIKitColors.Shade);
             _canvas.Rect(tipX - tipW / 2f + 1.5f, tipY, 3f, 28f, mark.Colour);
@@ -208,7 +208,7 @@ public sealed class HudTimeline : HudWidget
             else
             {
                 _dragging = true;
-                _dragMs = TimelineMath.At(ptrX, trackRight, trackW, DurationMs);
+                _dragMs = TimelineMath.At(ptrX, trackStart, trackW, DurationMs);
                 // Forced so the press position is sent even inside the throttle window.
                 Send(_dragMs, now, force: true);
             }
@@ -217,7 +217,7 @@ public sealed class HudTimeline : HudWidget
         {
             if (HudPointer.Held)
             {
-                _dragMs = TimelineMath.At(ptrX, trackRight, trackW, DurationMs);
+                _dragMs = TimelineMath.At(ptrX, trackStart, trackW, DurationMs);
                 // Unforced while held: sent at most every SeekEverySeconds, and only when the
                 // position changed.
                 Send(_dragMs, now, force: false);
@@ -236,7 +236,7 @@ public sealed class HudTimeline : HudWidget
             Send((uint)Math.Clamp(PositionMs + (long)Math.Round(scroll) * 1000L, 0L, DurationMs), now, true);
 
         // Transport, left to right: skip back, step back, play, step forward, skip forward, then the clock.
-        float x = trackLeft + Button / 2f;
+        float x = namesLeft + Button / 2f;
         if (Skip != null)
         {
             if (Pressable(hud, x, buttonsY)) Skip(-SkipMs);
@@ -307,7 +307,7 @@ public sealed class HudTimeline : HudWidget
             for (int i = 0; i < speeds.Length && i < _speedTexts.Length; i++)
                 _speedTexts[i] = TimelineMath.Speed(speeds[i]);
         }
-        float speedX = trackRight + trackW;
+        float speedX = trackStart + trackW;
         // Laid out right to left from the track's end, so the first speed ends up leftmost.
         for (int i = Math.Min(speeds.Length, _speedTexts.Length) - 1; i >= 0; i--)
         {
@@ -623,9 +623,9 @@ public sealed class HudWaypoints : HudWidget
                 {
                     // The negative offset puts the distance text behind the arrow, on the side
                     // away from where it points.
-                    float dialling = -24.2f;
+                    float textOffset = -24.2f;
                     float theta = angleDeg * Mathf.Deg2Rad;
-                    _canvas.Text(dist, x + System.MathF.Cos(theta) * dialling, y + System.MathF.Sin(theta) * dialling, DistancePx,
+                    _canvas.Text(dist, x + System.MathF.Cos(theta) * textOffset, y + System.MathF.Sin(theta) * textOffset, DistancePx,
                         UIKitColors.Faded(UIKitColors.Text, alpha), HudAlign.Centre);
                 }
                 continue;
